@@ -1,10 +1,7 @@
 using Microsoft.Data.SqlClient;
-using Velvatix.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Konfiguracja;
 
 namespace GratyfikantNexoRcp.Baza;
-
-/// <summary>Wpis kadrowy z okresem obowiązywania (kalendarz / dział) — do ustalenia stanu na dowolny dzień.</summary>
-public sealed record OkresowyWpis(int UmowaId, DateTime Od, string Nazwa, byte TypSzczegolowosci);
 
 /// <summary>
 /// Jednorazowy odczyt bazy Nexo: umowy pracowników (nakładkowe — jeden pracownik może mieć kilka),

@@ -1,6 +1,6 @@
 using System.Text;
 using Microsoft.Data.SqlClient;
-using Velvatix.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Konfiguracja;
 
 namespace GratyfikantNexoRcp.Baza;
 

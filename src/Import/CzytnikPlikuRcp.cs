@@ -1,7 +1,7 @@
 using System.Globalization;
 using System.IO;
 using GratyfikantNexoRcp.Konfiguracja;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Logi;
 
 namespace GratyfikantNexoRcp.Import;
 

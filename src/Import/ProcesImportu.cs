@@ -5,15 +5,14 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using GratyfikantNexoRcp.Baza;
-using GratyfikantNexoRcp.Baza.ZapytaniaNexo;
 using GratyfikantNexoRcp.Konfiguracja;
 using GratyfikantNexoRcp.Logi;
 using GratyfikantNexoRcp.Sfera;
 using InsERT.Moria.Kadry.Duze;
 using InsERT.Moria.ModelDanych;
 using InsERT.Moria.Sfera;
-using Velvatix.Wspolne.Konfiguracja;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Logi;
 
 namespace GratyfikantNexoRcp.Import;
 
@@ -207,7 +206,7 @@ public static class ProcesImportu
                     {
                         poz.Uwaga($"dzien ma juz godziny w ewidencji (ZapisWECP.Id {istnieje.Id}) - w analizie sprawdzany dalej");
                     }
-                    else if (p.IstniejacyWpisWEcp == TrybWpisuIstniejacego.Pomin)
+                    else if (p.IstniejacyWpisWEcp == IstniejacyWpisEcp.Pomin)
                     {
                         poz.Pomin(EtapImportu.Ewidencja, $"dzien ma juz godziny w ewidencji (ZapisWECP.Id {istnieje.Id}) - pominiety wg parametrow");
                         continue;
@@ -228,7 +227,7 @@ public static class ProcesImportu
                 DateTime? odRcp, doRcp;
                 // The department chooses which pair of RCP times is used. Both pairs come from the
                 // same record.
-                if (p.ZrodloDlaDzialu(poz.Dzial) == TrybZrodlaGodzinRcp.CzasPracy)
+                if (p.ZrodloDlaDzialu(poz.Dzial) == ZrodloGodzin.RozpoczecieZakonczeniePracy)
                 { odRcp = r.RozpoczeciePracy; doRcp = r.ZakonczeniePracy; }
                 else
                 { odRcp = r.Wejscie; doRcp = r.Wyjscie; }

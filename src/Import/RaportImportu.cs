@@ -1,6 +1,6 @@
 using GratyfikantNexoRcp.Konfiguracja;
 using GratyfikantNexoRcp.Ui;
-using Velvatix.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Konfiguracja;
 using static GratyfikantNexoRcp.Ui.Opisy;
 
 namespace GratyfikantNexoRcp.Import;

@@ -9,9 +9,9 @@ public sealed class UstawieniaPrzebiegu
 
     public bool Zapis { get; init; }
 
-    public HashSet<string>? TylkoIdRcp { get; init; }
+    public HashSet<string>? TylkoIdRcp { get; set; }
 
-    public bool Analiza { get; init; }
+    public bool Analiza { get; set; }
 
     public string Plik { get; init; } = "";
 }

@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Velvatix.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Konfiguracja;
 
 namespace GratyfikantNexoRcp.Konfiguracja;
 

@@ -1,8 +1,8 @@
 namespace GratyfikantNexoRcp.Licencja;
 
 using Microsoft.Data.SqlClient;
-using Velvatix.Wspolne.Konfiguracja;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Logi;
 
 /// <summary>
 /// NIP podmiotu z bazy NEXO, do sprawdzania licencji.

@@ -1,4 +1,4 @@
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Logi;
 
 namespace GratyfikantNexoRcp.Logi;
 

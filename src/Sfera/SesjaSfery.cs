@@ -1,6 +1,6 @@
 using System.Diagnostics;
-using Velvatix.Wspolne.Logi;
-using Velvatix.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Logi;
+using Pbs.Wspolne.Konfiguracja;
 using InsERT.Moria.Sfera;
 using InsERT.Mox.Product;
 

@@ -7,8 +7,8 @@ using InsERT.Moria.Kadry.Duze;
 using InsERT.Moria.ModelDanych;
 using InsERT.Moria.Sfera;
 using Microsoft.Data.SqlClient;
-using Velvatix.Wspolne.Konfiguracja;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Konfiguracja;
+using Pbs.Wspolne.Logi;
 
 namespace GratyfikantNexoRcp.Sfera;
 

@@ -28,7 +28,7 @@ public partial class OknoPrzeniesieniaUstawien : Window
         PanelWyboru.Visibility = Visibility.Collapsed;
         TxtWynik.Visibility = Visibility.Visible;
         // Any warning turns the message yellow instead of green.
-        TxtWynik.Foreground = Pomocnik.Kolor(wynik.Ostrzezenia.Count > 0 ? KolorKomunikatu.Zolty : KolorKomunikatu.Zielony);
+        TxtWynik.Foreground = Pomocnik.Kolor(wynik.Ostrzezenia.Count > 0 ? KolorKomunikatu.Ostrzezenie : KolorKomunikatu.Sukces);
         TxtWynik.Text = "Ustawienia wczytane.\n\n" + wynik.Podsumowanie();
         BtnDalej.Visibility = Visibility.Visible;
     }

@@ -59,6 +59,7 @@ public static class Opisy
 
     public static readonly string[] Kodowania = ["auto", "windows-1250", "utf-8", "iso-8859-2", "ibm852", "utf-16"];
 
+#if WINDOWS
     // --- pomocnicze dla comboboxow ---
 
     public static void Wypelnij<T>(System.Windows.Controls.ComboBox lista,
@@ -79,4 +80,5 @@ public static class Opisy
     /// </summary>
     public static T Wybrana<T>(System.Windows.Controls.ComboBox lista) =>
         ((Opcja<T>)lista.SelectedItem).Wartosc;
+#endif
 }

@@ -1,3 +1,5 @@
+using GratyfikantNexoRcp.Konfiguracja;
+
 namespace GratyfikantNexoRcp.Ui;
 
 /// <summary>
@@ -39,12 +41,12 @@ public static class Komunikat
         Pokaz(w, tekst, tytul, System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
 
     /// <summary>
-    /// No is the default button, so pressing Enter on the prompt declines.
+    /// No is the default button unless domyslnie is set, so pressing Enter on the prompt declines.
     /// </summary>
-    public static bool Tak(System.Windows.Window? w, string tekst, string? tytul = null, bool ostrzezenie = false) =>
+    public static bool Tak(System.Windows.Window? w, string tekst, string? tytul = null, bool ostrzezenie = false, bool domyslnie = false) =>
         Pokaz(w, tekst, tytul, System.Windows.MessageBoxButton.YesNo,
             ostrzezenie ? System.Windows.MessageBoxImage.Warning : System.Windows.MessageBoxImage.Question,
-            System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes;
+            domyslnie ? System.Windows.MessageBoxResult.Yes : System.Windows.MessageBoxResult.No) == System.Windows.MessageBoxResult.Yes;
 
     /// <summary>
     /// Each error goes on its own line prefixed with "- ", after the header and a blank line. An

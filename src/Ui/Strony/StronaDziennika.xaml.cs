@@ -2,7 +2,7 @@ using System.IO;
 using System.Windows;
 using System.Windows.Controls;
 using GratyfikantNexoRcp.Konfiguracja;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Logi;
 
 namespace GratyfikantNexoRcp.Ui.Strony;
 

@@ -3,8 +3,8 @@ using System.Windows;
 using System.Windows.Controls;
 using GratyfikantNexoRcp.Import;
 using GratyfikantNexoRcp.Konfiguracja;
-using Velvatix.Wspolne.Licencja;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Licencja;
+using Pbs.Wspolne.Logi;
 
 namespace GratyfikantNexoRcp.Ui.Strony;
 

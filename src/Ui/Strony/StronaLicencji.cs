@@ -67,7 +67,7 @@ public partial class StronaLicencji : System.Windows.Controls.UserControl, IStro
             }
             else
             {
-                await Task.Run(() => KontrolaLicencji.Sprawdz(wymus: true));
+                await Task.Run(() => KontrolaLicencji.Sprawdz(wymusPing: true));
             }
         }
         finally

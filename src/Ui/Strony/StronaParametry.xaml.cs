@@ -1,7 +1,7 @@
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using Velvatix.Wspolne.Logi;
+using Pbs.Wspolne.Logi;
 using GratyfikantNexoRcp.Konfiguracja;
 
 namespace GratyfikantNexoRcp.Ui.Strony;

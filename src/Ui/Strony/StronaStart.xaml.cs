@@ -1,5 +1,5 @@
 using System.Windows.Controls;
-using Velvatix.Wspolne.Licencja;
+using Pbs.Wspolne.Licencja;
 using GratyfikantNexoRcp.Konfiguracja;
 
 namespace GratyfikantNexoRcp.Ui.Strony;
