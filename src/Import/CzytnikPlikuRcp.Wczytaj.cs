@@ -154,16 +154,25 @@ public static partial class CzytnikPlikuRcp
     /// Wartosc komorki jako tekst zgodny z formatami, ktore dopisuje <see cref="Czytaj"/>: data
     /// yyyy-MM-dd, godzina HH:mm:ss, data z godzina yyyy-MM-dd HH:mm:ss.
     /// </summary>
-    private static string TekstKomorki(object? wartosc) => wartosc switch
+    private static string TekstKomorki(object? wartosc)
     {
-        null => "",
-        // Excel keeps a time of day as a fraction of its day zero (30.12.1899).
-        DateTime d when d.Year < 1900 => d.ToString("HH:mm:ss", CultureInfo.InvariantCulture),
-        DateTime d when d.TimeOfDay == TimeSpan.Zero => d.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture),
-        DateTime d => d.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture),
-        TimeSpan t => t.ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture),
-        _ => Convert.ToString(wartosc, CultureInfo.InvariantCulture) ?? "",
-    };
+        // A time kept as a fraction of a day may come back a hair short (15:29:59.999), so it is
+        // rounded to the second.
+        static long DoSekundy(long ticks) => (ticks + TimeSpan.TicksPerSecond / 2) / TimeSpan.TicksPerSecond * TimeSpan.TicksPerSecond;
+        switch (wartosc)
+        {
+            case DateTime data:
+                var d = new DateTime(DoSekundy(data.Ticks));
+                // Excel keeps a time of day on its day zero (30.12.1899).
+                var wzorzec = d.Year < 1900 ? "HH:mm:ss" : d.TimeOfDay == TimeSpan.Zero ? "yyyy-MM-dd" : "yyyy-MM-dd HH:mm:ss";
+                return d.ToString(wzorzec, CultureInfo.InvariantCulture);
+            case TimeSpan czas:
+                // A duration format such as [h]:mm:ss gives a TimeSpan.
+                return new TimeSpan(DoSekundy(czas.Ticks)).ToString(@"hh\:mm\:ss", CultureInfo.InvariantCulture);
+            default:
+                return Convert.ToString(wartosc, CultureInfo.InvariantCulture) ?? "";
+        }
+    }
 
     /// <summary>Dodaje wiersz arkusza lub tabeli, o ile ktoras komorka nie jest pusta.</summary>
     private static void Dodaj(List<WierszPliku> wiersze, int nr, string[] pola)

@@ -51,7 +51,7 @@ public static class PrzeniesienieUstawien
                     + "Na innym komputerze hasla trzeba wpisac ponownie. Licencja nie jest eksportowana."
         });
 
-        Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacje,
+        Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacja,
             $"Eksport ustawien do {cel}: parametry, {(maPolaczenie ? "polaczenie" : "bez polaczenia")}, "
             + $"zapisanych ustawien pliku: {ustawieniaPliku}");
         return cel;
@@ -239,7 +239,7 @@ public static class PrzeniesienieUstawien
             przeniesione.Add($"zapisane ustawienia pliku wejsciowego: {zapisaneUstawieniaPliku}");
 
         var wynik = new WynikImportuUstawien(zrodlo, parametry, polaczenie, przeniesione, ostrzezenia, kopia);
-        Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacje, "Import ustawien:\n" + wynik.Podsumowanie());
+        Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacja, "Import ustawien:\n" + wynik.Podsumowanie());
         return wynik;
     }
 

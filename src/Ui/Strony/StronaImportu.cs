@@ -268,7 +268,7 @@ public partial class StronaImportu : UserControl, IStrona
         var parametry = Program.Parametry;
         var polaczenie = Program.Polaczenie;
         var token = _przerwanie.Token;
-        Pomocnik.Log(PoziomLogu.Info, $"{(zapis ? "Import" : "Test")} z okna: {u.Plik}, {u.Od:dd.MM.yyyy}-{u.Do:dd.MM.yyyy}");
+        Pomocnik.Log(PoziomLogu.Informacja, $"{(zapis ? "Import" : "Test")} z okna: {u.Plik}, {u.Od:dd.MM.yyyy}-{u.Do:dd.MM.yyyy}");
         try
         {
             // Cały przebieg na dedykowanym wątku STA.

@@ -531,7 +531,7 @@ public partial class StronaParametrow : UserControl, IStrona
                 .OrderBy(n => n, StringComparer.CurrentCultureIgnoreCase)
                 .ToList();
 
-            Pomocnik.Log(PoziomLogu.Info, $"Pobrano dzialy z bazy: {dzialy.Count}, dopisano do listy: {dopisane}, " +
+            Pomocnik.Log(PoziomLogu.Informacja, $"Pobrano dzialy z bazy: {dzialy.Count}, dopisano do listy: {dopisane}, " +
                                           $"na liscie bez odpowiednika w bazie: {nieaktualne.Count}");
             Komunikat.Info(Okno,
                 $"Dzialow w Gratyfikancie: {dzialy.Count}. Dopisano do tabeli: {dopisane}. " +
@@ -585,7 +585,7 @@ public partial class StronaParametrow : UserControl, IStrona
                 CmbKolumnaPola.Text = kolumny.Single(k => k.Typ == "int").Nazwa;
             }
 
-            Pomocnik.Log(PoziomLogu.Info, "Kolumny pol wlasnych pracownika:\n" + TxtKolumnyPol.Text);
+            Pomocnik.Log(PoziomLogu.Informacja, "Kolumny pol wlasnych pracownika:\n" + TxtKolumnyPol.Text);
         }
         catch (Exception ex) when (ex is SqlException or InvalidOperationException)
         {
@@ -858,7 +858,7 @@ public partial class StronaParametrow : UserControl, IStrona
         // No second question is asked, since the user already accepted the proposal. As in
         // UstawPlik, the column grid is replaced only if the proposal has columns.
         UstawZ(propozycja.Ustawienia, false);
-        Pomocnik.Log(PoziomLogu.Info, $"Kreator ustawien pliku: {plik} - rekordow {propozycja.Rekordow}, " +
+        Pomocnik.Log(PoziomLogu.Informacja, $"Kreator ustawien pliku: {plik} - rekordow {propozycja.Rekordow}, " +
                                       $"odrzuconych {propozycja.Odrzuconych}, watpliwosci {propozycja.Watpliwosci.Count}");
     }
 
@@ -954,7 +954,7 @@ public partial class StronaParametrow : UserControl, IStrona
             Komunikat.Info(Okno, opis);
         }
 
-        Pomocnik.Log(PoziomLogu.Info, $"Podglad pliku w ustawieniach: {plik} - {pola.Length} pol, {rekord.Length} znakow");
+        Pomocnik.Log(PoziomLogu.Informacja, $"Podglad pliku w ustawieniach: {plik} - {pola.Length} pol, {rekord.Length} znakow");
     }
 
     /// <summary>Podglad pliku z separatorami: opis zawartosci i propozycja wiersza z nazwami kolumn.</summary>
@@ -1022,7 +1022,7 @@ public partial class StronaParametrow : UserControl, IStrona
             TxtPominWiersze.Text = "0";
         }
 
-        Pomocnik.Log(PoziomLogu.Info, $"Podglad pliku CSV w ustawieniach: {plik} - kodowanie {tresc.Kodowanie.Nazwa}, " +
+        Pomocnik.Log(PoziomLogu.Informacja, $"Podglad pliku CSV w ustawieniach: {plik} - kodowanie {tresc.Kodowanie.Nazwa}, " +
                                       $"separator {separator}, wierszy danych {tresc.Wiersze.Count}");
     }
 
@@ -1124,7 +1124,7 @@ public partial class StronaParametrow : UserControl, IStrona
         _nowaNazwaUstawien = ustawienia.Nazwa;
         TxtNazwaUstawien.Text = $"Aktywne ustawienia pliku: \"{ustawienia.Nazwa}\"";
         OdswiezZapisane(ustawienia.Nazwa);
-        Pomocnik.Log(PoziomLogu.Info, "Zapisano ustawienia pliku \"" + ustawienia.Nazwa + "\" w bibliotece ustawien");
+        Pomocnik.Log(PoziomLogu.Informacja, "Zapisano ustawienia pliku \"" + ustawienia.Nazwa + "\" w bibliotece ustawien");
         Komunikat.Info(Okno, "Zapisano ustawienia \"" + ustawienia.Nazwa + "\". Aktywne ustawienia programu zmienia " +
                              "dopiero przycisk Zapisz na dole strony.");
     }
@@ -1158,7 +1158,7 @@ public partial class StronaParametrow : UserControl, IStrona
             return;
         }
 
-        Pomocnik.Log(PoziomLogu.Info, "Usunieto zapisane ustawienia pliku \"" + pozycja.Nazwa + "\"");
+        Pomocnik.Log(PoziomLogu.Informacja, "Usunieto zapisane ustawienia pliku \"" + pozycja.Nazwa + "\"");
         // Clearing the selection makes OdswiezZapisane fall back to the first entry instead of the
         // removed name.
         CmbZapisane.SelectedItem = null;

@@ -243,7 +243,7 @@ public partial class StronaPolaczenia : System.Windows.Controls.UserControl, ISt
         {
             var opis = BibliotekiNexo.Diagnoza(polaczenie);
             PokazWynik(opis);
-            Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Info, "Sprawdzenie bibliotek nexo:\n" + opis);
+            Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacja, "Sprawdzenie bibliotek nexo:\n" + opis);
         }
         catch (Exception ex)
         {
@@ -342,7 +342,7 @@ public partial class StronaPolaczenia : System.Windows.Controls.UserControl, ISt
                 : $"Lista z serwera: {wynik.BazyNexo.Count} baz InsERT nexo. " +
                   "Po wyborze kliknij Testuj polaczenie, a potem Zapisz.";
 
-            Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Info,
+            Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacja,
                 $"Lista baz z serwera {polaczenie.Serwer}: nexo {wynik.BazyNexo.Count}, dostepnych {wynik.WszystkichDostepnych}");
         }
         catch (Exception ex) when (ex is SqlException or InvalidOperationException)
@@ -387,7 +387,7 @@ public partial class StronaPolaczenia : System.Windows.Controls.UserControl, ISt
             var wynik = await ZapytaniaNexo.TestujPolaczenieAsync(polaczenie);
             PokazWynik(wynik.Opis);
 
-            Dziennik.Wpis(KanalLogu.Aplikacja, wynik.Powodzenie ? PoziomLogu.Info : PoziomLogu.Ostrzezenie,
+            Dziennik.Wpis(KanalLogu.Aplikacja, wynik.Powodzenie ? PoziomLogu.Informacja : PoziomLogu.Ostrzezenie,
                 $"Test polaczenia {polaczenie.Serwer} / {polaczenie.Baza} " +
                 $"({(polaczenie.AutentykacjaWindows ? "Windows" : "SQL: " + polaczenie.Login)}):\n{wynik.Opis.TrimEnd()}");
 

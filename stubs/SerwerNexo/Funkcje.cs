@@ -1,0 +1,195 @@
+// Stand-in of the ERP's SQL Server (a TDS server on 127.0.0.1 over SQLite): the T-SQL functions SQLite
+// lacks, registered on every SQLite connection of a session (catalog functions, CAST/CONVERT, texts, dates).
+using System.Globalization;
+using Microsoft.Data.Sqlite;
+
+namespace SerwerNexo;
+
+internal static class Funkcje
+{
+    /// <summary>T-SQL type names and their ids (sys.types.user_type_id).</summary>
+    private static readonly (string Nazwa, int Id)[] IdTypow =
+    [
+        ("int", 56), ("integer", 56), ("bigint", 127), ("smallint", 52), ("tinyint", 48), ("bit", 104),
+        ("nvarchar", 231), ("varchar", 167), ("nchar", 239), ("char", 175), ("ntext", 99), ("text", 35),
+        ("datetime", 61), ("datetime2", 42), ("date", 40), ("smalldatetime", 58), ("uniqueidentifier", 36),
+        ("decimal", 106), ("numeric", 108), ("float", 62), ("real", 59), ("money", 60),
+        ("varbinary", 165), ("binary", 173), ("image", 34), ("timestamp", 189), ("xml", 241), ("sysname", 256),
+    ];
+
+    private static readonly Dictionary<int, string> FormatyDat = new()
+    {
+        [101] = "MM/dd/yyyy", [103] = "dd/MM/yyyy", [104] = "dd.MM.yyyy", [105] = "dd-MM-yyyy", [108] = "HH:mm:ss",
+        [112] = "yyyyMMdd", [120] = "yyyy-MM-dd HH:mm:ss", [121] = "yyyy-MM-dd HH:mm:ss.fff", [23] = "yyyy-MM-dd",
+        [126] = "yyyy-MM-ddTHH:mm:ss.fff",
+    };
+
+    public static void Zarejestruj(SqliteConnection c, Sesja s)
+    {
+        void F(string nazwa, Func<object?[], object?> f) =>
+            c.CreateFunction<object?>(nazwa, a => f(a.Select(x => x is DBNull ? null : x).ToArray()) ?? DBNull.Value, false);
+
+        F("object_id", a => a[0] == null ? null : s.ObiektId(Typy.Tekst(a[0])!, a.Length > 1 ? Typy.Tekst(a[1]) : null));
+        F("type_name", a => a[0] == null ? null : IdTypow.Where(x => x.Id == Convert.ToInt64(a[0])).Select(x => x.Nazwa).FirstOrDefault());
+        F("tsql_typeid", a => IdTypu(Typy.Tekst(a[0])));
+        F("quotename", a => a[0] == null ? null : Cytuj(Typy.Tekst(a[0])!, a.Length > 1 ? Typy.Tekst(a[1]) : null));
+        F("has_dbaccess", a => a[0] != null && s.Serwer.Baza(Typy.Tekst(a[0])!) != null ? 1L : null);
+        F("db_name", a => a.Length == 0 || a[0] == null ? s.Baza : s.Serwer.NazwaBazy(Convert.ToInt64(a[0])));
+        F("db_id", a => s.Serwer.IdBazy(a.Length == 0 || a[0] == null ? s.Baza : Typy.Tekst(a[0])!));
+        F("suser_sname", _ => s.Login);
+        F("serverproperty", a => (Typy.Tekst(a[0]) ?? "").ToLowerInvariant() switch
+        {
+            "productversion" => "16.0.1000.6",
+            "productlevel" => "RTM",
+            "edition" => "SerwerNexo (SQLite)",
+            "engineedition" => 3L,
+            "servername" or "machinename" => s.Serwer.Nazwa,
+            "collation" => "Latin1_General_CI_AS",
+            _ => null,
+        });
+        F("tsql_cast", a => Rzutuj(a[0], Typy.Tekst(a[1])!));
+        F("tsql_convert", a => Konwertuj(Typy.Tekst(a[0])!, a[1], a.Length > 2 && a[2] != null ? (int)Convert.ToInt64(a[2]) : null));
+        F("tsql_len", a => a[0] == null ? null : (long)Typy.Tekst(a[0])!.TrimEnd(' ').Length);
+        F("tsql_left", a => a[0] == null || a[1] == null ? null : Typy.Tekst(a[0])![..Dlugosc(a[0], a[1])]);
+        F("tsql_right", a => a[0] == null || a[1] == null ? null : Typy.Tekst(a[0])![^Dlugosc(a[0], a[1])..]);
+        F("tsql_concat", a => string.Concat(a.Select(Typy.Tekst)));
+        F("tsql_plus", a => Dodaj(a[0], a[1]));
+        F("tsql_charindex", a => a[0] == null || a[1] == null ? null
+            : (long)Typy.Tekst(a[1])!.IndexOf(Typy.Tekst(a[0])!, a.Length > 2 && a[2] != null ? Math.Max(0, (int)Convert.ToInt64(a[2]) - 1) : 0, StringComparison.OrdinalIgnoreCase) + 1);
+        F("tsql_newid", _ => Typy.TekstGuid(Guid.NewGuid()));
+        F("year", a => Data(a[0])?.Year);
+        F("month", a => Data(a[0])?.Month);
+        F("day", a => Data(a[0])?.Day);
+        F("tsql_dateadd", a => Data(a[2]) is { } d && a[1] != null ? Typy.TekstDaty(Dodaj(Typy.Tekst(a[0])!, Convert.ToInt64(a[1]), d)) : null);
+        F("tsql_datediff", a => Data(a[1]) is { } d1 && Data(a[2]) is { } d2 ? Roznica(Typy.Tekst(a[0])!, d1, d2) : null);
+        F("tsql_datepart", a => Data(a[1]) is { } d ? Czesc(Typy.Tekst(a[0])!, d) : null);
+    }
+
+    private static int Dlugosc(object? tekst, object? n)
+    {
+        var l = Convert.ToInt64(n, CultureInfo.InvariantCulture);
+        if (l < 0) throw new InvalidOperationException("Invalid length parameter passed to the LEFT or RIGHT function.");
+        return (int)Math.Min(l, Typy.Tekst(tekst)!.Length);
+    }
+
+    public static long IdTypu(string? deklaracja)
+    {
+        var rdzen = (deklaracja ?? "").Split('(', ' ')[0].Trim();
+        return IdTypow.Where(x => x.Nazwa.Equals(rdzen, StringComparison.OrdinalIgnoreCase)).Select(x => (long)x.Id).FirstOrDefault(231);
+    }
+
+    private static string Cytuj(string s, string? znak) => znak switch
+    {
+        "'" => "'" + s.Replace("'", "''") + "'",
+        "\"" => "\"" + s.Replace("\"", "\"\"") + "\"",
+        _ => "[" + s.Replace("]", "]]") + "]",
+    };
+
+    private static DateTime? Data(object? v) =>
+        v == null ? null : Typy.CzyData(Typy.Tekst(v)!, out var d) ? d
+        : throw new InvalidOperationException("Conversion failed when converting date and/or time from character string.");
+
+    /// <summary>'a + b' of T-SQL: numbers add up, texts join, a text and a number add as numbers.</summary>
+    private static object? Dodaj(object? a, object? b)
+    {
+        if (a == null || b == null) return null;
+        if (a is string sa && b is string sb) return sa + sb;
+        if (a is string || b is string)
+        {
+            var tekst = Typy.Tekst(a is string ? a : b)!;
+            var liczba = a is string ? b : a;
+            if (!double.TryParse(tekst, NumberStyles.Float, CultureInfo.InvariantCulture, out var d))
+                throw new InvalidOperationException($"Conversion failed when converting the nvarchar value '{tekst}' to data type {(liczba is long ? "int" : "float")}.");
+            return liczba is long l && d == Math.Floor(d) ? (object)(l + (long)d) : Convert.ToDouble(liczba) + d;
+        }
+        return a is long x && b is long y ? (object)(x + y) : Convert.ToDouble(a) + Convert.ToDouble(b);
+    }
+
+    /// <summary>CAST(v AS typ) of T-SQL on a SQLite value; the result is a SQLite value again.</summary>
+    public static object? Rzutuj(object? v, string typ)
+    {
+        if (v == null) return null;
+        var t = typ.Replace(" ", "").ToLowerInvariant();
+        var nawias = t.IndexOf('(');
+        var rdzen = nawias < 0 ? t : t[..nawias];
+        var argument = nawias < 0 ? "" : t[(nawias + 1)..].TrimEnd(')');
+        string Blad() => $"Conversion failed when converting the {(v is string ? "nvarchar" : "numeric")} value '{Typy.Tekst(v)}' to data type {rdzen}.";
+        switch (rdzen)
+        {
+            case "int" or "bigint" or "smallint" or "tinyint" or "bit":
+            {
+                long l;
+                if (v is long x) l = x;
+                else if (v is double d) l = (long)Math.Truncate(d);
+                else if (long.TryParse(Typy.Tekst(v)!.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p)) l = p;
+                else if (rdzen == "bit" && bool.TryParse(Typy.Tekst(v)!.Trim(), out var b)) l = b ? 1 : 0;
+                else throw new InvalidOperationException(Blad());
+                if (rdzen == "bit") return l != 0 ? 1L : 0L;
+                var (min, max) = rdzen switch { "int" => (int.MinValue, int.MaxValue), "smallint" => (short.MinValue, short.MaxValue), "tinyint" => (0L, 255L), _ => (long.MinValue, long.MaxValue) };
+                return l >= min && l <= max ? l : throw new InvalidOperationException($"Arithmetic overflow error converting expression to data type {rdzen}.");
+            }
+            case "decimal" or "numeric" or "float" or "real" or "money":
+            {
+                var d = v is long or double ? Convert.ToDouble(v) : double.TryParse(Typy.Tekst(v)!.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var p) ? p : throw new InvalidOperationException(Blad());
+                return argument.Split(',') is [_, var s] && int.TryParse(s, out var skala) ? Math.Round(d, skala) : d;
+            }
+            case "datetime" or "datetime2" or "smalldatetime" or "date":
+                return Typy.CzyData(Typy.Tekst(v)!, out var data) ? Typy.TekstDaty(rdzen == "date" ? data.Date : data)
+                    : throw new InvalidOperationException("Conversion failed when converting date and/or time from character string.");
+            case "uniqueidentifier":
+                return Guid.TryParse(Typy.Tekst(v), out var g) ? Typy.TekstGuid(g)
+                    : throw new InvalidOperationException("Conversion failed when converting from a character string to uniqueidentifier.");
+            case "nvarchar" or "varchar" or "nchar" or "char" or "sysname" or "text" or "ntext":
+            {
+                var s = Typy.Tekst(v)!;
+                var n = argument == "" ? 30 : int.TryParse(argument, out var m) ? m : int.MaxValue;
+                return s.Length > n ? s[..n] : s;
+            }
+            default:
+                return v;
+        }
+    }
+
+    /// <summary>CONVERT(typ, v, styl): dates to text and text to dates by the style, else as CAST.</summary>
+    private static object? Konwertuj(string typ, object? v, int? styl)
+    {
+        if (v == null || styl == null || !FormatyDat.TryGetValue(styl.Value, out var format)) return Rzutuj(v, typ);
+        var tekst = Typy.Tekst(v)!;
+        if (typ.Contains("char", StringComparison.OrdinalIgnoreCase) && Typy.CzyData(tekst, out var d))
+            return Rzutuj(d.ToString(format, CultureInfo.InvariantCulture), typ);
+        if (typ.Contains("date", StringComparison.OrdinalIgnoreCase)
+            && DateTime.TryParseExact(tekst.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
+            return Typy.TekstDaty(d);
+        return Rzutuj(v, typ);
+    }
+
+    private static string Jednostka(string czesc) => czesc.Trim().ToLowerInvariant() switch
+    {
+        "year" or "yy" or "yyyy" => "y", "month" or "mm" or "m" => "M", "day" or "dd" or "d" or "dayofyear" or "dy" or "y" => "d",
+        "week" or "wk" or "ww" => "w", "weekday" or "dw" => "dw", "hour" or "hh" => "h", "minute" or "mi" or "n" => "m",
+        "second" or "ss" or "s" => "s",
+        var x => throw new InvalidOperationException($"'{x}' is not a recognized datepart option."),
+    };
+
+    private static DateTime Dodaj(string czesc, long n, DateTime d) => Jednostka(czesc) switch
+    {
+        "y" => d.AddYears((int)n), "M" => d.AddMonths((int)n), "w" => d.AddDays(7 * n), "h" => d.AddHours(n),
+        "m" => d.AddMinutes(n), "s" => d.AddSeconds(n), _ => d.AddDays(n),
+    };
+
+    private static long Roznica(string czesc, DateTime a, DateTime b) => Jednostka(czesc) switch
+    {
+        "y" => b.Year - a.Year, "M" => (b.Year - a.Year) * 12 + b.Month - a.Month,
+        "w" => ((b.Date - a.Date).Days - (int)b.DayOfWeek + (int)a.DayOfWeek) / 7,
+        "h" => (long)(new DateTime(b.Year, b.Month, b.Day, b.Hour, 0, 0) - new DateTime(a.Year, a.Month, a.Day, a.Hour, 0, 0)).TotalHours,
+        "m" => (long)(b.AddSeconds(-b.Second) - a.AddSeconds(-a.Second)).TotalMinutes,
+        "s" => (long)(b - a).TotalSeconds, _ => (b.Date - a.Date).Days,
+    };
+
+    private static long Czesc(string czesc, DateTime d) => Jednostka(czesc) switch
+    {
+        "y" => d.Year, "M" => d.Month, "dw" => (int)d.DayOfWeek + 1, "h" => d.Hour, "m" => d.Minute, "s" => d.Second,
+        "w" => CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(d, CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
+        _ => czesc.Trim().ToLowerInvariant() is "dayofyear" or "dy" or "y" ? d.DayOfYear : d.Day,
+    };
+}

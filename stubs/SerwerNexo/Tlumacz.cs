@@ -1,0 +1,509 @@
+// Stand-in of the ERP's SQL Server (a TDS server on 127.0.0.1 over SQLite): the T-SQL subset the program
+// and the SDK stand-in send, split into statements (IF/ELSE, BEGIN...END, DECLARE, SET) and each plain
+// statement translated to SQLite. Functions SQLite lacks are the tsql_* functions of Funkcje.cs.
+using System.Text;
+
+namespace SerwerNexo;
+
+internal enum R { Slowo, Nazwa, Tekst, Liczba, Parametr, Zmienna, Znak, Surowy }
+
+/// <summary>A token: word, [name], 'text', number, @parameter, @@variable, symbol or ready SQLite text.</summary>
+internal sealed record Tok(R R, string T)
+{
+    public bool Jest(string slowo) => R == R.Slowo && T.Equals(slowo, StringComparison.OrdinalIgnoreCase);
+    public bool JestJednym(params string[] slowa) => R == R.Slowo && slowa.Any(s => T.Equals(s, StringComparison.OrdinalIgnoreCase));
+    public bool Znak(string z) => R == R.Znak && T == z;
+    public bool Identyfikator => R is R.Slowo or R.Nazwa;
+}
+
+internal abstract record Wezel;
+internal sealed record Instrukcja(List<Tok> Tokeny) : Wezel;
+internal sealed record Jesli(List<Tok> Warunek, Wezel Wtedy, Wezel? Inaczej) : Wezel;
+internal sealed record Blok(List<Wezel> Wezly) : Wezel;
+internal sealed record Zmienna(string Nazwa, string? Typ, List<Tok>? Wartosc) : Wezel;
+internal sealed record Transakcja(string Rodzaj) : Wezel;
+internal sealed record Pusta : Wezel;
+
+/// <summary>Tokenizer and parser of a T-SQL batch.</summary>
+internal sealed class Parser
+{
+    private static readonly HashSet<string> Poczatki = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "IF", "ELSE", "BEGIN", "DECLARE", "PRINT", "CREATE", "ALTER", "DROP", "MERGE", "EXEC", "EXECUTE",
+        "RETURN", "USE", "TRUNCATE", "COMMIT", "ROLLBACK", "INSERT", "UPDATE", "DELETE", "SELECT", "SET", "WITH",
+    };
+
+    private readonly List<Tok> t;
+    private int i;
+
+    public Parser(string sql) => t = Tokeny(sql);
+
+    public static List<Tok> Tokeny(string s)
+    {
+        var wynik = new List<Tok>();
+        for (var i = 0; i < s.Length;)
+        {
+            var c = s[i];
+            if (char.IsWhiteSpace(c)) { i++; continue; }
+            if (c == '-' && i + 1 < s.Length && s[i + 1] == '-') { while (i < s.Length && s[i] != '\n') i++; continue; }
+            if (c == '/' && i + 1 < s.Length && s[i + 1] == '*')
+            {
+                var k = s.IndexOf("*/", i + 2, StringComparison.Ordinal);
+                i = k < 0 ? s.Length : k + 2;
+                continue;
+            }
+            if ((c is 'N' or 'n') && i + 1 < s.Length && s[i + 1] == '\'') { i++; c = '\''; }
+            if (c is '\'' or '[' or '"')
+            {
+                var koniec = c == '[' ? ']' : c;
+                var sb = new StringBuilder();
+                for (i++; ; i++)
+                {
+                    if (i >= s.Length) throw new BladSql(105, $"Unclosed quotation mark after the character string '{sb}'.", 15);
+                    if (s[i] == koniec)
+                    {
+                        if (i + 1 < s.Length && s[i + 1] == koniec) { sb.Append(koniec); i++; continue; }
+                        i++;
+                        break;
+                    }
+                    sb.Append(s[i]);
+                }
+                wynik.Add(new Tok(c == '\'' ? R.Tekst : R.Nazwa, sb.ToString()));
+                continue;
+            }
+            var start = i;
+            if (c == '@')
+            {
+                var zmienna = i + 1 < s.Length && s[i + 1] == '@';
+                i += zmienna ? 2 : 1;
+                while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '#' or '$')) i++;
+                wynik.Add(new Tok(zmienna ? R.Zmienna : R.Parametr, s[start..i].ToLowerInvariant()));
+                continue;
+            }
+            if (char.IsDigit(c) || (c == '.' && i + 1 < s.Length && char.IsDigit(s[i + 1])))
+            {
+                while (i < s.Length && (char.IsDigit(s[i]) || s[i] == '.')) i++;
+                if (i < s.Length && s[i] is 'e' or 'E') { i++; if (i < s.Length && s[i] is '+' or '-') i++; while (i < s.Length && char.IsDigit(s[i])) i++; }
+                wynik.Add(new Tok(R.Liczba, s[start..i]));
+                continue;
+            }
+            if (char.IsLetter(c) || c is '_' or '#')
+            {
+                while (i < s.Length && (char.IsLetterOrDigit(s[i]) || s[i] is '_' or '#' or '$')) i++;
+                wynik.Add(new Tok(R.Slowo, s[start..i]));
+                continue;
+            }
+            var dwa = i + 1 < s.Length ? s.Substring(i, 2) : "";
+            if (dwa is "<=" or ">=" or "<>" or "!=" or "||" or "!<" or "!>") { wynik.Add(new Tok(R.Znak, dwa)); i += 2; continue; }
+            wynik.Add(new Tok(R.Znak, c.ToString()));
+            i++;
+        }
+        return wynik;
+    }
+
+    public List<Wezel> Wszystkie()
+    {
+        var wynik = new List<Wezel>();
+        while (true)
+        {
+            PominSredniki();
+            if (i >= t.Count) return wynik;
+            wynik.Add(Nastepna());
+        }
+    }
+
+    private void PominSredniki() { while (i < t.Count && t[i].Znak(";")) i++; }
+    private bool Nast(string slowo, int o = 0) => i + o < t.Count && t[i + o].Jest(slowo);
+
+    private Wezel Nastepna()
+    {
+        PominSredniki();
+        if (i >= t.Count) throw new BladSql(102, "Incorrect syntax near the end of the batch.", 15);
+        var a = t[i];
+        if (a.Jest("IF"))
+        {
+            i++;
+            var warunek = DoKonca(warunek: true);
+            var wtedy = Nastepna();
+            PominSredniki();
+            Wezel? inaczej = null;
+            if (Nast("ELSE")) { i++; inaczej = Nastepna(); }
+            return new Jesli(warunek, wtedy, inaczej);
+        }
+        if (a.Jest("BEGIN"))
+        {
+            i++;
+            if (Nast("TRAN") || Nast("TRANSACTION")) { i++; PominNazweTransakcji(); return new Transakcja("BEGIN"); }
+            if (Nast("TRY") || Nast("CATCH")) throw new BladSql(102, "Incorrect syntax near 'TRY' (nie obslugiwane).", 15);
+            var wezly = new List<Wezel>();
+            while (true)
+            {
+                PominSredniki();
+                if (i >= t.Count) throw new BladSql(102, "Incorrect syntax: brak END po BEGIN.", 15);
+                if (Nast("END")) { i++; return new Blok(wezly); }
+                wezly.Add(Nastepna());
+            }
+        }
+        if (a.JestJednym("COMMIT", "ROLLBACK"))
+        {
+            i++;
+            if (Nast("TRAN") || Nast("TRANSACTION") || Nast("WORK")) i++;
+            PominNazweTransakcji();
+            return new Transakcja(a.T.ToUpperInvariant());
+        }
+        if (a.Jest("DECLARE"))
+        {
+            i++;
+            var wezly = new List<Wezel>();
+            while (i < t.Count && t[i].R == R.Parametr)
+            {
+                var nazwa = t[i++].T;
+                if (Nast("AS")) i++;
+                var typ = new StringBuilder();
+                for (var g = 0; i < t.Count && (g > 0 || !(t[i].Znak("=") || t[i].Znak(",") || t[i].Znak(";") || (t[i].R == R.Slowo && Poczatki.Contains(t[i].T)))); i++)
+                {
+                    if (t[i].Znak("(")) g++;
+                    if (t[i].Znak(")")) g--;
+                    typ.Append(t[i].T);
+                }
+                List<Tok>? wartosc = null;
+                if (i < t.Count && t[i].Znak("=")) { i++; wartosc = DoKonca(doPrzecinka: true); }
+                wezly.Add(new Zmienna(nazwa, typ.ToString(), wartosc));
+                if (i < t.Count && t[i].Znak(",")) i++;
+            }
+            return wezly.Count == 1 ? wezly[0] : new Blok(wezly);
+        }
+        if (a.Jest("SET") && i + 2 < t.Count && t[i + 1].R == R.Parametr && t[i + 2].Znak("="))
+        {
+            var nazwa = t[i + 1].T;
+            i += 3;
+            return new Zmienna(nazwa, null, DoKonca());
+        }
+        if (a.JestJednym("SET", "PRINT", "USE")) { i++; DoKonca(); return new Pusta(); }
+        return new Instrukcja(DoKonca());
+    }
+
+    private void PominNazweTransakcji()
+    {
+        if (i < t.Count && (t[i].R == R.Parametr || (t[i].Identyfikator && !Poczatki.Contains(t[i].T) && !t[i].Jest("END")))) i++;
+    }
+
+    /// <summary>
+    /// Tokens up to the end of a statement: ';', END or ELSE outside CASE, or a keyword that starts another
+    /// statement. For an IF condition (warunek) any statement keyword ends it.
+    /// </summary>
+    private List<Tok> DoKonca(bool warunek = false, bool doPrzecinka = false)
+    {
+        var wynik = new List<Tok>();
+        var start = i;
+        int glebokosc = 0, przypadki = 0;
+        var pierwsze = warunek || i >= t.Count ? "" : t[i].T.ToUpperInvariant();
+        // After INSERT (or a CTE) one SELECT at depth 0 still belongs to the statement; after a CTE also the DML.
+        bool mozeSelect = pierwsze is "INSERT" or "WITH", mozeDml = pierwsze == "WITH", aktualizacja = pierwsze == "UPDATE";
+        for (; i < t.Count; i++)
+        {
+            var x = t[i];
+            if (x.Znak("(")) glebokosc++;
+            else if (x.Znak(")")) glebokosc--;
+            else if (glebokosc == 0)
+            {
+                if (x.Znak(";") || (doPrzecinka && x.Znak(","))) break;
+                if (x.Jest("CASE")) przypadki++;
+                else if (x.Jest("END")) { if (przypadki > 0) przypadki--; else break; }
+                else if (x.Jest("VALUES")) mozeSelect = false;
+                else if (i > start && przypadki == 0 && x.R == R.Slowo && Poczatki.Contains(x.T))
+                {
+                    var dalej = !warunek && x.T.ToUpperInvariant() switch
+                    {
+                        "SELECT" => t[i - 1].JestJednym("UNION", "ALL", "EXCEPT", "INTERSECT") || (mozeSelect && !(mozeSelect = mozeDml = false)),
+                        "INSERT" => mozeDml && !(mozeDml = false),
+                        "UPDATE" => mozeDml && !(mozeDml = mozeSelect = false) && (aktualizacja = true),
+                        "DELETE" => mozeDml && !(mozeDml = mozeSelect = false),
+                        "SET" => aktualizacja,
+                        "WITH" => i + 1 < t.Count && t[i + 1].Znak("("),
+                        _ => false,
+                    };
+                    if (!dalej) break;
+                }
+            }
+            wynik.Add(x);
+        }
+        return wynik;
+    }
+
+}
+
+/// <summary>Translation of one plain T-SQL statement to SQLite.</summary>
+internal static class Tlumacz
+{
+    /// <summary>Element of a statement: a token or a parenthesized group.</summary>
+    private sealed record El(Tok? Tok, List<El>? Grupa)
+    {
+        public bool Znak(string z) => Tok?.Znak(z) == true;
+        public bool Jest(string s) => Tok?.Jest(s) == true;
+    }
+
+    private static readonly HashSet<string> Zastrzezone = new(StringComparer.OrdinalIgnoreCase)
+    {
+        "SELECT", "FROM", "WHERE", "AND", "OR", "NOT", "IN", "IS", "LIKE", "BETWEEN", "EXISTS", "CASE", "WHEN", "THEN",
+        "ELSE", "END", "AS", "ON", "JOIN", "INNER", "OUTER", "CROSS", "FULL", "GROUP", "ORDER", "BY", "HAVING",
+        "UNION", "ALL", "DISTINCT", "TOP", "VALUES", "SET", "INTO", "INSERT", "UPDATE", "DELETE", "ASC", "DESC", "WITH",
+        "IF", "BEGIN", "DEFAULT", "CONSTRAINT", "PRIMARY", "KEY", "REFERENCES",
+    };
+
+    private static readonly HashSet<string> Tekstowe = new(StringComparer.OrdinalIgnoreCase)
+        { "nvarchar", "varchar", "nchar", "char", "ntext", "text", "sysname", "uniqueidentifier" };
+
+    private static readonly Dictionary<string, string> Nazwy = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["ISNULL"] = "ifnull", ["LEN"] = "tsql_len", ["LEFT"] = "tsql_left", ["RIGHT"] = "tsql_right",
+        ["STRING_AGG"] = "group_concat", ["CONCAT"] = "tsql_concat", ["SUBSTRING"] = "substr",
+        ["CHARINDEX"] = "tsql_charindex", ["COUNT_BIG"] = "count", ["CONVERT"] = "tsql_convert",
+        ["TRY_CONVERT"] = "tsql_convert", ["DATEADD"] = "tsql_dateadd", ["DATEDIFF"] = "tsql_datediff",
+        ["DATEPART"] = "tsql_datepart", ["SUSER_NAME"] = "suser_sname", ["ORIGINAL_LOGIN"] = "suser_sname",
+    };
+
+    private static readonly Dictionary<string, string> BezArgumentow = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ["SYSUTCDATETIME"] = "strftime('%Y-%m-%d %H:%M:%S', 'now')",
+        ["GETUTCDATE"] = "strftime('%Y-%m-%d %H:%M:%S', 'now')",
+        ["GETDATE"] = "strftime('%Y-%m-%d %H:%M:%S', 'now', 'localtime')",
+        ["SYSDATETIME"] = "strftime('%Y-%m-%d %H:%M:%S', 'now', 'localtime')",
+        ["SCOPE_IDENTITY"] = "last_insert_rowid()",
+        ["NEWID"] = "tsql_newid()",
+    };
+
+    private static readonly string[] Podpowiedzi = ["NOLOCK", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "READPAST", "TABLOCK", "READUNCOMMITTED", "XLOCK", "PAGLOCK", "TABLOCKX", "SERIALIZABLE"];
+
+    /// <summary>The statement as SQLite text. bazy gives the rows of sys.databases; serwer is @@SERVERNAME.</summary>
+    public static string Przetlumacz(List<Tok> tokeny, Func<string> bazy, string serwer)
+    {
+        var i = 0;
+        var els = Drzewo(tokeny, ref i);
+        if (els.Count > 1 && els[0].Jest("INSERT") && !els[1].Jest("INTO")) els.Insert(1, new El(new Tok(R.Slowo, "INTO"), null));
+        if (els.Count > 1 && els[0].Jest("DELETE") && !els[1].Jest("FROM")) els.Insert(1, new El(new Tok(R.Slowo, "FROM"), null));
+        if (els.Count > 2 && els[0].Jest("CREATE") && els[1].Jest("TABLE"))
+        {
+            var g = els.FindIndex(e => e.Grupa != null);
+            if (g > 0)
+            {
+                els[g] = new El(null, Podziel(els[g].Grupa!).SelectMany((d, n) => (n > 0 ? [Przecinek] : new List<El>()).Concat(Kolumna(d))).ToList());
+                els.RemoveRange(g + 1, els.Count - g - 1);
+            }
+        }
+        if (els.Count > 4 && els[0].Jest("ALTER") && els[1].Jest("TABLE"))
+        {
+            var a = els.FindIndex(e => e.Jest("ADD"));
+            if (a > 0 && !(a + 1 < els.Count && els[a + 1].Jest("CONSTRAINT")))
+            {
+                var definicje = Podziel(els.Skip(a + 1).ToList());
+                if (definicje.Count > 1) throw new BladSql(102, "ALTER TABLE ... ADD: tylko jedna kolumna naraz.", 15);
+                els = els.Take(a + 1).Concat(Kolumna(definicje[0])).ToList();
+            }
+        }
+        var wynik = new StringBuilder();
+        Tok? poprzedni = null;
+        foreach (var x in Poziom(els, bazy, serwer))
+        {
+            if (poprzedni != null && !x.Znak(".") && !poprzedni.Znak(".")) wynik.Append(' ');
+            wynik.Append(x.R switch
+            {
+                R.Tekst => "'" + x.T.Replace("'", "''") + "'",
+                R.Nazwa => "\"" + x.T.Replace("\"", "\"\"") + "\"",
+                _ => x.T,
+            });
+            poprzedni = x;
+        }
+        return wynik.ToString();
+    }
+
+    private static readonly El Przecinek = new(new Tok(R.Znak, ","), null);
+    private static El S(string slowo) => new(new Tok(R.Slowo, slowo), null);
+
+    private static List<El> Drzewo(List<Tok> t, ref int i)
+    {
+        var wynik = new List<El>();
+        while (i < t.Count)
+        {
+            var x = t[i++];
+            if (x.Znak(")")) return wynik;
+            wynik.Add(x.Znak("(") ? new El(null, Drzewo(t, ref i)) : new El(x, null));
+        }
+        return wynik;
+    }
+
+    private static List<List<El>> Podziel(List<El> els)
+    {
+        var wynik = new List<List<El>> { new() };
+        foreach (var e in els)
+            if (e.Znak(",")) wynik.Add(new List<El>());
+            else wynik[^1].Add(e);
+        return wynik;
+    }
+
+    /// <summary>A column or table constraint of CREATE TABLE / ALTER TABLE ADD in SQLite's form.</summary>
+    private static List<El> Kolumna(List<El> d)
+    {
+        d = d.Where(e => !(e.Tok?.JestJednym("CLUSTERED", "NONCLUSTERED", "ROWGUIDCOL") ?? false)).ToList();
+        if (d.Count < 2 || d[0].Tok?.JestJednym("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX") == true) return d;
+        var wynik = new List<El> { d[0] };
+        var typ = d[1].Tok?.T ?? "";
+        var k = 2;
+        var argumenty = k < d.Count && d[k].Grupa != null ? d[k++].Grupa : null;
+        var identity = d.FindIndex(e => e.Jest("IDENTITY"));
+        if (identity > 0)
+        {
+            d.RemoveRange(identity, identity + 1 < d.Count && d[identity + 1].Grupa != null ? 2 : 1);
+            wynik.Add(S("INTEGER"));
+        }
+        else
+        {
+            wynik.Add(d[1]);
+            if (argumenty != null) wynik.Add(new El(null, argumenty.Any(e => e.Jest("MAX")) ? [new El(new Tok(R.Liczba, "-1"), null)] : argumenty));
+            if (Tekstowe.Contains(typ)) { wynik.Add(S("COLLATE")); wynik.Add(S("NOCASE")); }
+        }
+        for (; k < d.Count; k++)
+        {
+            wynik.Add(d[k]);
+            if (identity > 0 && d[k].Jest("KEY") && d[k - 1].Jest("PRIMARY")) wynik.Add(S("AUTOINCREMENT"));
+            if (d[k].Jest("DEFAULT") && k + 1 < d.Count && d[k + 1].Tok is { R: R.Slowo } f && !f.Jest("NULL"))
+            {
+                var n = k + 2 < d.Count && d[k + 2].Grupa != null ? 2 : 1;
+                wynik.Add(new El(null, d.GetRange(k + 1, n)));
+                k += n;
+            }
+        }
+        return wynik;
+    }
+
+    private static bool Operand(List<El> els, int p, out int koniec)
+    {
+        koniec = p;
+        if (p >= els.Count) return false;
+        var e = els[p];
+        if (e.Grupa != null) { koniec = p + 1; return true; }
+        var t = e.Tok!;
+        if (t.R is R.Tekst or R.Liczba or R.Parametr or R.Zmienna || t.Jest("NULL")) { koniec = p + 1; return true; }
+        if (!t.Identyfikator || (t.R == R.Slowo && Zastrzezone.Contains(t.T))) return false;
+        if (p + 1 < els.Count && els[p + 1].Grupa != null) { koniec = p + 2; return true; }
+        koniec = p + 1;
+        while (koniec + 1 < els.Count && els[koniec].Znak(".") && els[koniec + 1].Tok?.Identyfikator == true) koniec += 2;
+        return true;
+    }
+
+    /// <summary>
+    /// 'a + b + c' becomes tsql_plus(tsql_plus(a, b), c), which adds numbers and joins texts as T-SQL does,
+    /// unless an operator of higher precedence stands next to the chain.
+    /// </summary>
+    private static List<El> Plusy(List<El> els)
+    {
+        for (var p = 0; p < els.Count; p++)
+        {
+            if (!Operand(els, p, out var k)) continue;
+            var operandy = new List<List<El>> { els.GetRange(p, k - p) };
+            while (k < els.Count && els[k].Znak("+") && Operand(els, k + 1, out var k2))
+            {
+                operandy.Add(els.GetRange(k + 1, k2 - k - 1));
+                k = k2;
+            }
+            var przed = p > 0 ? els[p - 1].Tok : null;
+            var po = k < els.Count ? els[k].Tok : null;
+            if (operandy.Count > 1 && !(przed is { R: R.Znak } && przed.T is "*" or "/" or "%" or "-" or "+" or "~" or "||")
+                && !(po is { R: R.Znak } && po.T is "*" or "/" or "%"))
+            {
+                var suma = operandy[0];
+                foreach (var o in operandy.Skip(1))
+                    suma = [S("tsql_plus"), new El(null, [.. suma, Przecinek, .. o])];
+                els = [.. els.Take(p), .. suma, .. els.Skip(k)];
+                p += suma.Count - 1;
+            }
+            else p = k - 1;
+        }
+        return els;
+    }
+
+    private static string Tekst(List<El> els) =>
+        string.Join(" ", els.Select(e => e.Grupa != null ? "(" + Tekst(e.Grupa) + ")" : e.Tok!.T)).Replace(" ( ", "(").Replace(" (", "(");
+
+    private static List<Tok> Poziom(List<El> els, Func<string> bazy, string serwer)
+    {
+        els = Plusy(els);
+        var wy = new List<Tok>();
+        string? limit = null;
+        List<Tok> Grupa(List<El> g) => [new Tok(R.Znak, "("), .. Poziom(g, bazy, serwer), new Tok(R.Znak, ")")];
+        for (var k = 0; k < els.Count; k++)
+        {
+            var e = els[k];
+            if (e.Grupa != null) { wy.AddRange(Grupa(e.Grupa)); continue; }
+            var t = e.Tok!;
+            var nastepna = k + 1 < els.Count ? els[k + 1] : null;
+            var argumenty = nastepna?.Grupa;
+            if (t.Identyfikator && (t.T.Equals("dbo", StringComparison.OrdinalIgnoreCase) || t.T.Equals("ModelDanychContainer", StringComparison.OrdinalIgnoreCase))
+                && nastepna?.Znak(".") == true && k + 2 < els.Count && els[k + 2].Tok?.Identyfikator == true)
+            {
+                k++;
+                continue;
+            }
+            if (t.Jest("sys") && nastepna?.Znak(".") == true && k + 2 < els.Count && els[k + 2].Tok?.JestJednym("columns", "databases") == true)
+            {
+                wy.Add(new Tok(R.Surowy, els[k + 2].Jest("columns") ? SysColumns : bazy()));
+                k += 2;
+                continue;
+            }
+            if (t.R == R.Slowo && argumenty != null)
+            {
+                k++;
+                if (BezArgumentow.TryGetValue(t.T, out var gotowe)) { wy.Add(new Tok(R.Surowy, gotowe)); continue; }
+                if (t.Jest("CAST"))
+                {
+                    var jako = argumenty.FindLastIndex(a => a.Jest("AS"));
+                    if (jako < 0) throw new BladSql(102, "Incorrect syntax near 'CAST'.", 15);
+                    wy.Add(new Tok(R.Slowo, "tsql_cast"));
+                    wy.AddRange(Grupa([.. argumenty.Take(jako), Przecinek, new El(new Tok(R.Tekst, Tekst(argumenty.Skip(jako + 1).ToList())), null)]));
+                    continue;
+                }
+                if (t.JestJednym("CONVERT", "TRY_CONVERT", "DATEADD", "DATEDIFF", "DATEPART"))
+                {
+                    var przecinek = argumenty.FindIndex(a => a.Znak(","));
+                    if (przecinek < 0) throw new BladSql(102, $"Incorrect syntax near '{t.T}'.", 15);
+                    argumenty = [new El(new Tok(R.Tekst, Tekst(argumenty.Take(przecinek).ToList())), null), .. argumenty.Skip(przecinek)];
+                }
+                wy.Add(new Tok(R.Slowo, Nazwy.TryGetValue(t.T, out var nazwa) ? nazwa : t.T));
+                wy.AddRange(Grupa(argumenty));
+                continue;
+            }
+            if (t.Jest("TOP") && wy.Count > 0 && wy[^1].JestJednym("SELECT", "DISTINCT") && nastepna != null)
+            {
+                limit = nastepna.Grupa != null ? "(" + string.Join(" ", Poziom(nastepna.Grupa, bazy, serwer).Select(x => x.T)) + ")" : nastepna.Tok!.T;
+                k++;
+                continue;
+            }
+            if (t.Jest("WITH") && argumenty?.FirstOrDefault()?.Tok?.JestJednym(Podpowiedzi) == true) { k++; continue; }
+            if (t.R == R.Zmienna)
+            {
+                wy.Add(t.T switch
+                {
+                    "@@rowcount" => new Tok(R.Parametr, "@__rowcount"),
+                    "@@trancount" => new Tok(R.Parametr, "@__trancount"),
+                    "@@identity" => new Tok(R.Surowy, "last_insert_rowid()"),
+                    "@@servername" => new Tok(R.Tekst, serwer),
+                    "@@version" => new Tok(R.Tekst, "SerwerNexo 16.0 (TDS nad SQLite)"),
+                    "@@spid" => new Tok(R.Liczba, "51"),
+                    "@@error" => new Tok(R.Liczba, "0"),
+                    _ => throw new BladSql(137, $"Must declare the scalar variable \"{t.T}\".", 15),
+                });
+                continue;
+            }
+            if (t.JestJednym("CURRENT_TIMESTAMP")) { wy.Add(new Tok(R.Surowy, BezArgumentow["GETDATE"])); continue; }
+            wy.Add(t);
+        }
+        if (limit != null) { wy.Add(new Tok(R.Slowo, "LIMIT")); wy.Add(new Tok(R.Surowy, limit)); }
+        return wy;
+    }
+
+    /// <summary>sys.columns of the current database: object_id, name, column_id, user_type_id, system_type_id, is_nullable.</summary>
+    private const string SysColumns =
+        "(SELECT m.rowid AS object_id, p.name AS name, p.cid + 1 AS column_id, tsql_typeid(p.type) AS user_type_id, " +
+        "tsql_typeid(p.type) AS system_type_id, 1 - p.\"notnull\" AS is_nullable " +
+        "FROM main.sqlite_master m, pragma_table_info(m.name) p WHERE m.type IN ('table', 'view'))";
+}
