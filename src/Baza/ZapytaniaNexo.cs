@@ -213,6 +213,8 @@ public static class ZapytaniaNexo
             // The table is checked before COUNT(*) is run, because counting a missing table would
             // throw instead of producing this message.
             var jestNexo = r.GetInt32(5) != 0;
+            // The reader is closed before the next command runs on the same connection.
+            await r.CloseAsync();
             if (!jestNexo)
             {
                 opis.AppendLine();

@@ -14,6 +14,7 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
     private readonly KanalTds kanal = new(klient.GetStream());
     private SqliteConnection? sqlite;
     private Dictionary<string, object?> zmienne = new();
+    private readonly Dictionary<string, string> typyZmiennych = new();
     private long wierszy;
     private int transakcje;
 
@@ -212,6 +213,7 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
     {
         var p = new Pisarz();
         zmienne = parametry;
+        typyZmiennych.Clear();
         wierszy = 0;
         try
         {
@@ -240,7 +242,8 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
                 break;
             case Zmienna z:
                 var wartosc = z.Wartosc == null ? null : Skalar(z.Wartosc);
-                zmienne[z.Nazwa] = string.IsNullOrEmpty(z.Typ) ? wartosc : WRzutowaniu(() => Funkcje.Rzutuj(wartosc, z.Typ));
+                if (!string.IsNullOrEmpty(z.Typ)) typyZmiennych[z.Nazwa] = z.Typ;
+                zmienne[z.Nazwa] = typyZmiennych.TryGetValue(z.Nazwa, out var typ) ? WRzutowaniu(() => Funkcje.Rzutuj(wartosc, typ)) : wartosc;
                 break;
             case Transakcja t: ZmienTransakcje(t.Rodzaj, p); break;
             case Instrukcja i:

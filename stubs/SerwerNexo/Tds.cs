@@ -181,6 +181,15 @@ internal sealed class Czytnik(byte[] dane, int pozycja = 0)
                 if (bajty == null || !tekstowy) return bajty;
                 return typ is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bajty) : Encoding.Latin1.GetString(bajty);
             }
+            case 0x63 or 0x23 or 0x22: // NTEXT (a statement over 4000 characters), TEXT, IMAGE
+            {
+                U32();
+                if (typ != 0x22) Bajty(5);
+                var n = U32();
+                if (n == uint.MaxValue) return null;
+                var bajty = Bajty((int)n);
+                return typ == 0x63 ? Encoding.Unicode.GetString(bajty) : typ == 0x23 ? Encoding.Latin1.GetString(bajty) : bajty;
+            }
             default:
                 throw new BladSql(8016, $"Nieobslugiwany typ parametru TDS 0x{typ:X2}.");
         }

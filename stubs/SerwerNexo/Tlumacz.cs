@@ -450,6 +450,7 @@ internal static class Tlumacz
                 k += 2;
                 continue;
             }
+            if (t.Jest("WITH") && argumenty?.FirstOrDefault()?.Tok?.JestJednym(Podpowiedzi) == true) { k++; continue; }
             if (t.R == R.Slowo && argumenty != null)
             {
                 k++;
@@ -478,7 +479,6 @@ internal static class Tlumacz
                 k++;
                 continue;
             }
-            if (t.Jest("WITH") && argumenty?.FirstOrDefault()?.Tok?.JestJednym(Podpowiedzi) == true) { k++; continue; }
             if (t.R == R.Zmienna)
             {
                 wy.Add(t.T switch

@@ -124,7 +124,7 @@ public sealed class WspolneTesty : IDisposable
     }
 
     [Fact]
-    public void Licencja_SerwerOdrzucaKluczIZwolnienie()
+    public async Task Licencja_SerwerOdrzucaKluczIZwolnienie()
     {
         KontrolaLicencji.ZapiszKlucz("ABCD-1234");
         var ustawienia = UstawieniaLicencji.Wczytaj();
@@ -136,7 +136,7 @@ public sealed class WspolneTesty : IDisposable
         Assert.False(wynik.Ok);
         Assert.False(KontrolaLicencji.MoznaPracowac(wynik));
         Assert.Same(wynik, KontrolaLicencji.Ostatni);
-        Assert.False(KlientLicencji.DezaktywujAsync(ustawienia.Klucz, KontrolaLicencji.Wersja, null).Result.Ok);
+        Assert.False((await KlientLicencji.DezaktywujAsync(ustawienia.Klucz, KontrolaLicencji.Wersja, null)).Ok);
     }
 
     [Fact]

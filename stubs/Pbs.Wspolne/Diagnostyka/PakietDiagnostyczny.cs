@@ -67,7 +67,8 @@ public static class PakietDiagnostyczny
         {
             if (w is JsonObject o)
                 foreach (var nazwa in o.Select(p => p.Key).ToList())
-                    if (nazwa.Contains("Haslo", StringComparison.OrdinalIgnoreCase)) o[nazwa] = "(ukryte)";
+                    if (nazwa.Contains("Haslo", StringComparison.OrdinalIgnoreCase))
+                        o[nazwa] = string.IsNullOrEmpty(o[nazwa]?.ToString()) ? "(puste)" : "(ukryte)";
                     else Wyczysc(o[nazwa]);
             else if (w is JsonArray t)
                 foreach (var e in t) Wyczysc(e);
