@@ -13,7 +13,7 @@ public static class SciezkiDanych
     public static string KatalogDanych
     {
         get => _katalogDanych ?? Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), PbsKontekst.Aplikacja.Nazwa);
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), PbsKontekst.Aplikacja.Nazwa);
         set => _katalogDanych = value;
     }
 
