@@ -60,7 +60,9 @@ public static class Program
             new Ui.OknoPrzeniesieniaUstawien().ShowDialog();
             app.ShutdownMode = System.Windows.ShutdownMode.OnMainWindowClose;
         }
-        return app.Run(new Ui.MainWindow());
+        // The first-start window was the first one made, so the main window is named explicitly.
+        app.MainWindow = new Ui.MainWindow();
+        return app.Run(app.MainWindow);
 #else
         Console.WriteLine(Uzycie);
         return 0;
