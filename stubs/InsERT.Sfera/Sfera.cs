@@ -75,23 +75,18 @@ public sealed class MenedzerPolaczen
             baza.Dispose();
             throw new InvalidOperationException($"Sfera: nie mozna polaczyc z baza {dane.Baza} na serwerze {dane.Serwer}: {e.Message}", e);
         }
-        return new Uchwyt(baza, produkt);
+        return new Uchwyt(baza);
     }
 }
 
 /// <summary>A session on the ERP database: operator login and access to the business-object sets.</summary>
 public sealed class Uchwyt : IDisposable
 {
-    internal Uchwyt(BazaSfery baza, ProductId produkt)
-    {
-        Baza = baza;
-        Produkt = produkt;
-    }
+    internal Uchwyt(BazaSfery baza) => Baza = baza;
 
     internal BazaSfery Baza { get; }
-    public ProductId Produkt { get; }
     /// <summary>Id of the logged operator (Uzytkownicy.Id), null before login.</summary>
-    public Guid? ZalogowanyOperator { get; private set; }
+    internal Guid? ZalogowanyOperator { get; private set; }
 
     public bool ZalogujOperatora(Guid idUzytkownika, string? haslo)
         => Zaloguj(u => u.Id == idUzytkownika, haslo);

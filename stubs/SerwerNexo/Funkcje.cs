@@ -1,5 +1,5 @@
 // Stand-in of the ERP's SQL Server (a TDS server on 127.0.0.1 over SQLite): the T-SQL functions SQLite
-// lacks, registered on every SQLite connection of a session (catalog functions, CAST/CONVERT, texts, dates).
+// lacks, registered on every SQLite connection of a session (catalog functions, CAST/CONVERT, texts).
 using System.Globalization;
 using Microsoft.Data.Sqlite;
 
@@ -19,9 +19,7 @@ internal static class Funkcje
 
     private static readonly Dictionary<int, string> FormatyDat = new()
     {
-        [101] = "MM/dd/yyyy", [103] = "dd/MM/yyyy", [104] = "dd.MM.yyyy", [105] = "dd-MM-yyyy", [108] = "HH:mm:ss",
-        [112] = "yyyyMMdd", [120] = "yyyy-MM-dd HH:mm:ss", [121] = "yyyy-MM-dd HH:mm:ss.fff", [23] = "yyyy-MM-dd",
-        [126] = "yyyy-MM-ddTHH:mm:ss.fff",
+        [104] = "dd.MM.yyyy", [120] = "yyyy-MM-dd HH:mm:ss",
     };
 
     public static void Zarejestruj(SqliteConnection c, Sesja s)
@@ -35,7 +33,6 @@ internal static class Funkcje
         F("quotename", a => a[0] == null ? null : Cytuj(Typy.Tekst(a[0])!, a.Length > 1 ? Typy.Tekst(a[1]) : null));
         F("has_dbaccess", a => a[0] != null && s.Serwer.Baza(Typy.Tekst(a[0])!) != null ? 1L : null);
         F("db_name", a => a.Length == 0 || a[0] == null ? s.Baza : s.Serwer.NazwaBazy(Convert.ToInt64(a[0])));
-        F("db_id", a => s.Serwer.IdBazy(a.Length == 0 || a[0] == null ? s.Baza : Typy.Tekst(a[0])!));
         F("suser_sname", _ => s.Login);
         F("serverproperty", a => (Typy.Tekst(a[0]) ?? "").ToLowerInvariant() switch
         {
@@ -51,18 +48,8 @@ internal static class Funkcje
         F("tsql_convert", a => Konwertuj(Typy.Tekst(a[0])!, a[1], a.Length > 2 && a[2] != null ? (int)Convert.ToInt64(a[2]) : null));
         F("tsql_len", a => a[0] == null ? null : (long)Typy.Tekst(a[0])!.TrimEnd(' ').Length);
         F("tsql_left", a => a[0] == null || a[1] == null ? null : Typy.Tekst(a[0])![..Dlugosc(a[0], a[1])]);
-        F("tsql_right", a => a[0] == null || a[1] == null ? null : Typy.Tekst(a[0])![^Dlugosc(a[0], a[1])..]);
         F("tsql_concat", a => string.Concat(a.Select(Typy.Tekst)));
         F("tsql_plus", a => Dodaj(a[0], a[1]));
-        F("tsql_charindex", a => a[0] == null || a[1] == null ? null
-            : (long)Typy.Tekst(a[1])!.IndexOf(Typy.Tekst(a[0])!, a.Length > 2 && a[2] != null ? Math.Max(0, (int)Convert.ToInt64(a[2]) - 1) : 0, StringComparison.OrdinalIgnoreCase) + 1);
-        F("tsql_newid", _ => Typy.TekstGuid(Guid.NewGuid()));
-        F("year", a => Data(a[0])?.Year);
-        F("month", a => Data(a[0])?.Month);
-        F("day", a => Data(a[0])?.Day);
-        F("tsql_dateadd", a => Data(a[2]) is { } d && a[1] != null ? Typy.TekstDaty(Dodaj(Typy.Tekst(a[0])!, Convert.ToInt64(a[1]), d)) : null);
-        F("tsql_datediff", a => Data(a[1]) is { } d1 && Data(a[2]) is { } d2 ? Roznica(Typy.Tekst(a[0])!, d1, d2) : null);
-        F("tsql_datepart", a => Data(a[1]) is { } d ? Czesc(Typy.Tekst(a[0])!, d) : null);
     }
 
     private static int Dlugosc(object? tekst, object? n)
@@ -84,10 +71,6 @@ internal static class Funkcje
         "\"" => "\"" + s.Replace("\"", "\"\"") + "\"",
         _ => "[" + s.Replace("]", "]]") + "]",
     };
-
-    private static DateTime? Data(object? v) =>
-        v == null ? null : Typy.CzyData(Typy.Tekst(v)!, out var d) ? d
-        : throw new InvalidOperationException("Conversion failed when converting date and/or time from character string.");
 
     /// <summary>'a + b' of T-SQL: numbers add up, texts join, a text and a number add as numbers.</summary>
     private static object? Dodaj(object? a, object? b)
@@ -162,34 +145,4 @@ internal static class Funkcje
             return Typy.TekstDaty(d);
         return Rzutuj(v, typ);
     }
-
-    private static string Jednostka(string czesc) => czesc.Trim().ToLowerInvariant() switch
-    {
-        "year" or "yy" or "yyyy" => "y", "month" or "mm" or "m" => "M", "day" or "dd" or "d" or "dayofyear" or "dy" or "y" => "d",
-        "week" or "wk" or "ww" => "w", "weekday" or "dw" => "dw", "hour" or "hh" => "h", "minute" or "mi" or "n" => "m",
-        "second" or "ss" or "s" => "s",
-        var x => throw new InvalidOperationException($"'{x}' is not a recognized datepart option."),
-    };
-
-    private static DateTime Dodaj(string czesc, long n, DateTime d) => Jednostka(czesc) switch
-    {
-        "y" => d.AddYears((int)n), "M" => d.AddMonths((int)n), "w" => d.AddDays(7 * n), "h" => d.AddHours(n),
-        "m" => d.AddMinutes(n), "s" => d.AddSeconds(n), _ => d.AddDays(n),
-    };
-
-    private static long Roznica(string czesc, DateTime a, DateTime b) => Jednostka(czesc) switch
-    {
-        "y" => b.Year - a.Year, "M" => (b.Year - a.Year) * 12 + b.Month - a.Month,
-        "w" => ((b.Date - a.Date).Days - (int)b.DayOfWeek + (int)a.DayOfWeek) / 7,
-        "h" => (long)(new DateTime(b.Year, b.Month, b.Day, b.Hour, 0, 0) - new DateTime(a.Year, a.Month, a.Day, a.Hour, 0, 0)).TotalHours,
-        "m" => (long)(b.AddSeconds(-b.Second) - a.AddSeconds(-a.Second)).TotalMinutes,
-        "s" => (long)(b - a).TotalSeconds, _ => (b.Date - a.Date).Days,
-    };
-
-    private static long Czesc(string czesc, DateTime d) => Jednostka(czesc) switch
-    {
-        "y" => d.Year, "M" => d.Month, "dw" => (int)d.DayOfWeek + 1, "h" => d.Hour, "m" => d.Minute, "s" => d.Second,
-        "w" => CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(d, CalendarWeekRule.FirstDay, DayOfWeek.Sunday),
-        _ => czesc.Trim().ToLowerInvariant() is "dayofyear" or "dy" or "y" ? d.DayOfYear : d.Day,
-    };
 }

@@ -1,5 +1,5 @@
 // Stand-in of the ERP's SQL Server (a TDS server on 127.0.0.1 over SQLite): one client connection:
-// PRELOGIN, LOGIN7, SQL batches, RPC sp_executesql, transaction requests; statements run on SQLite.
+// PRELOGIN, LOGIN7, SQL batches, RPC sp_executesql; statements run on SQLite.
 using System.Globalization;
 using System.Net.Sockets;
 using System.Text;
@@ -14,9 +14,7 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
     private readonly KanalTds kanal = new(klient.GetStream());
     private SqliteConnection? sqlite;
     private Dictionary<string, object?> zmienne = new();
-    private readonly Dictionary<string, string> typyZmiennych = new();
     private long wierszy;
-    private int transakcje;
 
     public Serwer Serwer => serwer;
     public string Baza { get; private set; } = "";
@@ -29,8 +27,6 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
             while (await kanal.CzytajAsync(ct) is { } komunikat)
             {
                 var (typ, status, dane) = komunikat;
-                // RESETCONNECTION (a pooled connection used again): an open transaction is rolled back.
-                if ((status & 0x08) != 0 && transakcje > 0) ZmienTransakcje("ROLLBACK", new Pisarz());
                 byte[] odpowiedz;
                 switch (typ)
                 {
@@ -43,7 +39,6 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
                         continue;
                     case TypPakietu.Wsad: odpowiedz = Wsad(dane); break;
                     case TypPakietu.Rpc: odpowiedz = Rpc(dane); break;
-                    case TypPakietu.Transakcja: odpowiedz = ZadanieTransakcji(dane); break;
                     case TypPakietu.Przerwanie:
                     {
                         var p = new Pisarz();
@@ -180,40 +175,11 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
         return p.Bajty();
     }
 
-    private byte[] ZadanieTransakcji(byte[] dane)
-    {
-        var c = new Czytnik(dane);
-        c.PominNaglowki();
-        var p = new Pisarz();
-        try
-        {
-            var rodzaj = c.U16() switch { 5 => "BEGIN", 7 => "COMMIT", 8 => "ROLLBACK", var r => throw new BladSql(8509, $"Nieobslugiwane zadanie transakcji {r}.") };
-            var deskryptor = BitConverter.GetBytes((long)GetHashCode() << 8 | 1);
-            if (rodzaj == "BEGIN" && transakcje > 0) throw new BladSql(8509, "Transakcja juz trwa.");
-            ZmienTransakcje(rodzaj, p);
-            if (rodzaj == "BEGIN") p.EnvChangeBajty(8, deskryptor, []);
-            else p.EnvChangeBajty(rodzaj == "COMMIT" ? (byte)9 : (byte)10, [], deskryptor);
-            p.Done(0xFD, 0, 0, 0);
-            return p.Bajty();
-        }
-        catch (BladSql e) { return Blad(e, rpc: false, p); }
-    }
-
-    private void ZmienTransakcje(string rodzaj, Pisarz p)
-    {
-        if (rodzaj == "BEGIN") { if (transakcje++ == 0) Wykonaj("BEGIN", p, 0, rpc: false); return; }
-        if (transakcje == 0) throw new BladSql(3902, $"The {rodzaj} TRANSACTION request has no corresponding BEGIN TRANSACTION.");
-        if (rodzaj == "COMMIT" && --transakcje > 0) return;
-        transakcje = 0;
-        Wykonaj(rodzaj, p, 0, rpc: false);
-    }
-
     /// <summary>Runs a batch; the response: results, counts and the closing DONE (or ERROR and DONE).</summary>
     private byte[] Wykonaj(string sql, Dictionary<string, object?> parametry, bool rpc)
     {
         var p = new Pisarz();
         zmienne = parametry;
-        typyZmiennych.Clear();
         wierszy = 0;
         try
         {
@@ -240,24 +206,12 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
                 if (warunek is long and 1) Uruchom(j.Wtedy, p, rpc);
                 else if (j.Inaczej != null) Uruchom(j.Inaczej, p, rpc);
                 break;
-            case Zmienna z:
-                var wartosc = z.Wartosc == null ? null : Skalar(z.Wartosc);
-                if (!string.IsNullOrEmpty(z.Typ)) typyZmiennych[z.Nazwa] = z.Typ;
-                zmienne[z.Nazwa] = typyZmiennych.TryGetValue(z.Nazwa, out var typ) ? WRzutowaniu(() => Funkcje.Rzutuj(wartosc, typ)) : wartosc;
-                break;
-            case Transakcja t: ZmienTransakcje(t.Rodzaj, p); break;
             case Instrukcja i:
                 var pierwsze = i.Tokeny[0].T.ToUpperInvariant();
                 var polecenie = pierwsze switch { "SELECT" => 0xC1, "INSERT" => 0xC3, "DELETE" => 0xC4, "UPDATE" => 0xC5, _ => 0 };
                 Wykonaj(Tlumacz.Przetlumacz(i.Tokeny, serwer.SysDatabases, serwer.Nazwa), p, polecenie, rpc);
                 break;
         }
-    }
-
-    private static object? WRzutowaniu(Func<object?> f)
-    {
-        try { return f(); }
-        catch (InvalidOperationException e) { throw new BladSql(245, e.Message); }
     }
 
     /// <summary>The value of a T-SQL expression (first column of the first row).</summary>
@@ -306,7 +260,6 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
                 object? v = nazwa switch
                 {
                     "@__rowcount" => wierszy,
-                    "@__trancount" => (long)transakcje,
                     _ => zmienne.TryGetValue(nazwa, out var x) ? x : throw new BladSql(137, $"Must declare the scalar variable \"{nazwa}\".", 15),
                 };
                 _ = v switch

@@ -9,7 +9,7 @@ namespace SerwerNexo;
 /// <summary>Message types of the TDS packet header.</summary>
 internal static class TypPakietu
 {
-    public const byte Wsad = 1, Rpc = 3, Odpowiedz = 4, Przerwanie = 6, Transakcja = 14, Login7 = 16, Prelogin = 18;
+    public const byte Wsad = 1, Rpc = 3, Odpowiedz = 4, Przerwanie = 6, Login7 = 16, Prelogin = 18;
 }
 
 /// <summary>Packets over the socket: reads one whole message, writes a message split into packets.</summary>

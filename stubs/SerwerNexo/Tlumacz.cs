@@ -1,5 +1,5 @@
 // Stand-in of the ERP's SQL Server (a TDS server on 127.0.0.1 over SQLite): the T-SQL subset the program
-// and the SDK stand-in send, split into statements (IF/ELSE, BEGIN...END, DECLARE, SET) and each plain
+// and the SDK stand-in send, split into statements (IF/ELSE, BEGIN...END) and each plain
 // statement translated to SQLite. Functions SQLite lacks are the tsql_* functions of Funkcje.cs.
 using System.Text;
 
@@ -20,9 +20,6 @@ internal abstract record Wezel;
 internal sealed record Instrukcja(List<Tok> Tokeny) : Wezel;
 internal sealed record Jesli(List<Tok> Warunek, Wezel Wtedy, Wezel? Inaczej) : Wezel;
 internal sealed record Blok(List<Wezel> Wezly) : Wezel;
-internal sealed record Zmienna(string Nazwa, string? Typ, List<Tok>? Wartosc) : Wezel;
-internal sealed record Transakcja(string Rodzaj) : Wezel;
-internal sealed record Pusta : Wezel;
 
 /// <summary>Tokenizer and parser of a T-SQL batch.</summary>
 internal sealed class Parser
@@ -133,8 +130,6 @@ internal sealed class Parser
         if (a.Jest("BEGIN"))
         {
             i++;
-            if (Nast("TRAN") || Nast("TRANSACTION")) { i++; PominNazweTransakcji(); return new Transakcja("BEGIN"); }
-            if (Nast("TRY") || Nast("CATCH")) throw new BladSql(102, "Incorrect syntax near 'TRY' (nie obslugiwane).", 15);
             var wezly = new List<Wezel>();
             while (true)
             {
@@ -144,48 +139,7 @@ internal sealed class Parser
                 wezly.Add(Nastepna());
             }
         }
-        if (a.JestJednym("COMMIT", "ROLLBACK"))
-        {
-            i++;
-            if (Nast("TRAN") || Nast("TRANSACTION") || Nast("WORK")) i++;
-            PominNazweTransakcji();
-            return new Transakcja(a.T.ToUpperInvariant());
-        }
-        if (a.Jest("DECLARE"))
-        {
-            i++;
-            var wezly = new List<Wezel>();
-            while (i < t.Count && t[i].R == R.Parametr)
-            {
-                var nazwa = t[i++].T;
-                if (Nast("AS")) i++;
-                var typ = new StringBuilder();
-                for (var g = 0; i < t.Count && (g > 0 || !(t[i].Znak("=") || t[i].Znak(",") || t[i].Znak(";") || (t[i].R == R.Slowo && Poczatki.Contains(t[i].T)))); i++)
-                {
-                    if (t[i].Znak("(")) g++;
-                    if (t[i].Znak(")")) g--;
-                    typ.Append(t[i].T);
-                }
-                List<Tok>? wartosc = null;
-                if (i < t.Count && t[i].Znak("=")) { i++; wartosc = DoKonca(doPrzecinka: true); }
-                wezly.Add(new Zmienna(nazwa, typ.ToString(), wartosc));
-                if (i < t.Count && t[i].Znak(",")) i++;
-            }
-            return wezly.Count == 1 ? wezly[0] : new Blok(wezly);
-        }
-        if (a.Jest("SET") && i + 2 < t.Count && t[i + 1].R == R.Parametr && t[i + 2].Znak("="))
-        {
-            var nazwa = t[i + 1].T;
-            i += 3;
-            return new Zmienna(nazwa, null, DoKonca());
-        }
-        if (a.JestJednym("SET", "PRINT", "USE")) { i++; DoKonca(); return new Pusta(); }
         return new Instrukcja(DoKonca());
-    }
-
-    private void PominNazweTransakcji()
-    {
-        if (i < t.Count && (t[i].R == R.Parametr || (t[i].Identyfikator && !Poczatki.Contains(t[i].T) && !t[i].Jest("END")))) i++;
     }
 
     /// <summary>
@@ -256,24 +210,15 @@ internal static class Tlumacz
 
     private static readonly Dictionary<string, string> Nazwy = new(StringComparer.OrdinalIgnoreCase)
     {
-        ["ISNULL"] = "ifnull", ["LEN"] = "tsql_len", ["LEFT"] = "tsql_left", ["RIGHT"] = "tsql_right",
-        ["STRING_AGG"] = "group_concat", ["CONCAT"] = "tsql_concat", ["SUBSTRING"] = "substr",
-        ["CHARINDEX"] = "tsql_charindex", ["COUNT_BIG"] = "count", ["CONVERT"] = "tsql_convert",
-        ["TRY_CONVERT"] = "tsql_convert", ["DATEADD"] = "tsql_dateadd", ["DATEDIFF"] = "tsql_datediff",
-        ["DATEPART"] = "tsql_datepart", ["SUSER_NAME"] = "suser_sname", ["ORIGINAL_LOGIN"] = "suser_sname",
+        ["ISNULL"] = "ifnull", ["LEN"] = "tsql_len", ["LEFT"] = "tsql_left",
+        ["STRING_AGG"] = "group_concat", ["CONCAT"] = "tsql_concat", ["CONVERT"] = "tsql_convert",
     };
 
     private static readonly Dictionary<string, string> BezArgumentow = new(StringComparer.OrdinalIgnoreCase)
     {
         ["SYSUTCDATETIME"] = "strftime('%Y-%m-%d %H:%M:%S', 'now')",
-        ["GETUTCDATE"] = "strftime('%Y-%m-%d %H:%M:%S', 'now')",
-        ["GETDATE"] = "strftime('%Y-%m-%d %H:%M:%S', 'now', 'localtime')",
-        ["SYSDATETIME"] = "strftime('%Y-%m-%d %H:%M:%S', 'now', 'localtime')",
         ["SCOPE_IDENTITY"] = "last_insert_rowid()",
-        ["NEWID"] = "tsql_newid()",
     };
-
-    private static readonly string[] Podpowiedzi = ["NOLOCK", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "READPAST", "TABLOCK", "READUNCOMMITTED", "XLOCK", "PAGLOCK", "TABLOCKX", "SERIALIZABLE"];
 
     /// <summary>The statement as SQLite text. bazy gives the rows of sys.databases; serwer is @@SERVERNAME.</summary>
     public static string Przetlumacz(List<Tok> tokeny, Func<string> bazy, string serwer)
@@ -289,16 +234,6 @@ internal static class Tlumacz
             {
                 els[g] = new El(null, Podziel(els[g].Grupa!).SelectMany((d, n) => (n > 0 ? [Przecinek] : new List<El>()).Concat(Kolumna(d))).ToList());
                 els.RemoveRange(g + 1, els.Count - g - 1);
-            }
-        }
-        if (els.Count > 4 && els[0].Jest("ALTER") && els[1].Jest("TABLE"))
-        {
-            var a = els.FindIndex(e => e.Jest("ADD"));
-            if (a > 0 && !(a + 1 < els.Count && els[a + 1].Jest("CONSTRAINT")))
-            {
-                var definicje = Podziel(els.Skip(a + 1).ToList());
-                if (definicje.Count > 1) throw new BladSql(102, "ALTER TABLE ... ADD: tylko jedna kolumna naraz.", 15);
-                els = els.Take(a + 1).Concat(Kolumna(definicje[0])).ToList();
             }
         }
         var wynik = new StringBuilder();
@@ -341,31 +276,20 @@ internal static class Tlumacz
         return wynik;
     }
 
-    /// <summary>A column or table constraint of CREATE TABLE / ALTER TABLE ADD in SQLite's form.</summary>
+    /// <summary>A column or table constraint of CREATE TABLE in SQLite's form.</summary>
     private static List<El> Kolumna(List<El> d)
     {
-        d = d.Where(e => !(e.Tok?.JestJednym("CLUSTERED", "NONCLUSTERED", "ROWGUIDCOL") ?? false)).ToList();
         if (d.Count < 2 || d[0].Tok?.JestJednym("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX") == true) return d;
         var wynik = new List<El> { d[0] };
         var typ = d[1].Tok?.T ?? "";
         var k = 2;
         var argumenty = k < d.Count && d[k].Grupa != null ? d[k++].Grupa : null;
-        var identity = d.FindIndex(e => e.Jest("IDENTITY"));
-        if (identity > 0)
-        {
-            d.RemoveRange(identity, identity + 1 < d.Count && d[identity + 1].Grupa != null ? 2 : 1);
-            wynik.Add(S("INTEGER"));
-        }
-        else
-        {
-            wynik.Add(d[1]);
-            if (argumenty != null) wynik.Add(new El(null, argumenty.Any(e => e.Jest("MAX")) ? [new El(new Tok(R.Liczba, "-1"), null)] : argumenty));
-            if (Tekstowe.Contains(typ)) { wynik.Add(S("COLLATE")); wynik.Add(S("NOCASE")); }
-        }
+        wynik.Add(d[1]);
+        if (argumenty != null) wynik.Add(new El(null, argumenty.Any(e => e.Jest("MAX")) ? [new El(new Tok(R.Liczba, "-1"), null)] : argumenty));
+        if (Tekstowe.Contains(typ)) { wynik.Add(S("COLLATE")); wynik.Add(S("NOCASE")); }
         for (; k < d.Count; k++)
         {
             wynik.Add(d[k]);
-            if (identity > 0 && d[k].Jest("KEY") && d[k - 1].Jest("PRIMARY")) wynik.Add(S("AUTOINCREMENT"));
             if (d[k].Jest("DEFAULT") && k + 1 < d.Count && d[k + 1].Tok is { R: R.Slowo } f && !f.Jest("NULL"))
             {
                 var n = k + 2 < d.Count && d[k + 2].Grupa != null ? 2 : 1;
@@ -450,7 +374,6 @@ internal static class Tlumacz
                 k += 2;
                 continue;
             }
-            if (t.Jest("WITH") && argumenty?.FirstOrDefault()?.Tok?.JestJednym(Podpowiedzi) == true) { k++; continue; }
             if (t.R == R.Slowo && argumenty != null)
             {
                 k++;
@@ -463,7 +386,7 @@ internal static class Tlumacz
                     wy.AddRange(Grupa([.. argumenty.Take(jako), Przecinek, new El(new Tok(R.Tekst, Tekst(argumenty.Skip(jako + 1).ToList())), null)]));
                     continue;
                 }
-                if (t.JestJednym("CONVERT", "TRY_CONVERT", "DATEADD", "DATEDIFF", "DATEPART"))
+                if (t.Jest("CONVERT"))
                 {
                     var przecinek = argumenty.FindIndex(a => a.Znak(","));
                     if (przecinek < 0) throw new BladSql(102, $"Incorrect syntax near '{t.T}'.", 15);
@@ -484,17 +407,11 @@ internal static class Tlumacz
                 wy.Add(t.T switch
                 {
                     "@@rowcount" => new Tok(R.Parametr, "@__rowcount"),
-                    "@@trancount" => new Tok(R.Parametr, "@__trancount"),
-                    "@@identity" => new Tok(R.Surowy, "last_insert_rowid()"),
                     "@@servername" => new Tok(R.Tekst, serwer),
-                    "@@version" => new Tok(R.Tekst, "SerwerNexo 16.0 (TDS nad SQLite)"),
-                    "@@spid" => new Tok(R.Liczba, "51"),
-                    "@@error" => new Tok(R.Liczba, "0"),
                     _ => throw new BladSql(137, $"Must declare the scalar variable \"{t.T}\".", 15),
                 });
                 continue;
             }
-            if (t.JestJednym("CURRENT_TIMESTAMP")) { wy.Add(new Tok(R.Surowy, BezArgumentow["GETDATE"])); continue; }
             wy.Add(t);
         }
         if (limit != null) { wy.Add(new Tok(R.Slowo, "LIMIT")); wy.Add(new Tok(R.Surowy, limit)); }

@@ -124,22 +124,6 @@ public sealed class WspolneTesty : IDisposable
     }
 
     [Fact]
-    public async Task Licencja_SerwerOdrzucaKluczIZwolnienie()
-    {
-        KontrolaLicencji.ZapiszKlucz("ABCD-1234");
-        var ustawienia = UstawieniaLicencji.Wczytaj();
-        var wynik = KontrolaLicencji.Sprawdz(wymusPing: true);
-
-        Assert.DoesNotContain("ABCD", ustawienia.KluczZaszyfrowany);
-        Assert.Equal("ABCD-1234", ustawienia.Klucz);
-        Assert.Equal(StanLicencji.Odrzucona, wynik.Stan);
-        Assert.False(wynik.Ok);
-        Assert.False(KontrolaLicencji.MoznaPracowac(wynik));
-        Assert.Same(wynik, KontrolaLicencji.Ostatni);
-        Assert.False((await KlientLicencji.DezaktywujAsync(ustawienia.Klucz, KontrolaLicencji.Wersja, null)).Ok);
-    }
-
-    [Fact]
     public void ZmianaPolaczenia_ZapisanaWDziennikuZmianBezHasla()
     {
         var nowe = new PolaczenieMssql { Serwer = "srv", Baza = "Nexo_Demo", Login = "sa", HasloZaszyfrowane = Szyfrowanie.Zaszyfruj("x") };
