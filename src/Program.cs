@@ -77,7 +77,6 @@ public static class Program
         var polaczenie = MagazynKonfiguracji.WczytajPolaczenie();
         (Polaczenie, StanPolaczenia, BladPolaczenia) = (polaczenie.Wartosc, polaczenie.Stan, polaczenie.Blad);
         WczytajParametry(new ParametryImportu());
-        BibliotekaUstawien.PrzeniesDoBazy(Polaczenie);
         Dziennik.UsunStare(Parametry.DniPrzechowywaniaLogow);
     }
 
@@ -116,6 +115,7 @@ public static class Program
     {
         var wynik = MagazynKonfiguracji.WczytajParametry(Polaczenie, gdyBrakWBazie);
         (Parametry, StanParametrow, BladParametrow) = (wynik.Wartosc, wynik.Stan, wynik.Blad);
+        BibliotekaUstawien.PrzeniesDoBazy(Polaczenie);
     }
 
     /// <summary>Przyjmuje ustawienia zaimportowane z katalogu; czego nie bylo w zrodle, zostaje.</summary>

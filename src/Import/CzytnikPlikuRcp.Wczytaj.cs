@@ -26,9 +26,6 @@ public static partial class CzytnikPlikuRcp
     /// </summary>
     internal static TrescPliku? Wczytaj(string plik, UstawieniaPliku u, SesjaLogu? log, out string? blad)
     {
-        // Code pages such as windows-1250 exist on .NET 8 only with this provider. Registering it
-        // again is a no-op.
-        Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         blad = null;
         try
         {

@@ -213,7 +213,7 @@ public static partial class CzytnikPlikuRcp
             if (trescPliku is null) return null;
             var uklad = Rozwiaz(u, trescPliku.Naglowek, out _);
             if (uklad is null) return null;
-            var formaty = UstawieniaPliku.Wzorce(u.FormatDaty);
+            var formaty = UstawieniaPliku.Wzorce(u.FormatDaty).Append("yyyy-MM-dd").ToArray();
             var daty = trescPliku.Wiersze
                 .Where(w => w.Pola.Length >= uklad.Data)
                 .Select(w => DateTime.TryParseExact(w.Pola[uklad.Data - 1].Trim(), formaty, CultureInfo.InvariantCulture,

@@ -13,6 +13,7 @@ public partial class MainWindow : Window
 
     private readonly StronaStart _start = new();
     private readonly StronaLicencji _licencja = new();
+    private readonly StronaImportu _import = new();
     private readonly List<(string Klucz, string Tytul, UserControl Strona)> _strony;
     private IStrona? _biezaca;
 
@@ -21,12 +22,11 @@ public partial class MainWindow : Window
         InitializeComponent();
         RozmiarOkna.DopasujDoEkranu(this);
         Icon = IkonaProgramu.Zrodlo();
-        Title += " " + Program.Wersja;
         Instancja = this;
         _strony =
         [
             ("Start", "Start", _start),
-            ("Import", "Import", new StronaImportu()),
+            ("Import", "Import", _import),
             ("Parametry", "Ustawienia importu", new StronaParametrow()),
             ("Polaczenie", "Polaczenie z baza", new StronaPolaczenia()),
             ("Kopie", "Kopie ustawien", new StronaKopiiUstawien()),
@@ -37,6 +37,13 @@ public partial class MainWindow : Window
         ];
         ListaStron.ItemsSource = _strony.Select(s => s.Tytul).ToList();
         Powiadomienia.KonfiguracjaZmieniona += () => _biezaca?.Odswiez();
+        Closing += (_, e) =>
+        {
+            // A run on its own thread still writes time records, so the window stays open.
+            if (!_import.Zajeta) return;
+            e.Cancel = true;
+            Komunikat.Ostrzezenie(this, "Trwa import. Zaczekaj na jego koniec albo przerwij go przed zamknieciem programu.", "Import");
+        };
         Closed += (_, _) => Instancja = null;
         Loaded += async (_, _) => await SprawdzLicencjeWTleAsync(pokaz: false);
         Przejdz("Start");

@@ -26,7 +26,6 @@ public class CzasTrwaniaWymagany
 {
     public CzasTrwaniaWymagany(long ticks) => Ticks = ticks;
     public long Ticks { get; }
-    public override string ToString() => $"{(long)TimeSpan.FromTicks(Ticks).TotalHours}:{TimeSpan.FromTicks(Ticks).Minutes:00}";
 }
 
 /// <summary>

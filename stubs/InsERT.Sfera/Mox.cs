@@ -18,14 +18,11 @@ namespace InsERT.Mox.Validation
     public enum DataErrorSeverity
     {
         Error,
-        Warning,
-        Information,
     }
 
     /// <summary>One validation error; ToString gives the message.</summary>
     public interface IDataError
     {
-        string Komunikat { get; }
     }
 
     /// <summary>A validation error with its weight.</summary>
@@ -95,7 +92,6 @@ namespace InsERT.Mox.ObiektyBiznesowe
 
         public bool Wynik { get; }
         public string Komunikat { get; }
-        public override string ToString() => Wynik ? "OK" : Komunikat;
     }
 
     /// <summary>Shared plumbing of the stand-in's business objects: validation plus operation errors.</summary>
@@ -138,9 +134,6 @@ namespace InsERT.Mox.ObiektyBiznesowe
 
         protected static (IDataError, string[]) Blad(string komunikat, params string[] pola)
             => (new BladDanych(DataErrorSeverity.Error, komunikat), pola);
-
-        protected static (IDataError, string[]) Ostrzezenie(string komunikat, params string[] pola)
-            => (new BladDanych(DataErrorSeverity.Warning, komunikat), pola);
 
         /// <summary>Records an operation error and returns false.</summary>
         protected bool Odmowa(string komunikat, params string[] pola)

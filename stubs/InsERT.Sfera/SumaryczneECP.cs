@@ -43,7 +43,7 @@ internal sealed class SumaryczneECP : ISumaryczneECP, ISumaryczneECPDane
 
     public ISumarycznaECP? Znajdz(Expression<Func<SumarycznaECP, bool>> warunek)
     {
-        var id = Wyrazenia.StalaId(warunek) ?? Wszystkie().FirstOrDefault(warunek.Compile())?.Id;
+        var id = Wszystkie().FirstOrDefault(warunek.Compile())?.Id;
         return id is null ? null : Wczytaj(id.Value);
     }
 

@@ -24,7 +24,7 @@ internal sealed class ZapisyWECP : IZapisyWECP, IZapisyWECPDane
 
     public IZapisWECP? Znajdz(Expression<Func<ZapisWECP, bool>> warunek)
     {
-        var id = Wyrazenia.StalaId(warunek) ?? Wszystkie().FirstOrDefault(warunek.Compile())?.Id;
+        var id = Wszystkie().FirstOrDefault(warunek.Compile())?.Id;
         return id is null ? null : Wczytaj(id.Value);
     }
 
@@ -237,19 +237,5 @@ internal static class Kalendarze
             if (dni.TryGetValue(Int(w[0]), out var dzien))
                 dzien.Szczegoly.Add(new DzienSzczegoly { Poczatek = Long(w[1]), Koniec = Long(w[2]), TypOkresu = Byte(w[3]) });
         return dni.Values;
-    }
-}
-
-/// <summary>Reading the looked-for Id out of a condition such as z => z.Id == id.</summary>
-internal static class Wyrazenia
-{
-    internal static int? StalaId<T>(Expression<Func<T, bool>> warunek)
-    {
-        if (warunek.Body is not BinaryExpression { NodeType: ExpressionType.Equal } rownosc) return null;
-        foreach (var (pole, wartosc) in new[] { (rownosc.Left, rownosc.Right), (rownosc.Right, rownosc.Left) })
-            if (pole is MemberExpression { Member.Name: "Id", Expression: ParameterExpression }
-                && wartosc is not MemberExpression { Expression: ParameterExpression })
-                return Convert.ToInt32(Expression.Lambda(wartosc).Compile().DynamicInvoke());
-        return null;
     }
 }

@@ -17,11 +17,6 @@ internal static class Funkcje
         ("varbinary", 165), ("binary", 173), ("image", 34), ("timestamp", 189), ("xml", 241), ("sysname", 256),
     ];
 
-    private static readonly Dictionary<int, string> FormatyDat = new()
-    {
-        [104] = "dd.MM.yyyy", [120] = "yyyy-MM-dd HH:mm:ss",
-    };
-
     public static void Zarejestruj(SqliteConnection c, Sesja s)
     {
         void F(string nazwa, Func<object?[], object?> f) =>
@@ -30,18 +25,14 @@ internal static class Funkcje
         F("object_id", a => a[0] == null ? null : s.ObiektId(Typy.Tekst(a[0])!, a.Length > 1 ? Typy.Tekst(a[1]) : null));
         F("type_name", a => a[0] == null ? null : IdTypow.Where(x => x.Id == Convert.ToInt64(a[0])).Select(x => x.Nazwa).FirstOrDefault());
         F("tsql_typeid", a => IdTypu(Typy.Tekst(a[0])));
-        F("quotename", a => a[0] == null ? null : Cytuj(Typy.Tekst(a[0])!, a.Length > 1 ? Typy.Tekst(a[1]) : null));
+        F("quotename", a => a[0] == null ? null : "[" + Typy.Tekst(a[0])!.Replace("]", "]]") + "]");
         F("has_dbaccess", a => a[0] != null && s.Serwer.Baza(Typy.Tekst(a[0])!) != null ? 1L : null);
-        F("db_name", a => a.Length == 0 || a[0] == null ? s.Baza : s.Serwer.NazwaBazy(Convert.ToInt64(a[0])));
+        F("db_name", _ => s.Baza);
         F("suser_sname", _ => s.Login);
         F("serverproperty", a => (Typy.Tekst(a[0]) ?? "").ToLowerInvariant() switch
         {
             "productversion" => "16.0.1000.6",
-            "productlevel" => "RTM",
             "edition" => "SerwerNexo (SQLite)",
-            "engineedition" => 3L,
-            "servername" or "machinename" => s.Serwer.Nazwa,
-            "collation" => "Latin1_General_CI_AS",
             _ => null,
         });
         F("tsql_cast", a => Rzutuj(a[0], Typy.Tekst(a[1])!));
@@ -64,13 +55,6 @@ internal static class Funkcje
         var rdzen = (deklaracja ?? "").Split('(', ' ')[0].Trim();
         return IdTypow.Where(x => x.Nazwa.Equals(rdzen, StringComparison.OrdinalIgnoreCase)).Select(x => (long)x.Id).FirstOrDefault(231);
     }
-
-    private static string Cytuj(string s, string? znak) => znak switch
-    {
-        "'" => "'" + s.Replace("'", "''") + "'",
-        "\"" => "\"" + s.Replace("\"", "\"\"") + "\"",
-        _ => "[" + s.Replace("]", "]]") + "]",
-    };
 
     /// <summary>'a + b' of T-SQL: numbers add up, texts join, a text and a number add as numbers.</summary>
     private static object? Dodaj(object? a, object? b)
@@ -99,30 +83,16 @@ internal static class Funkcje
         string Blad() => $"Conversion failed when converting the {(v is string ? "nvarchar" : "numeric")} value '{Typy.Tekst(v)}' to data type {rdzen}.";
         switch (rdzen)
         {
-            case "int" or "bigint" or "smallint" or "tinyint" or "bit":
+            case "int":
             {
                 long l;
                 if (v is long x) l = x;
                 else if (v is double d) l = (long)Math.Truncate(d);
-                else if (long.TryParse(Typy.Tekst(v)!.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out var p)) l = p;
-                else if (rdzen == "bit" && bool.TryParse(Typy.Tekst(v)!.Trim(), out var b)) l = b ? 1 : 0;
-                else throw new InvalidOperationException(Blad());
-                if (rdzen == "bit") return l != 0 ? 1L : 0L;
-                var (min, max) = rdzen switch { "int" => (int.MinValue, int.MaxValue), "smallint" => (short.MinValue, short.MaxValue), "tinyint" => (0L, 255L), _ => (long.MinValue, long.MaxValue) };
-                return l >= min && l <= max ? l : throw new InvalidOperationException($"Arithmetic overflow error converting expression to data type {rdzen}.");
+                else if (!long.TryParse(Typy.Tekst(v)!.Trim(), NumberStyles.Integer, CultureInfo.InvariantCulture, out l))
+                    throw new InvalidOperationException(Blad());
+                return l is >= int.MinValue and <= int.MaxValue ? l : throw new InvalidOperationException($"Arithmetic overflow error converting expression to data type {rdzen}.");
             }
-            case "decimal" or "numeric" or "float" or "real" or "money":
-            {
-                var d = v is long or double ? Convert.ToDouble(v) : double.TryParse(Typy.Tekst(v)!.Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out var p) ? p : throw new InvalidOperationException(Blad());
-                return argument.Split(',') is [_, var s] && int.TryParse(s, out var skala) ? Math.Round(d, skala) : d;
-            }
-            case "datetime" or "datetime2" or "smalldatetime" or "date":
-                return Typy.CzyData(Typy.Tekst(v)!, out var data) ? Typy.TekstDaty(rdzen == "date" ? data.Date : data)
-                    : throw new InvalidOperationException("Conversion failed when converting date and/or time from character string.");
-            case "uniqueidentifier":
-                return Guid.TryParse(Typy.Tekst(v), out var g) ? Typy.TekstGuid(g)
-                    : throw new InvalidOperationException("Conversion failed when converting from a character string to uniqueidentifier.");
-            case "nvarchar" or "varchar" or "nchar" or "char" or "sysname" or "text" or "ntext":
+            case "nvarchar" or "varchar":
             {
                 var s = Typy.Tekst(v)!;
                 var n = argument == "" ? 30 : int.TryParse(argument, out var m) ? m : int.MaxValue;
@@ -133,16 +103,8 @@ internal static class Funkcje
         }
     }
 
-    /// <summary>CONVERT(typ, v, styl): dates to text and text to dates by the style, else as CAST.</summary>
-    private static object? Konwertuj(string typ, object? v, int? styl)
-    {
-        if (v == null || styl == null || !FormatyDat.TryGetValue(styl.Value, out var format)) return Rzutuj(v, typ);
-        var tekst = Typy.Tekst(v)!;
-        if (typ.Contains("char", StringComparison.OrdinalIgnoreCase) && Typy.CzyData(tekst, out var d))
-            return Rzutuj(d.ToString(format, CultureInfo.InvariantCulture), typ);
-        if (typ.Contains("date", StringComparison.OrdinalIgnoreCase)
-            && DateTime.TryParseExact(tekst.Trim(), format, CultureInfo.InvariantCulture, DateTimeStyles.None, out d))
-            return Typy.TekstDaty(d);
-        return Rzutuj(v, typ);
-    }
+    /// <summary>CONVERT(typ, v, 104): a date to text dd.MM.yyyy; without that style as CAST.</summary>
+    private static object? Konwertuj(string typ, object? v, int? styl) =>
+        v != null && styl == 104 && Typy.CzyData(Typy.Tekst(v)!, out var d)
+            ? Rzutuj(d.ToString("dd.MM.yyyy", CultureInfo.InvariantCulture), typ) : Rzutuj(v, typ);
 }

@@ -87,13 +87,6 @@ public sealed class Serwer : IDisposable
         return i < 0 ? null : i == 0 ? 1 : i + 4;
     }
 
-    internal string? NazwaBazy(long id)
-    {
-        var bazy = Bazy();
-        var i = id == 1 ? 0 : (int)id - 4;
-        return i >= 0 && i < bazy.Count && (i == 0) == (id == 1) ? bazy[i] : null;
-    }
-
     /// <summary>Connection string of the database's SQLite file, or the in-memory master.</summary>
     internal string Polaczenie(string baza) =>
         baza.Equals("master", StringComparison.OrdinalIgnoreCase) ? "Data Source=:memory:"

@@ -139,12 +139,11 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
         var c = new Czytnik(dane);
         var parametry = new Dictionary<string, object?>();
         string? tresc = null;
-        string procedura;
         try
         {
             c.PominNaglowki();
-            var dlugosc = c.U16();
-            procedura = dlugosc == 0xFFFF ? c.U16() switch { 10 => "sp_executesql", var id => $"#{id}" } : c.Unicode(dlugosc);
+            // SqlClient calls sp_executesql by its id (0xFFFF, 10); nothing else is sent.
+            if (c.U16() != 0xFFFF || c.U16() != 10) throw new BladSql(2812, "Could not find stored procedure.");
             c.U16();
             for (var n = 0; !c.Koniec && c.Dane[c.Pozycja] is not (0x80 or 0xFF); n++)
             {
@@ -159,11 +158,7 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
         {
             return Blad(e as BladSql ?? new BladSql(8009, "Niepoprawny komunikat RPC."), rpc: true);
         }
-        if (procedura.Equals("sp_reset_connection", StringComparison.OrdinalIgnoreCase))
-            return Wykonaj("", parametry, rpc: true);
-        if (!procedura.Equals("sp_executesql", StringComparison.OrdinalIgnoreCase) || tresc == null)
-            return Blad(new BladSql(2812, $"Could not find stored procedure '{procedura}'."), rpc: true);
-        return Wykonaj(tresc, parametry, rpc: true);
+        return tresc == null ? Blad(new BladSql(8009, "Niepoprawny komunikat RPC."), rpc: true) : Wykonaj(tresc, parametry, rpc: true);
     }
 
     private byte[] Blad(BladSql e, bool rpc, Pisarz? p = null)
@@ -204,7 +199,6 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
                 var warunek = Skalar([new Tok(R.Slowo, "CASE"), new Tok(R.Slowo, "WHEN"), new Tok(R.Znak, "("), .. j.Warunek,
                     new Tok(R.Znak, ")"), new Tok(R.Slowo, "THEN"), new Tok(R.Liczba, "1"), new Tok(R.Slowo, "ELSE"), new Tok(R.Liczba, "0"), new Tok(R.Slowo, "END")]);
                 if (warunek is long and 1) Uruchom(j.Wtedy, p, rpc);
-                else if (j.Inaczej != null) Uruchom(j.Inaczej, p, rpc);
                 break;
             case Instrukcja i:
                 var pierwsze = i.Tokeny[0].T.ToUpperInvariant();

@@ -89,7 +89,7 @@ internal sealed class Czytnik(byte[] dane, int pozycja = 0)
     /// <summary>Little-endian unsigned integer of n bytes.</summary>
     public ulong Liczba(int n) { ulong v = 0; for (var i = 0; i < n; i++) v |= (ulong)dane[Pozycja + i] << (8 * i); Pozycja += n; return v; }
 
-    /// <summary>A PLP value (nvarchar(max), varbinary(max)): null or its bytes, joined from the chunks.</summary>
+    /// <summary>A PLP value (nvarchar(max)): null or its bytes, joined from the chunks.</summary>
     public byte[]? Plp()
     {
         if (U64() == ulong.MaxValue) return null;
@@ -99,7 +99,7 @@ internal sealed class Czytnik(byte[] dane, int pozycja = 0)
     }
 
     /// <summary>
-    /// One RPC parameter's TYPE_INFO and value, as a value for SQLite: long, double, string, byte[] or null.
+    /// One RPC parameter's TYPE_INFO and value, as a value for SQLite: long, string or null.
     /// Dates come as text 'yyyy-MM-dd HH:mm:ss[.fffffff]', guids as upper-case text.
     /// </summary>
     public object? Wartosc()
@@ -113,52 +113,15 @@ internal sealed class Czytnik(byte[] dane, int pozycja = 0)
                 var n = U8();
                 if (n == 0) return null;
                 var v = Liczba(n);
-                return n switch { 2 => (long)(short)v, 4 => (long)(int)v, _ => (long)v };
+                return n == 4 ? (int)v : (long)v;
             }
-            case 0x6D: // FLTN
+            case 0x6F: // DATETIMN (datetime)
             {
                 U8();
-                var n = U8();
-                if (n == 0) return null;
-                return n == 4 ? BitConverter.Int32BitsToSingle((int)U32()) : BitConverter.Int64BitsToDouble((long)U64());
-            }
-            case 0x6A or 0x6C: // DECIMALN, NUMERICN
-            {
-                U8();
-                U8();
-                var skala = U8();
-                var n = U8();
-                if (n == 0) return null;
-                var znak = U8();
-                var bajty = Bajty(n - 1);
-                var mantysa = new System.Numerics.BigInteger(bajty, isUnsigned: true);
-                var v = (double)mantysa / Math.Pow(10, skala);
-                return znak == 1 ? v : -v;
-            }
-            case 0x6F: // DATETIMN
-            {
-                U8();
-                var n = U8();
-                if (n == 0) return null;
-                if (n == 4)
-                    return Typy.TekstDaty(new DateTime(1900, 1, 1).AddDays(U16()).AddMinutes(U16()));
+                if (U8() == 0) return null;
                 var dni = (int)U32();
                 var czas = U32();
                 return Typy.TekstDaty(new DateTime(1900, 1, 1).AddDays(dni).AddTicks((long)Math.Round(czas * (TimeSpan.TicksPerSecond / 300.0))));
-            }
-            case 0x28 or 0x2A: // DATEN, DATETIME2N
-            {
-                var skala = typ == 0x2A ? U8() : (byte)0;
-                var n = U8();
-                if (n == 0) return null;
-                long czas = 0;
-                if (typ == 0x2A)
-                {
-                    czas = (long)Liczba(n - 3);
-                    for (var i = skala; i < 7; i++) czas *= 10;
-                }
-                var dni = (int)Liczba(3);
-                return Typy.TekstDaty(DateTime.MinValue.AddDays(dni).AddTicks(czas));
             }
             case 0x24: // GUIDTYPE
             {
@@ -166,11 +129,10 @@ internal sealed class Czytnik(byte[] dane, int pozycja = 0)
                 var n = U8();
                 return n == 0 ? null : Typy.TekstGuid(new Guid(Bajty(16)));
             }
-            case 0xE7 or 0xEF or 0xA7 or 0xAF or 0xA5 or 0xAD: // n/var/char, varbinary
+            case 0xE7: // NVARCHAR, nvarchar(max) as PLP
             {
                 var max = U16();
-                var tekstowy = typ != 0xA5 && typ != 0xAD;
-                if (tekstowy) Bajty(5);
+                Bajty(5);
                 byte[]? bajty;
                 if (max == 0xFFFF) bajty = Plp();
                 else
@@ -178,17 +140,7 @@ internal sealed class Czytnik(byte[] dane, int pozycja = 0)
                     var n = U16();
                     bajty = n == 0xFFFF ? null : Bajty(n);
                 }
-                if (bajty == null || !tekstowy) return bajty;
-                return typ is 0xE7 or 0xEF ? Encoding.Unicode.GetString(bajty) : Encoding.Latin1.GetString(bajty);
-            }
-            case 0x63 or 0x23 or 0x22: // NTEXT (a statement over 4000 characters), TEXT, IMAGE
-            {
-                U32();
-                if (typ != 0x22) Bajty(5);
-                var n = U32();
-                if (n == uint.MaxValue) return null;
-                var bajty = Bajty((int)n);
-                return typ == 0x63 ? Encoding.Unicode.GetString(bajty) : typ == 0x23 ? Encoding.Latin1.GetString(bajty) : bajty;
+                return bajty == null ? null : Encoding.Unicode.GetString(bajty);
             }
             default:
                 throw new BladSql(8016, $"Nieobslugiwany typ parametru TDS 0x{typ:X2}.");

@@ -1,5 +1,5 @@
 // Stand-in of the ERP's SQL Server (a TDS server on 127.0.0.1 over SQLite): the T-SQL subset the program
-// and the SDK stand-in send, split into statements (IF/ELSE, BEGIN...END) and each plain
+// and the SDK stand-in send, split into statements (IF, BEGIN...END) and each plain
 // statement translated to SQLite. Functions SQLite lacks are the tsql_* functions of Funkcje.cs.
 using System.Text;
 
@@ -18,7 +18,7 @@ internal sealed record Tok(R R, string T)
 
 internal abstract record Wezel;
 internal sealed record Instrukcja(List<Tok> Tokeny) : Wezel;
-internal sealed record Jesli(List<Tok> Warunek, Wezel Wtedy, Wezel? Inaczej) : Wezel;
+internal sealed record Jesli(List<Tok> Warunek, Wezel Wtedy) : Wezel;
 internal sealed record Blok(List<Wezel> Wezly) : Wezel;
 
 /// <summary>Tokenizer and parser of a T-SQL batch.</summary>
@@ -26,8 +26,7 @@ internal sealed class Parser
 {
     private static readonly HashSet<string> Poczatki = new(StringComparer.OrdinalIgnoreCase)
     {
-        "IF", "ELSE", "BEGIN", "DECLARE", "PRINT", "CREATE", "ALTER", "DROP", "MERGE", "EXEC", "EXECUTE",
-        "RETURN", "USE", "TRUNCATE", "COMMIT", "ROLLBACK", "INSERT", "UPDATE", "DELETE", "SELECT", "SET", "WITH",
+        "IF", "BEGIN", "CREATE", "INSERT", "UPDATE", "DELETE", "SELECT",
     };
 
     private readonly List<Tok> t;
@@ -110,7 +109,7 @@ internal sealed class Parser
     }
 
     private void PominSredniki() { while (i < t.Count && t[i].Znak(";")) i++; }
-    private bool Nast(string slowo, int o = 0) => i + o < t.Count && t[i + o].Jest(slowo);
+    private bool Nast(string slowo) => i < t.Count && t[i].Jest(slowo);
 
     private Wezel Nastepna()
     {
@@ -120,12 +119,8 @@ internal sealed class Parser
         if (a.Jest("IF"))
         {
             i++;
-            var warunek = DoKonca(warunek: true);
-            var wtedy = Nastepna();
-            PominSredniki();
-            Wezel? inaczej = null;
-            if (Nast("ELSE")) { i++; inaczej = Nastepna(); }
-            return new Jesli(warunek, wtedy, inaczej);
+            var warunek = DoKonca();
+            return new Jesli(warunek, Nastepna());
         }
         if (a.Jest("BEGIN"))
         {
@@ -143,17 +138,14 @@ internal sealed class Parser
     }
 
     /// <summary>
-    /// Tokens up to the end of a statement: ';', END or ELSE outside CASE, or a keyword that starts another
-    /// statement. For an IF condition (warunek) any statement keyword ends it.
+    /// Tokens up to the end of a statement (or of an IF condition): ';', END outside CASE, or a keyword
+    /// that starts another statement.
     /// </summary>
-    private List<Tok> DoKonca(bool warunek = false, bool doPrzecinka = false)
+    private List<Tok> DoKonca()
     {
         var wynik = new List<Tok>();
         var start = i;
         int glebokosc = 0, przypadki = 0;
-        var pierwsze = warunek || i >= t.Count ? "" : t[i].T.ToUpperInvariant();
-        // After INSERT (or a CTE) one SELECT at depth 0 still belongs to the statement; after a CTE also the DML.
-        bool mozeSelect = pierwsze is "INSERT" or "WITH", mozeDml = pierwsze == "WITH", aktualizacja = pierwsze == "UPDATE";
         for (; i < t.Count; i++)
         {
             var x = t[i];
@@ -161,30 +153,15 @@ internal sealed class Parser
             else if (x.Znak(")")) glebokosc--;
             else if (glebokosc == 0)
             {
-                if (x.Znak(";") || (doPrzecinka && x.Znak(","))) break;
+                if (x.Znak(";")) break;
                 if (x.Jest("CASE")) przypadki++;
                 else if (x.Jest("END")) { if (przypadki > 0) przypadki--; else break; }
-                else if (x.Jest("VALUES")) mozeSelect = false;
-                else if (i > start && przypadki == 0 && x.R == R.Slowo && Poczatki.Contains(x.T))
-                {
-                    var dalej = !warunek && x.T.ToUpperInvariant() switch
-                    {
-                        "SELECT" => t[i - 1].JestJednym("UNION", "ALL", "EXCEPT", "INTERSECT") || (mozeSelect && !(mozeSelect = mozeDml = false)),
-                        "INSERT" => mozeDml && !(mozeDml = false),
-                        "UPDATE" => mozeDml && !(mozeDml = mozeSelect = false) && (aktualizacja = true),
-                        "DELETE" => mozeDml && !(mozeDml = mozeSelect = false),
-                        "SET" => aktualizacja,
-                        "WITH" => i + 1 < t.Count && t[i + 1].Znak("("),
-                        _ => false,
-                    };
-                    if (!dalej) break;
-                }
+                else if (i > start && przypadki == 0 && x.R == R.Slowo && Poczatki.Contains(x.T)) break;
             }
             wynik.Add(x);
         }
         return wynik;
     }
-
 }
 
 /// <summary>Translation of one plain T-SQL statement to SQLite.</summary>
@@ -225,8 +202,6 @@ internal static class Tlumacz
     {
         var i = 0;
         var els = Drzewo(tokeny, ref i);
-        if (els.Count > 1 && els[0].Jest("INSERT") && !els[1].Jest("INTO")) els.Insert(1, new El(new Tok(R.Slowo, "INTO"), null));
-        if (els.Count > 1 && els[0].Jest("DELETE") && !els[1].Jest("FROM")) els.Insert(1, new El(new Tok(R.Slowo, "FROM"), null));
         if (els.Count > 2 && els[0].Jest("CREATE") && els[1].Jest("TABLE"))
         {
             var g = els.FindIndex(e => e.Grupa != null);
@@ -279,7 +254,7 @@ internal static class Tlumacz
     /// <summary>A column or table constraint of CREATE TABLE in SQLite's form.</summary>
     private static List<El> Kolumna(List<El> d)
     {
-        if (d.Count < 2 || d[0].Tok?.JestJednym("CONSTRAINT", "PRIMARY", "UNIQUE", "FOREIGN", "CHECK", "INDEX") == true) return d;
+        if (d.Count < 2) return d;
         var wynik = new List<El> { d[0] };
         var typ = d[1].Tok?.T ?? "";
         var k = 2;

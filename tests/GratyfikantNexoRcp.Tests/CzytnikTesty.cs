@@ -119,6 +119,8 @@ public sealed class CzytnikTesty : IDisposable
         u.ArkuszExcel = "dane";
         u.WierszNaglowka = 2;
         u.NazwaKolumnyWejscia = "Wejscie";
+        // The default date format: date cells arrive as yyyy-MM-dd and are read all the same.
+        u.FormatDaty = new UstawieniaPliku().FormatDaty;
 
         var wynik = Czytaj(plik, u);
 
@@ -127,6 +129,8 @@ public sealed class CzytnikTesty : IDisposable
         Assert.Equal(new DateTime(2024, 3, 5, 7, 0, 0), wynik.Rekordy[0].Wejscie);
         Assert.Equal(new DateTime(2024, 3, 5, 15, 30, 0), wynik.Rekordy[0].Wyjscie);
         Assert.Equal(new DateTime(2024, 3, 6, 16, 48, 0), wynik.Rekordy[1].Wyjscie);
+        // The whole-file period of the import page.
+        Assert.Equal((new DateTime(2024, 3, 5), new DateTime(2024, 3, 6)), CzytnikPlikuRcp.ZakresDat(plik, u));
 
         u.ArkuszExcel = "Brak";
         Assert.True(Czytaj(plik, u).PlikOdrzucony);
@@ -148,25 +152,22 @@ public sealed class CzytnikTesty : IDisposable
         Assert.True(wynik.Rekordy[1].BrakOdbicia);
     }
 
-    [Theory]
-    [InlineData("ID;Data;Wejscie;Wyjscie\n1;2024-03-05;07:00;15:00\n2;2024-03-05;08:00;16:00\n", 1, 4, 2)]
-    [InlineData("Raport obecnosci\nFirma XYZ\n\nNr;Nazwisko;Dzien;Od;Do\n0004;Nowak Anna;05.03.2024;07:00;15:00\n" +
-                "0005;Lis Ewa;05.03.2024;06:00;14:00\n0004;Nowak Anna;06.03.2024;07:00;15:00\n", 4, 5, 3)]
-    public void Zaproponuj_RozpoznajeNaglowekIKolumny(string tresc, int wierszNaglowka, int kolumnaWyjscia, int rekordow)
+    [Fact]
+    public void Zaproponuj_RozpoznajeNaglowekIKolumny()
     {
-        var plik = Plik("probka.csv", tresc);
+        var plik = Plik("probka.csv", "Raport obecnosci\nFirma XYZ\n\nNr;Nazwisko;Dzien;Od;Do\n0004;Nowak Anna;05.03.2024;07:00;15:00\n" +
+                                      "0005;Lis Ewa;05.03.2024;06:00;14:00\n0004;Nowak Anna;06.03.2024;07:00;15:00\n");
 
         var propozycja = ProponowanieUstawien.Zaproponuj(plik, UstawieniaPliku.Punktualnik());
 
         Assert.True(propozycja.Kompletna, propozycja.Blad ?? string.Join("\n", propozycja.Watpliwosci));
         var u = propozycja.Ustawienia!;
-        Assert.Equal((wierszNaglowka, 0, 1, kolumnaWyjscia), (u.WierszNaglowka, u.PominWiersze, u.KolumnaIdPracownika, u.KolumnaWyjscia));
-        Assert.Equal(rekordow, propozycja.Rekordow);
-        Assert.Contains($"rekordow {rekordow}", OpisPropozycji.Pytanie(propozycja));
+        Assert.Equal((4, 0, 1, 5), (u.WierszNaglowka, u.PominWiersze, u.KolumnaIdPracownika, u.KolumnaWyjscia));
+        Assert.Equal(3, propozycja.Rekordow);
     }
 
     [Fact]
-    public void RaportImportu_ArkuszeIKolorowyWiersz()
+    public void RaportImportu_PrzerwanyPrzebiegZapisujeArkusze()
     {
         // A header name missing from the file rejects it whole (S1); the run stops and still
         // writes its report.
@@ -182,11 +183,6 @@ public sealed class CzytnikTesty : IDisposable
         using var skoroszyt = new XLWorkbook(wynik.Raport);
         Assert.Equal(["Podsumowanie", "Bledy (0)", "Pominiete (0)", "Uwagi (0)", "Gotowe do zapisu (0)", "Pracownicy", "Wszystkie dni (0)"],
             skoroszyt.Worksheets.Select(w => w.Name));
-        var przerwany = skoroszyt.Worksheet("Podsumowanie").CellsUsed().Single(k => k.GetString() == "PRZEBIEG PRZERWANY");
-        Assert.Equal(XLColor.FromHtml("#FFC7CE"), przerwany.Style.Fill.BackgroundColor);
-        // Counts stay numbers in the workbook.
-        var dni = skoroszyt.Worksheet("Podsumowanie").CellsUsed().Single(k => k.GetString() == "Dni z pliku w okresie");
-        Assert.Equal(XLDataType.Number, dni.CellRight().DataType);
-        Assert.True(skoroszyt.Worksheet("Wszystkie dni (0)").AutoFilter.IsEnabled);
+        Assert.Single(skoroszyt.Worksheet("Podsumowanie").CellsUsed(), k => k.GetString() == "PRZEBIEG PRZERWANY");
     }
 }

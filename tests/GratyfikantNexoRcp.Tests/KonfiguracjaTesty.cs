@@ -1,12 +1,10 @@
 // The program's settings: import parameters (database or file), the library of file settings, settings
-// export and import, the diagnostic package, and the start's loading (Program.Przygotuj).
-using System.IO.Compression;
+// export and import, a new connection, and the start's loading (Program.Przygotuj).
 using System.Text;
 using GratyfikantNexoRcp.Konfiguracja;
 using Pbs.Wspolne;
-using Pbs.Wspolne.Diagnostyka;
 using Pbs.Wspolne.Konfiguracja;
-using Pbs.Wspolne.Licencja;
+using Pbs.Wspolne.Logi;
 using Xunit;
 
 namespace GratyfikantNexoRcp.Tests;
@@ -112,31 +110,30 @@ public sealed class KonfiguracjaTesty : IDisposable
     }
 
     [Fact]
-    public async Task PakietDiagnostyczny_LogiIKonfiguracjaBezHaselIKlucza()
+    public void NowePolaczenie_DziennikBezHasla_UstawieniaPlikuDoBazy()
     {
-        var haslo = Szyfrowanie.Zaszyfruj("tajne");
-        MagazynKonfiguracji.ZapiszPolaczenie(new PolaczenieMssql(), _s.Kopia(p => p.HasloOperatoraNexoZaszyfrowane = haslo), "test");
-        MagazynKonfiguracji.ZapiszParametry(new ParametryImportu(), new ParametryImportu { TrybProbny = false }, "test", _bezBazy);
-        KontrolaLicencji.ZapiszKlucz("ABCD-1234");
+        // A file setting saved while no database was set.
+        Program.Polaczenie = _bezBazy;
+        BibliotekaUstawien.Zapisz(Ustawienia("Zmiana nocna"), _bezBazy);
 
-        // As the diagnostics page builds it: on a background thread, under the proposed name.
-        var sciezka = Path.Combine(_s.Katalog, PakietDiagnostyczny.ProponowanaNazwa());
-        var postep = new List<string>();
-        await Task.Run(() => PakietDiagnostyczny.Utworz(sciezka, postep.Add));
+        // As the connection page saves a new connection: the file, the program's connection, then the parameters.
+        var nowe = _s.Kopia(p => p.HasloOperatoraNexoZaszyfrowane = Szyfrowanie.Zaszyfruj("x"));
+        Assert.True(MagazynKonfiguracji.ZapiszPolaczenie(_bezBazy, nowe, "test") > 0);
+        Program.Polaczenie = nowe;
+        Program.WczytajParametry(Program.Parametry);
 
-        using var zip = ZipFile.OpenRead(sciezka);
-        var tresci = zip.Entries.ToDictionary(e => e.FullName, e => new StreamReader(e.Open()).ReadToEnd());
-        Assert.Equal(4, postep.Count);
-        Assert.Contains($"logi/zmiany_konfiguracji/zmiany_konfiguracji_{DateTime.Now:yyyy-MM}.log", tresci.Keys);
-        Assert.Contains("konfiguracja/parametry_importu.json", tresci.Keys);
-        Assert.Contains("system.txt", tresci.Keys);
-        Assert.DoesNotContain(tresci.Keys, k => k.Contains("licencja"));
-        Assert.Contains("\"HasloOperatoraNexoZaszyfrowane\": \"(ukryte)\"", tresci["konfiguracja/polaczenie_mssql.json"]);
-        Assert.DoesNotContain(tresci.Values, t => t.Contains(haslo) || t.Contains(UstawieniaLicencji.Wczytaj().KluczZaszyfrowany));
+        var dziennik = File.ReadAllText(Path.Combine(Dziennik.Katalog(KanalLogu.ZmianyKonfiguracji),
+            $"zmiany_konfiguracji_{DateTime.Now:yyyy-MM}.log"));
+        Assert.Contains($"Serwer: \"\" -> \"{nowe.Serwer}\"", dziennik);
+        Assert.Contains("HasloOperatoraNexoZaszyfrowane: (puste) -> (nowe haslo)", dziennik);
+        Assert.DoesNotContain(nowe.HasloOperatoraNexoZaszyfrowane, dziennik);
+        Assert.False(Directory.Exists(BibliotekaUstawien.Katalog));
+        Assert.Contains(new PozycjaBiblioteki("Zmiana nocna", false), BibliotekaUstawien.Lista());
+        Assert.Equal(",", BibliotekaUstawien.Wczytaj(new PozycjaBiblioteki("Zmiana nocna", false))!.Separator);
     }
 
     [Fact]
-    public void Przygotuj_PrzykladowePolaczenie_ParametryZBazy_UstawieniaPlikuDoBazy()
+    public void Przygotuj_PrzykladowePolaczenie_ParametryZBazy()
     {
         // The README's sample connection file, pointed at the stand-in server's port.
         var repo = new DirectoryInfo(AppContext.BaseDirectory);
@@ -144,10 +141,9 @@ public sealed class KonfiguracjaTesty : IDisposable
         Directory.CreateDirectory(Sciezki.KatalogKonfiguracji);
         File.WriteAllText(Sciezki.PlikPolaczenia, File.ReadAllText(Path.Combine(repo.FullName, "przyklady", "polaczenie_mssql.json"))
             .Replace("127.0.0.1,14330", _s.Polaczenie.Serwer));
-        // The database has parameters; a parameters file and a saved file setting were left from work without it.
+        // The database has parameters; a parameters file was left from work without it.
         MagazynKonfiguracji.ZapiszParametry(new ParametryImportu(), new ParametryImportu { MaksymalnaObecnoscGodz = 12 }, "baza", _s.Polaczenie);
         MagazynKonfiguracji.ZapiszParametry(new ParametryImportu(), new ParametryImportu { MaksymalnaObecnoscGodz = 10 }, "plik", _bezBazy);
-        BibliotekaUstawien.Zapisz(Ustawienia("Zmiana nocna"), _bezBazy);
 
         Program.Przygotuj();
 
@@ -157,8 +153,5 @@ public sealed class KonfiguracjaTesty : IDisposable
         Assert.Equal((StanWczytania.Wczytano, 12), (Program.StanParametrow, Program.Parametry.MaksymalnaObecnoscGodz));
         Assert.False(File.Exists(Sciezki.PlikParametrow));
         Assert.Single(Directory.GetFiles(MagazynKonfiguracji.KatalogPrzeniesionych, "parametry_importu_*.json"));
-        Assert.False(Directory.Exists(BibliotekaUstawien.Katalog));
-        Assert.Single(Directory.GetDirectories(MagazynKonfiguracji.KatalogPrzeniesionych, "ustawienia_pliku_*"));
-        Assert.Equal(",", BibliotekaUstawien.Wczytaj(new PozycjaBiblioteki("Zmiana nocna", false))!.Separator);
     }
 }

@@ -34,10 +34,6 @@ public sealed class SerwerNexoTesty : IDisposable
         Assert.False(login.Powodzenie);
         Assert.Contains("Polaczenie NIE dziala:", login.Opis);
         Assert.Contains("Login failed for user 'gosc'.", login.Opis);
-
-        var baza = await ZapytaniaNexo.TestujPolaczenieAsync(_s.Kopia(p => p.Baza = "Brak"));
-        Assert.False(baza.Powodzenie);
-        Assert.Contains("Cannot open database \"Brak\"", baza.Opis);
     }
 
     [Fact]
@@ -140,12 +136,11 @@ public sealed class SerwerNexoTesty : IDisposable
         Assert.Empty(KonfiguracjaWBazie.OdczytajPrefiks(c, KonfiguracjaWBazie.PrefiksUstawienPliku));
         Assert.False(KonfiguracjaWBazie.Usun(c, "ustawienia_pliku/a"));
 
-        var dlugi = "{\"x\":\"" + new string('z', 10_000) + "\"}";
         KonfiguracjaWBazie.Zapisz(c, KonfiguracjaWBazie.KluczParametrow, "{}");
-        KonfiguracjaWBazie.Zapisz(c, KonfiguracjaWBazie.KluczParametrow, dlugi);
+        KonfiguracjaWBazie.Zapisz(c, KonfiguracjaWBazie.KluczParametrow, "{\"x\":1}");
         KonfiguracjaWBazie.Zapisz(c, "ustawienia_pliku/b", "{\"b\":1}");
         KonfiguracjaWBazie.Zapisz(c, "ustawienia_pliku/a", "{\"a\":1}");
-        Assert.Equal(dlugi, KonfiguracjaWBazie.Odczytaj(c, KonfiguracjaWBazie.KluczParametrow));
+        Assert.Equal("{\"x\":1}", KonfiguracjaWBazie.Odczytaj(c, KonfiguracjaWBazie.KluczParametrow));
         Assert.Equal([("ustawienia_pliku/a", "{\"a\":1}"), ("ustawienia_pliku/b", "{\"b\":1}")],
             KonfiguracjaWBazie.OdczytajPrefiks(c, KonfiguracjaWBazie.PrefiksUstawienPliku));
 

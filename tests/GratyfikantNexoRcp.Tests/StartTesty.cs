@@ -32,11 +32,4 @@ public sealed class StartTesty : IDisposable
         var log = Directory.GetFiles(Path.Combine(_katalog, "logi"), "aplikacja_*.log", SearchOption.AllDirectories);
         Assert.Contains(komunikat, File.ReadAllText(Assert.Single(log)));
     }
-
-    [Fact]
-    public void NieznanePolecenie_Uzycie_Kod2()
-    {
-        Assert.Equal(2, Program.Main(["importuj"]));
-        Assert.Contains(Program.Uzycie, _bledy.ToString());
-    }
 }

@@ -87,17 +87,28 @@ public static class KontrolaLicencji
     }
 }
 
-/// <summary>Stand-in of the update server: it knows of no newer version.</summary>
+/// <summary>
+/// Stand-in of the update server: the published version is read from nowa_wersja.json in the data
+/// folder (Wersja, Opis, AdresPobrania). No file, or nothing newer than the running version, means
+/// no new version.
+/// </summary>
 public static class NowaWersja
 {
     /// <summary>Description of a newer version; null when there is none.</summary>
     public static string? Opis { get; private set; }
     public static string AdresPobrania { get; private set; } = "";
 
+    private sealed record Opublikowana(string Wersja, string Opis, string AdresPobrania);
+
     public static Task SprawdzAsync()
     {
         Opis = null;
         AdresPobrania = "";
+        string plik = Path.Combine(SciezkiDanych.KatalogDanych, "nowa_wersja.json");
+        if (!File.Exists(plik)) return Task.CompletedTask;
+        var w = PlikJson.Wczytaj<Opublikowana>(plik);
+        if (Version.TryParse(w.Wersja, out var nowa) && Version.TryParse(PbsKontekst.Wersja, out var biezaca) && nowa > biezaca)
+            (Opis, AdresPobrania) = ($"Dostepna jest nowa wersja {w.Wersja}. {w.Opis}".Trim(), w.AdresPobrania);
         return Task.CompletedTask;
     }
 }
