@@ -110,7 +110,8 @@ public static class Program
         }
     }
 
-    /// <summary>Wczytuje parametry importu z bazy albo pliku (przy pustej bazie zapisuje tam gdyBrakWBazie).</summary>
+    /// <summary>Wczytuje parametry importu z bazy albo pliku (przy pustej bazie zapisuje tam gdyBrakWBazie);
+    /// przy bazie przenosi do niej ustawienia pliku zapisane lokalnie.</summary>
     public static void WczytajParametry(ParametryImportu gdyBrakWBazie)
     {
         var wynik = MagazynKonfiguracji.WczytajParametry(Polaczenie, gdyBrakWBazie);

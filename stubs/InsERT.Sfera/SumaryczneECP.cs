@@ -41,11 +41,8 @@ internal sealed class SumaryczneECP : ISumaryczneECP, ISumaryczneECPDane
         return karta;
     }
 
-    public ISumarycznaECP? Znajdz(Expression<Func<SumarycznaECP, bool>> warunek)
-    {
-        var id = Wszystkie().FirstOrDefault(warunek.Compile())?.Id;
-        return id is null ? null : Wczytaj(id.Value);
-    }
+    public ISumarycznaECP? Znajdz(Expression<Func<SumarycznaECP, bool>> warunek) =>
+        Wszystkie().FirstOrDefault(warunek.Compile()) is { } encja ? Znajdz(encja) : null;
 
     public ISumarycznaECP? Znajdz(SumarycznaECP encja) => Wczytaj(encja.Id);
 

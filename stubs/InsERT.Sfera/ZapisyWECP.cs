@@ -22,11 +22,8 @@ internal sealed class ZapisyWECP : IZapisyWECP, IZapisyWECPDane
 
     public IZapisWECP Utworz() => new ZapisWECPObiekt(_uchwyt, new ZapisWECP { Typ = 1 });
 
-    public IZapisWECP? Znajdz(Expression<Func<ZapisWECP, bool>> warunek)
-    {
-        var id = Wszystkie().FirstOrDefault(warunek.Compile())?.Id;
-        return id is null ? null : Wczytaj(id.Value);
-    }
+    public IZapisWECP? Znajdz(Expression<Func<ZapisWECP, bool>> warunek) =>
+        Wszystkie().FirstOrDefault(warunek.Compile()) is { } encja ? Znajdz(encja) : null;
 
     public IZapisWECP? Znajdz(ZapisWECP encja) => Wczytaj(encja.Id);
 

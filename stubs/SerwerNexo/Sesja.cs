@@ -153,12 +153,13 @@ internal sealed partial class Sesja(Serwer serwer, TcpClient klient)
                 if (n == 0) tresc = wartosc as string;
                 else if (n > 1) parametry[nazwa] = wartosc;
             }
+            if (tresc == null) throw new BladSql(8009, "Niepoprawny komunikat RPC.");
         }
         catch (Exception e) when (e is BladSql or IndexOutOfRangeException or ArgumentException)
         {
             return Blad(e as BladSql ?? new BladSql(8009, "Niepoprawny komunikat RPC."), rpc: true);
         }
-        return tresc == null ? Blad(new BladSql(8009, "Niepoprawny komunikat RPC."), rpc: true) : Wykonaj(tresc, parametry, rpc: true);
+        return Wykonaj(tresc, parametry, rpc: true);
     }
 
     private byte[] Blad(BladSql e, bool rpc, Pisarz? p = null)
