@@ -18,7 +18,7 @@ public static partial class CzytnikPlikuRcp
     {
         var u = p.Plik;
         var wynik = new WynikCzytania();
-        log.Info($"Plik: {plik} ({new FileInfo(plik).Length} B, zmieniony {File.GetLastWriteTime(plik):yyyy-MM-dd HH:mm})");
+        log.Info($"Plik: {plik}" + (File.Exists(plik) ? $" ({new FileInfo(plik).Length} B, zmieniony {File.GetLastWriteTime(plik):yyyy-MM-dd HH:mm})" : ""));
 
         var trescPliku = Wczytaj(plik, u, log, out var blad);
         if (trescPliku is null)
@@ -118,7 +118,7 @@ public static partial class CzytnikPlikuRcp
             var dodatkoweOdbicie = false;
             foreach (var nrDodatkowy in numeryDodatkowych)
             {
-                var dodatkowy = Pole(nrDodatkowy);
+                var dodatkowy = PoleZ(pola, nrDodatkowy);
                 // A blank, "-" or all-zero value means "no punch", the same rule SprobujCzas uses.
                 if (dodatkowy.Length > 0 && dodatkowy != "-" && !dodatkowy.All(c => c == '0'))
                 {

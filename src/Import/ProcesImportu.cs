@@ -408,12 +408,14 @@ public static class ProcesImportu
         poz.Etapem(EtapImportu.Zapis);
         // Reached only in save mode. The existing entry is deleted before the new one is saved,
         // and a failed lookup or deletion stops the day before anything new is written.
+        ZapisWECP? usuniety = null;
         if (poz.IstniejacyZapisGodzinId is { } stary)
         {
             // istniejacy dzien: najpierw usun stare godziny, potem zapisz nowe
             using var id = UchwytRozszerzenia.ZapisyWECP(sfera).Znajdz(z => z.Id == stary);
             if (id == null || !id.Usun())
             { poz.Odrzuc(EtapImportu.Zapis, $"nie udalo sie usunac istniejacych godzin (ZapisWECP.Id {stary})" + (id == null ? "" : ": " + string.Join("; ", OpisObiektow.Bledy(id).Select(b => b.Komunikat)))); return; }
+            usuniety = id.Dane;
             log.Info($"{poz.Opis()}: usunieto istniejace godziny ZapisWECP.Id {stary} (nadpisanie)");
         }
         if (!obj.Zapisz())
@@ -421,6 +423,17 @@ public static class ProcesImportu
             var bledyZapisu = OpisObiektow.Bledy(obj);
             poz.Odrzuc(EtapImportu.Zapis, string.Join("; ", bledyZapisu.Select(b => b.Komunikat)));
             log.Blad(poz.Opis() + ": Zapisz() == false\n" + string.Join("\n", bledyZapisu));
+            // The deleted hours are saved again, so a failed save leaves the day as it was.
+            if (usuniety != null)
+            {
+                using var kopia = UchwytRozszerzenia.ZapisyWECP(sfera).Utworz();
+                kopia.SprobujUstawicPracownikaWedlugIdPracownika(usuniety.Pracownik!.Id);
+                kopia.DlaOkresu(usuniety.Okres!);
+                kopia.Dane.Godziny!.DzienSzczegoly.AddRange(usuniety.Godziny!.DzienSzczegoly);
+                kopia.Dane.Opis = usuniety.Opis;
+                if (kopia.Zapisz()) log.Info($"{poz.Opis()}: przywrocono usuniete godziny jako ZapisWECP.Id {kopia.Dane.Id}");
+                else log.Blad($"{poz.Opis()}: nie przywrocono usunietych godzin ZapisWECP.Id {poz.IstniejacyZapisGodzinId}");
+            }
             return;
         }
         poz.Zapisano(obj.Dane.Id);

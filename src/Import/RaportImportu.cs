@@ -123,7 +123,7 @@ internal static class RaportImportu
                 StatusPozycji.Blad => KolorWiersza.Czerwony,
                 StatusPozycji.Pominieta => KolorWiersza.Zolty,
                 StatusPozycji.Zapisana => KolorWiersza.Zielony,
-                _ => p.Uwagi.Count > 0 ? KolorWiersza.Niebieski : KolorWiersza.Brak,
+                _ => p.Uwagi.Count > 0 ? KolorWiersza.Niebieski : KolorWiersza.Zielony,
             };
             arkusz.Dodaj(kolor,
                 w.Status, p.IdRcp.Length == 0 ? null : p.IdRcp, w.Pracownik, p.Dzien == default ? null : p.Dzien, w.Komunikat,
@@ -149,7 +149,7 @@ internal static class RaportImportu
             var pominiete = grupa.Count(p => p.Status == StatusPozycji.Pominieta);
             var przyczyny = grupa
                 .Where(p => p.Status is StatusPozycji.Blad or StatusPozycji.Pominieta)
-                .GroupBy(p => ProcesImportu.Skrot(p.Komunikat))
+                .GroupBy(p => ProcesImportu.Skrot(Ogolny(p.Komunikat)))
                 .Select(x => x.Key + " (" + string.Join(", ", x.Select(p => p.Dzien.ToString("dd.MM"))) + ')');
             arkusz.Dodaj(bledy > 0 ? KolorWiersza.Czerwony : pominiete > 0 ? KolorWiersza.Zolty : KolorWiersza.Brak,
                 grupa.Key, nazwa,

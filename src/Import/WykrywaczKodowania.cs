@@ -170,7 +170,8 @@ public static class WykrywaczKodowania
                 // Dropping up to 3 trailing bytes covers a 4-byte character cut off by the sample
                 // limit; at least one byte always remains.
                 encoding.GetCharCount(b, 0, b.Length - ucinanie);
-                return true;
+                // What is left after the cut must still hold a multibyte character.
+                return ucinanie == 0 || b.Take(b.Length - ucinanie).Any(x => x >= 128);
             }
             catch (DecoderFallbackException) { }
         }

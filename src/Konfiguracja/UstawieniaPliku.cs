@@ -270,7 +270,7 @@ public sealed class UstawieniaPliku
             problemy.Add($"Dodatkowe kolumny odbic: niepoprawny zapis \"{KolumnyDodatkowychOdbic}\" (przyklad: 8-10 albo 8,9).");
         if (PominWiersze is < 0 or > 1_000) problemy.Add("Liczba pomijanych wierszy musi byc z zakresu 0-1000.");
         if (WierszNaglowka is < 0 or > 1_000) problemy.Add("Numer wiersza naglowka musi byc z zakresu 0-1000.");
-        if (!Separator.Trim().Equals("auto", StringComparison.OrdinalIgnoreCase) && ZnakSeparatora is null)
+        if (Separator.Trim().Length > 1 && ZnakSeparatora == ';')
             problemy.Add($"Niepoprawny separator: {Separator}");
         // Kazdy wzorzec musi dac sie zapisac i odczytac z powrotem.
         foreach (var (nazwa, ustawienie, przyklad) in new[]

@@ -30,13 +30,24 @@ public static class SesjaSfery
     var uchwyt = new MenedzerPolaczen().Polacz(dane, ProductId.Gratyfikant);
     log.Info($"Sfera uruchomiona w {sw.Elapsed.TotalSeconds:0.0} s");
 
-    // An empty encrypted operator password is passed as null.
-    var hasloOperatora = c.HasloOperatoraNexoZaszyfrowane.Length > 0
-      ? Szyfrowanie.Odszyfruj(c.HasloOperatoraNexoZaszyfrowane) : null;
     // A Guid in OperatorNexoId means login by id. Otherwise login is by the login name.
     var logowaniePoId = Guid.TryParse(c.OperatorNexoId, out var idOperatora);
-    if (!(logowaniePoId ? uchwyt.ZalogujOperatora(idOperatora, hasloOperatora)
-                        : uchwyt.ZalogujOperatora(c.OperatorNexo, hasloOperatora)))
+    bool zalogowany;
+    try
+    {
+      // An empty encrypted operator password is passed as null.
+      var hasloOperatora = c.HasloOperatoraNexoZaszyfrowane.Length > 0
+        ? Szyfrowanie.Odszyfruj(c.HasloOperatoraNexoZaszyfrowane) : null;
+      zalogowany = logowaniePoId ? uchwyt.ZalogujOperatora(idOperatora, hasloOperatora)
+                                 : uchwyt.ZalogujOperatora(c.OperatorNexo, hasloOperatora);
+    }
+    catch
+    {
+      // A throwing decryption or login also disposes the handle.
+      uchwyt.Dispose();
+      throw;
+    }
+    if (!zalogowany)
     {
       // After a failed login the handle is disposed, so the caller never gets a half-open session.
       // On success the caller owns the returned handle.

@@ -81,6 +81,8 @@ public sealed class CzytnikTesty : IDisposable
         var u = UstawieniaPliku.Csv();
         u.NazwaKolumnyDaty = "Data";
         u.KolumnaNazwiska = 5;
+        // An extra-punch column past the last field of every row means no extra punch.
+        u.KolumnyDodatkowychOdbic = "6";
 
         var wynik = Czytaj(plik, u);
 

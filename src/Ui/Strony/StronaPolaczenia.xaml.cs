@@ -230,7 +230,16 @@ public partial class StronaPolaczenia : System.Windows.Controls.UserControl, ISt
 
     private void BtnSprawdzBiblioteki_Click(object sender, RoutedEventArgs e)
     {
-        var polaczenie = ZFormularza();
+        PolaczenieMssql polaczenie;
+        try
+        {
+            polaczenie = ZFormularza();
+        }
+        catch (CryptographicException ex)
+        {
+            Komunikat.Blad(Okno, "Nie udalo sie zaszyfrowac hasla:\n" + ex.Message);
+            return;
+        }
         if (!polaczenie.JestUzupelnione)
         {
             Komunikat.Bledy(Okno, "Nie mozna sprawdzic bibliotek:", polaczenie.Waliduj());
@@ -416,7 +425,16 @@ public partial class StronaPolaczenia : System.Windows.Controls.UserControl, ISt
 
     private async Task PobierzUzytkownikowAsync(bool pokazKomunikat)
     {
-        var polaczenie = ZFormularza();
+        PolaczenieMssql polaczenie;
+        try
+        {
+            polaczenie = ZFormularza();
+        }
+        catch (CryptographicException ex)
+        {
+            Komunikat.Blad(Okno, "Nie udalo sie zaszyfrowac hasla:\n" + ex.Message);
+            return;
+        }
         if (polaczenie.Waliduj().Count > 0)
         {
             Komunikat.Bledy(Okno, "Uzupelnij dane polaczenia:", polaczenie.Waliduj());
