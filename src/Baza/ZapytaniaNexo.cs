@@ -59,15 +59,15 @@ public static class ZapytaniaNexo
         await using var con = new SqlConnection(cs);
         await con.OpenAsync(ct);
 
-        await using var kol = new SqlCommand(
+        await using var cmdTypu = new SqlCommand(
             "SELECT TYPE_NAME(user_type_id) FROM sys.columns " +
             "WHERE object_id = OBJECT_ID(@tabela) AND name = @kolumna", con);
-        kol.Parameters.AddWithValue("@tabela", TabelaPolWlasnychPracownika);
-        kol.Parameters.AddWithValue("@kolumna", kolumna);
+        cmdTypu.Parameters.AddWithValue("@tabela", TabelaPolWlasnychPracownika);
+        cmdTypu.Parameters.AddWithValue("@kolumna", kolumna);
 
         // ExecuteScalar returns null when sys.columns has no matching row, which means this table
         // has no column by that name.
-        var typKolumny = await kol.ExecuteScalarAsync(ct) as string
+        var typKolumny = await cmdTypu.ExecuteScalarAsync(ct) as string
             ?? throw new InvalidOperationException(
                 $"W tabeli {TabelaPolWlasnychPracownika} nie ma kolumny {kolumna}.");
 
@@ -85,14 +85,14 @@ public static class ZapytaniaNexo
         // A column name cannot be passed as a parameter, so it is wrapped in brackets with any ']'
         // doubled. For example, a]b becomes [a]]b]. It is only used after the sys.columns lookup
         // above has confirmed the column exists.
-        var kolQuoted = "[" + kolumna.Replace("]", "]]") + "]";
+        var kolumnaSql = "[" + kolumna.Replace("]", "]]") + "]";
 
         var sql =
-            $"SELECT CAST(pw.{kolQuoted} AS nvarchar(100)), p.Id, o.Nazwisko, o.Imie " +
+            $"SELECT CAST(pw.{kolumnaSql} AS nvarchar(100)), p.Id, o.Nazwisko, o.Imie " +
             $"FROM {TabelaPolWlasnychPracownika} pw " +
             "JOIN ModelDanychContainer.Pracownicy p ON p.Id = pw.Id " +
             "JOIN ModelDanychContainer.Osoby o ON o.Id = p.Osoba_Id " +
-            $"WHERE pw.{kolQuoted} IS NOT NULL";
+            $"WHERE pw.{kolumnaSql} IS NOT NULL";
 
         await using var cmd = new SqlCommand(sql, con);
         await using var r = await cmd.ExecuteReaderAsync(ct);

@@ -258,10 +258,10 @@ public static class BibliotekaUstawien
 
     internal static string SciezkaPliku(string nazwa, string? katalog = null)
     {
-        var miejscowy = Path.GetInvalidFileNameChars();
+        var niedozwolone = Path.GetInvalidFileNameChars();
         // Each character that is not allowed in a file name becomes '_', so "Zmiana 1/2" is stored
         // as "Zmiana 1_2.json". Distinct names can therefore land on one file.
-        string bezpieczna = new(nazwa.Trim().Select(c => miejscowy.Contains(c) ? '_' : c).ToArray());
+        string bezpieczna = new(nazwa.Trim().Select(c => niedozwolone.Contains(c) ? '_' : c).ToArray());
         return Path.Combine(katalog ?? Katalog, bezpieczna + ".json");
     }
 }

@@ -30,7 +30,7 @@ public static class MagazynKonfiguracji
         var zPliku = Wczytaj<ParametryImportu>(Sciezki.PlikParametrow);
         // Files older than format 6 are upgraded in memory here. The raw text is passed along
         // because before version 5 the Plik section is rebuilt from the whole file.
-        if (zPliku.Stan == StanWczytania.Wczytano && zPliku.Wartosc.WersjaFormatu < 6)
+        if (zPliku.Stan == StanWczytania.Wczytano && zPliku.Wartosc.WersjaFormatu < ParametryImportu.AktualnaWersjaFormatu)
             UzupelnijFormat(zPliku.Wartosc, File.ReadAllText(Sciezki.PlikParametrow));
 
         if (!polaczenie.JestUzupelnione)
@@ -66,7 +66,7 @@ public static class MagazynKonfiguracji
 
             var zBazy = JsonSerializer.Deserialize<ParametryImportu>(tekstBazy, PlikJson.Opcje)
                         ?? throw new JsonException("Tresc jest pusta.");
-            if (zBazy.WersjaFormatu < 6)
+            if (zBazy.WersjaFormatu < ParametryImportu.AktualnaWersjaFormatu)
             {
                 // The raw JSON is parsed before UzupelnijFormat changes zBazy, so the logged
                 // differences show exactly what the upgrade added.
@@ -170,7 +170,7 @@ public static class MagazynKonfiguracji
         // The version is raised only after both steps, so a throw leaves the old number and the
         // upgrade runs again.
         if (staraWersja < 6) parametry.PrzepiszTolerancjeOgolnaNaDzialy();
-        parametry.WersjaFormatu = 6;
+        parametry.WersjaFormatu = ParametryImportu.AktualnaWersjaFormatu;
         parametry.Uporzadkuj();
         return staraWersja;
     }

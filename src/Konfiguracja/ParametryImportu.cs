@@ -8,166 +8,78 @@ using System.Text.RegularExpressions;
 namespace GratyfikantNexoRcp.Konfiguracja;
 
 /// <summary>
-/// Obsługa domeny parser: Konfiguracja.
+/// Parametry importu zapisywane jako JSON: w bazie albo w pliku parametry_importu.json.
 /// </summary>
 public sealed class ParametryImportu
 {
-    /// <summary>
-    /// Stala FormatGodziny.
-    /// </summary>
     public const string FormatGodziny = "hh\\:mm";
 
-    /// <summary>
-    /// Stala AktualnaWersjaFormatu.
-    /// </summary>
     public const int AktualnaWersjaFormatu = 6;
     
-    /// <summary>
-    /// Obsluguje właściwość OkresImportu.
-    /// </summary>
     public OkresImportu OkresImportu { get; set; }
 
     /// <summary>
-    /// Obsługuje właściwość DomyslneZrodloGodzin.
     /// Zrodlo godzin dla działów bez indywidualnej reguły.
     /// </summary>
     public ZrodloGodzin DomyslneZrodloGodzin { get; set; }
 
-    /// <summary>
-    /// Obsługuje właściwość UwzgledniajUmowyCywilnoprawne.
-    /// </summary>
     public bool UwzgledniajUmowyCywilnoprawne { get; set; }
 
-    /// <summary>
-    /// Obsługuje właściwość IstniejacyWpisWEcp.
-    /// </summary>
     public IstniejacyWpisEcp IstniejacyWpisWEcp { get; set; }
 
-    /// <summary>
-    /// Obsługuje właściwość WersjaFormatu.
-    /// </summary>
     public int WersjaFormatu { get; set; } = AktualnaWersjaFormatu;
 
-    /// <summary>
-    /// Obsługuje właściwość KatalogPlikowRcp.
-    /// </summary>
     public string KatalogPlikowRcp { get; set; } = "";
 
-    /// <summary>
-    /// Obsługuje właściwość Plik.
-    /// </summary>
     public UstawieniaPliku Plik { get; set; } = UstawieniaPliku.Punktualnik();
 
-    /// <summary>
-    /// Obsługuje właściwość GodzinyNocneOd.
-    /// </summary>
     public string GodzinyNocneOd { get; set; } = "22:00";
 
-    /// <summary>
-    /// Obsługuje właściwość GodzinyNocneDo.
-    /// </summary>
     public string GodzinyNocneDo { get; set; } = "06:00";
 
-    /// <summary>
-    /// Obsługuje właściwość TolerancjaWejscieWlaczona.
-    /// </summary>
     public bool TolerancjaWejscieWlaczona { get; set; } = true;
 
-    /// <summary>
-    /// Obsługuje właściwość TolerancjaPrzedZmianaMin.
-    /// </summary>
     public int TolerancjaPrzedZmianaMin { get; set; } = 15;
 
-    /// <summary>
-    /// Obsługuje właściwość TolerancjaWyjscieWlaczona.
-    /// </summary>
     public bool TolerancjaWyjscieWlaczona { get; set; } = true;
 
-    /// <summary>
-    /// Obsługuje właściwość TolerancjaPoZmianieMin.
-    /// </summary>
     public int TolerancjaPoZmianieMin { get; set; } = 15;
 
-    /// <summary>
-    /// Obsługuje właściwość ZaokraglajDoMinut.
-    /// </summary>
     public bool ZaokraglajDoMinut { get; set; } = true;
 
-    /// <summary>
-    /// Obsługuje właściwość MaksymalnaObecnoscGodz.
-    /// </summary>
     public int MaksymalnaObecnoscGodz { get; set; } = 16;
 
-    /// <summary>
-    /// Obsługuje właściwość MinimalnaZgodnoscZeZmianaProc.
-    /// </summary>
     public int MinimalnaZgodnoscZeZmianaProc { get; set; } = 50;
 
-    /// <summary>
-    /// Obsługuje właściwość RegulyDzialow.
-    /// </summary>
     public List<RegulaDzialu> RegulyDzialow { get; set; } = new();
 
-    /// <summary>
-    /// Obsługuje właściwość NazwaPolaWlasnegoIdRcp.
-    /// </summary>
     public string NazwaPolaWlasnegoIdRcp { get; set; } = "IDRCP";
 
-    /// <summary>
-    /// Obsługuje właściwość KolumnaPolaWlasnegoIdRcp.
-    /// </summary>
     public string KolumnaPolaWlasnegoIdRcp { get; set; } = "";
 
-    /// <summary>
-    /// Obsługuje właściwość ProgPowtarzajacychSieBrakowOdbic.
-    /// </summary>
     public int ProgPowtarzajacychSieBrakowOdbic { get; set; } = 3;
 
-    /// <summary>
-    /// Obsługuje właściwość DopuszczalnaRoznicaCzasuRzeczywistegoMin.
-    /// </summary>
     public int DopuszczalnaRoznicaCzasuRzeczywistegoMin { get; set; } = 1;
 
-    /// <summary>
-    /// Obsługuje właściwość TrybProbny.
-    /// </summary>
     public bool TrybProbny { get; set; } = true;
 
-    /// <summary>
-    /// Obsługuje właściwość DniPrzechowywaniaLogow.
-    /// </summary>
     public int DniPrzechowywaniaLogow { get; set; } = 365;
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody SprobujOdczytacGodzine.
-    /// </summary>
     public static bool SprobujOdczytacGodzine(string tekst, out TimeSpan godzina)
         => TimeSpan.TryParseExact(tekst, FormatGodziny, CultureInfo.InvariantCulture, out godzina)
            && godzina >= TimeSpan.Zero && godzina < TimeSpan.FromDays(1);
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody RegulaDlaDzialu.
-    /// </summary>
     private RegulaDzialu? RegulaDlaDzialu(string nazwaDzialu)
         => RegulyDzialow.FirstOrDefault(r => string.Equals(
             r.NazwaDzialu.Trim(), nazwaDzialu?.Trim(), StringComparison.CurrentCultureIgnoreCase));
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody ZrodloDlaDzialu.
-    /// </summary>
     public ZrodloGodzin ZrodloDlaDzialu(string nazwaDzialu)
         => RegulaDlaDzialu(nazwaDzialu)?.ZrodloGodzin ?? DomyslneZrodloGodzin;
 
-    /// <summary>
-    /// Obsługuje właściwość TolerancjaOgolna.
-    /// </summary>
     public UstawieniaTolerancji TolerancjaOgolna => new(
         TolerancjaWejscieWlaczona, TolerancjaPrzedZmianaMin,
         TolerancjaWyjscieWlaczona, TolerancjaPoZmianieMin);
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody TolerancjaDlaDzialu.
-    /// </summary>
     public (UstawieniaTolerancji Tolerancja, bool WlasnaRegula) TolerancjaDlaDzialu(string nazwaDzialu)
     {
         // The lookup trims both names and ignores case under the current culture, matching the
@@ -182,9 +94,6 @@ public sealed class ParametryImportu
             regula.TolerancjaWyjscieWlaczona, regula.TolerancjaWyjscieMin), true);
     }
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody PrzepiszTolerancjeOgolnaNaDzialy.
-    /// </summary>
     public void PrzepiszTolerancjeOgolnaNaDzialy()
     {
         // This overwrites the tolerance of every rule with the general values. The department
@@ -198,9 +107,6 @@ public sealed class ParametryImportu
         }
     }
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody Waliduj.
-    /// </summary>
     public List<string> Waliduj()
     {
         var bledy = new List<string>();
@@ -213,15 +119,15 @@ public sealed class ParametryImportu
 
         // Each hour must be exact "HH:mm" in the invariant culture and lie inside one day. Only
         // when both parse are the equality and legal-window checks run.
-        var nocneOk = SprobujOdczytacGodzine(GodzinyNocneOd, out var od);
+        var nocneOdOk = SprobujOdczytacGodzine(GodzinyNocneOd, out var od);
         var nocneDoOk = SprobujOdczytacGodzine(GodzinyNocneDo, out var @do);
-        if (!nocneOk) bledy.Add($"Niepoprawny poczatek godzin nocnych: {GodzinyNocneOd} (format GG:MM).");
+        if (!nocneOdOk) bledy.Add($"Niepoprawny poczatek godzin nocnych: {GodzinyNocneOd} (format GG:MM).");
         if (!nocneDoOk) bledy.Add($"Niepoprawny koniec godzin nocnych: {GodzinyNocneDo} (format GG:MM).");
-        if (nocneOk && nocneDoOk && od == @do)
+        if (nocneOdOk && nocneDoOk && od == @do)
             bledy.Add("Poczatek i koniec godzin nocnych nie moga byc takie same.");
         // Ustawowa definicja pory nocnej (art. 151^7 KP): 8 godzin miedzy 21:00 a 7:00 —
         // poczatek zawsze w przedziale 21:00-23:00.
-        if (nocneOk && nocneDoOk)
+        if (nocneOdOk && nocneDoOk)
         {
             // Length counts across midnight: 22:00-06:00 gives 24h - 22h + 6h = 8h. The start must
             // fall between 21:00 and 23:00 inclusive, so with 8 hours the end lands between 05:00
@@ -277,9 +183,6 @@ public sealed class ParametryImportu
         return bledy;
     }
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody Uporzadkuj.
-    /// </summary>
     public void Uporzadkuj()
     {
         KatalogPlikowRcp = KatalogPlikowRcp.Trim();
@@ -300,9 +203,6 @@ public sealed class ParametryImportu
             .OrderBy(r => r.NazwaDzialu, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
 
-    /// <summary>
-    /// Obsługuje funkcjonalność metody DlugoscPrzedzialu.
-    /// </summary>
     private static TimeSpan DlugoscPrzedzialu(TimeSpan od, TimeSpan @do)
         => @do > od ? @do - od : TimeSpan.FromDays(1) - od + @do;
 }

@@ -40,8 +40,7 @@ public static class PrzeniesienieUstawien
 
         var ustawieniaPliku = ZapiszUstawieniaPliku(cel, polaczenie);
 
-        var opis = Path.Combine(cel, PlikOpisuEksportu);
-        PlikJson.Zapisz(opis, new OpisEksportu
+        PlikJson.Zapisz(Path.Combine(cel, PlikOpisuEksportu), new OpisEksportu
         {
             Program = "Import czasu pracy z RCP do Gratyfikanta nexo PRO",
             Wersja = Program.Wersja,
@@ -130,7 +129,7 @@ public static class PrzeniesienieUstawien
             if (bledyParametrow.Count > 0)
                 throw new InvalidOperationException(
                     $"Parametry importu w {plikParametrow} sa niepoprawne:\n{string.Join("\n", bledyParametrow)}");
-            przeniesione.Add(format < 6
+            przeniesione.Add(format < ParametryImportu.AktualnaWersjaFormatu
                 ? "parametry importu (plik ze starszej wersji programu, uzupelniony o nowe parametry z wartosciami domyslnymi)"
                 : "parametry importu");
         }

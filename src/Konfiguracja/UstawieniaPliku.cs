@@ -130,9 +130,9 @@ public sealed class UstawieniaPliku
                 wynik.Add(pojedyncza);
             else if (zakres.Length == 2
                 && int.TryParse(zakres[0], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var od)
-                && int.TryParse(zakres[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var dok)
-                && od >= 1 && dok >= od && dok - od < 200) // > 200 kolumn to blad wpisu, nie plik
-                wynik.AddRange(System.Linq.Enumerable.Range(od, dok - od + 1));
+                && int.TryParse(zakres[1], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out var @do)
+                && od >= 1 && @do >= od && @do - od < 200) // > 200 kolumn to blad wpisu, nie plik
+                wynik.AddRange(System.Linq.Enumerable.Range(od, @do - od + 1));
             else
                 return null;
         }

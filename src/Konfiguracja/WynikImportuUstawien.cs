@@ -6,7 +6,7 @@ using Pbs.Wspolne.Konfiguracja;
 namespace GratyfikantNexoRcp.Konfiguracja;
 
 /// <summary>
-/// Obsługa domeny parser: Konfiguracja.
+/// Wynik importu ustawien: zrodlo, przeniesione elementy, ostrzezenia i katalog kopii.
 /// </summary>
 public sealed record WynikImportuUstawien(
     string KatalogZrodla,
@@ -16,9 +16,6 @@ public sealed record WynikImportuUstawien(
     IReadOnlyList<string> Ostrzezenia,
     string? KatalogKopii)
 {
-    /// <summary>
-    /// Obsługuje funkcjonalność metody Podsumowanie.
-    /// </summary>
     public string Podsumowanie()
     {
         var linie = new List<string> { $"Zrodlo: {KatalogZrodla}" };

@@ -28,8 +28,8 @@ public static class TestZapisuSfera {
             Do = DateTime.ParseExact(arg.GetValueOrDefault("do") ?? arg["od"], "yyyy-MM-dd", CultureInfo.InvariantCulture),
             Zapis = arg.ContainsKey("zapisz")
         };
-        if (arg.GetValueOrDefault("idrcp") is { } ile)
-            ustaw.TylkoIdRcp = IdentyfikatorPracownika.ZListy(ile, Program.Parametry.Plik.UsunZeraWiodace);
+        if (arg.GetValueOrDefault("idrcp") is { } listaIdRcp)
+            ustaw.TylkoIdRcp = IdentyfikatorPracownika.ZListy(listaIdRcp, Program.Parametry.Plik.UsunZeraWiodace);
         ustaw.Analiza = arg.ContainsKey("analiza");
         // This only logs a warning and does not stop the run, so --zapisz still writes even when
         // TrybProbny is set.
@@ -45,16 +45,16 @@ public static class TestZapisuSfera {
 
     public static int OperacjaMiesiaca(string[] args, bool usuwanie) {
         var arg = Argumenty(args);
-        HashSet<string>? tylko = arg.GetValueOrDefault("idrcp") is { } ile
-            ? IdentyfikatorPracownika.ZListy(ile, Program.Parametry.Plik.UsunZeraWiodace) : null;
+        HashSet<string>? tylko = arg.GetValueOrDefault("idrcp") is { } listaIdRcp
+            ? IdentyfikatorPracownika.ZListy(listaIdRcp, Program.Parametry.Plik.UsunZeraWiodace) : null;
         // With --od, deletion uses that date range and ignores --miesiac. When --do is omitted,
         // the range is the single day given by --od.
         if (usuwanie && arg.GetValueOrDefault("od") is { } odTekst) {
-            var usuwniety = OperacjeMiesiaca.UsunZapisyImportu(
+            var wynikUsuwania = OperacjeMiesiaca.UsunZapisyImportu(
                 Data(odTekst), Data(arg.GetValueOrDefault("do") ?? odTekst),
                 tylko, arg.ContainsKey("wykonaj"), Program.Parametry, Program.Polaczenie);
-            if (usuwniety.BladPrzerywajacy is not null) return 2;
-            return usuwniety.Ile("BLAD") > 0 ? 1 : 0;
+            if (wynikUsuwania.BladPrzerywajacy is not null) return 2;
+            return wynikUsuwania.Ile("BLAD") > 0 ? 1 : 0;
         }
         if (arg.GetValueOrDefault("miesiac") is not { } miesiac) throw new ArgumentException("Brak --miesiac albo --od");
         // --miesiac is expected as yyyy-MM; the first day of the month is built from it.
@@ -138,8 +138,8 @@ public static class TestZapisuSfera {
             var sumaryczne = uchwyt.SumaryczneECP();
             foreach (int id in karty) {
                 // The card is looked up by scanning every loaded row for the given Id.
-                var codziennie = sumaryczne.Dane.Wszystkie().FirstOrDefault(s => s.Id == id);
-                using var karta = codziennie is null ? null : sumaryczne.Znajdz(codziennie);
+                var daneKarty = sumaryczne.Dane.Wszystkie().FirstOrDefault(s => s.Id == id);
+                using var karta = daneKarty is null ? null : sumaryczne.Znajdz(daneKarty);
                 if (karta is not null && karta.Usun()) log.Info($"USUNIETO karte miesieczna {id}");
                 else { bledy++; log.Blad($"Nie usunieto karty miesiecznej {id}" +
                     (karta is null ? " (nie znaleziono)" : ": " + string.Join("; ",
