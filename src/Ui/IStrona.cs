@@ -3,11 +3,12 @@ namespace GratyfikantNexoRcp.Ui;
 /// <summary>Strona okna glownego.</summary>
 public interface IStrona
 {
-    /// <summary>
-    /// Pages that do not implement MoznaOpuscic get the default, which always allows leaving.
-    /// </summary>
+    /// <summary>Odswieza strone po wejsciu na nia i po zmianie konfiguracji.</summary>
     void Odswiez();
 
-    /// <summary>Czy mozna przejsc na inna strone.</summary>
+    /// <summary>
+    /// Czy mozna przejsc na inna strone. Pages that do not implement it get the default, which
+    /// always allows leaving.
+    /// </summary>
     public bool MoznaOpuscic() => true;
 }

@@ -44,7 +44,6 @@ public partial class OknoMiesiaca : Window
     public OknoMiesiaca(DateTime usunOd, DateTime usunDo, DateTime miesiac, string tylkoIdRcp = "")
     {
         InitializeComponent();
-        // The month list holds months 1 to 12 in order, so SelectedIndex is month minus one.
         RozmiarOkna.DopasujDoEkranu(this);
 
         TxtOpisUsuwania.Text =
@@ -69,6 +68,7 @@ public partial class OknoMiesiaca : Window
         DpUsunOd.SelectedDate = usunOd.Date;
         // An end date earlier than the start is pulled up to the start.
         DpUsunDo.SelectedDate = usunDo.Date < usunOd.Date ? usunOd.Date : usunDo.Date;
+        // The month list holds months 1 to 12 in order, so SelectedIndex is month minus one.
         CmbMiesiac.SelectedIndex = miesiac.Month - 1;
         CmbRok.SelectedItem = miesiac.Year;
         TxtTylkoId.Text = tylkoIdRcp;
@@ -128,9 +128,9 @@ public partial class OknoMiesiaca : Window
 
     private void BtnCalyMiesiac_Click(object sender, RoutedEventArgs e)
     {
-        var (od, doo) = OperacjeMiesiaca.Granice(UsunOd);
+        var (od, @do) = OperacjeMiesiaca.Granice(UsunOd);
         DpUsunOd.SelectedDate = od;
-        DpUsunDo.SelectedDate = doo;
+        DpUsunDo.SelectedDate = @do;
     }
 
     private async void BtnPodgladUsuwania_Click(object sender, RoutedEventArgs e) =>
@@ -159,9 +159,9 @@ public partial class OknoMiesiaca : Window
         catch (FormatException ex) { Komunikat.Ostrzezenie(this, ex.Message); return; }
 
         var od = UsunOd.Date;
-        var doo = UsunDo.Date;
+        var @do = UsunDo.Date;
         // Only deletion uses the date range. The cards use the selected month.
-        if (usuwanie && doo < od)
+        if (usuwanie && @do < od)
         {
             Komunikat.Info(this, "Koniec okresu jest wczesniejszy niz poczatek.");
             return;
@@ -171,7 +171,7 @@ public partial class OknoMiesiaca : Window
         var zakres = filtr == null
             ? "WSZYSTKICH osob"
             : "ID RCP " + string.Join(", ", filtr.Order());
-        var okres = $"{od:dd.MM.yyyy} - {doo:dd.MM.yyyy}";
+        var okres = $"{od:dd.MM.yyyy} - {@do:dd.MM.yyyy}";
 
         if (wykonaj)
         {
@@ -194,8 +194,8 @@ public partial class OknoMiesiaca : Window
         var postep = new Progress<string>(t => TxtStan.Text = t);
         // Parameters, connection and token are read here on the UI thread and passed to the
         // worker.
-        var p = Program.Parametry;
-        var c = Program.Polaczenie;
+        var parametry = Program.Parametry;
+        var polaczenie = Program.Polaczenie;
         var token = _przerwanie.Token;
         Dziennik.Wpis(KanalLogu.Aplikacja, PoziomLogu.Informacja,
             !usuwanie ? $"Karty miesieczne {miesiac:MM.yyyy}: {(wykonaj ? "ZAPIS" : "podglad")}, {zakres}"
@@ -203,8 +203,8 @@ public partial class OknoMiesiaca : Window
         try
         {
             var wynik = await NaWatkuSta(() => usuwanie
-                ? OperacjeMiesiaca.UsunZapisyImportu(od, doo, filtr, wykonaj, p, c, postep, token)
-                : OperacjeMiesiaca.KartyMiesieczne(miesiac, filtr, wykonaj, p, c, postep, token));
+                ? OperacjeMiesiaca.UsunZapisyImportu(od, @do, filtr, wykonaj, parametry, polaczenie, postep, token)
+                : OperacjeMiesiaca.KartyMiesieczne(miesiac, filtr, wykonaj, parametry, polaczenie, postep, token));
 
             Siatka.ItemsSource = new BindingList<PozycjaMiesiaca>(wynik.Pozycje);
             var osoby = wynik.Pozycje.Select(x => x.Pracownik).Distinct().Count();

@@ -65,13 +65,13 @@ public static class Opisy
     public static void Wypelnij<T>(System.Windows.Controls.ComboBox lista,
         IEnumerable<Opcja<T>> opcje, T wybrana)
     {
-        var lista_opcji = opcje.ToArray();
-        lista.ItemsSource = lista_opcji;
+        var listaOpcji = opcje.ToArray();
+        lista.ItemsSource = listaOpcji;
         lista.DisplayMemberPath = nameof(Opcja<ZrodloGodzin>.Opis);
         // If wybrana matches no option, the first option is selected. With an empty list the
         // selection stays null.
-        lista.SelectedItem = lista_opcji.FirstOrDefault(o => EqualityComparer<T>.Default.Equals(o.Wartosc, wybrana))
-            ?? lista_opcji.FirstOrDefault();
+        lista.SelectedItem = listaOpcji.FirstOrDefault(o => EqualityComparer<T>.Default.Equals(o.Wartosc, wybrana))
+            ?? listaOpcji.FirstOrDefault();
     }
 
     /// <summary>

@@ -340,15 +340,15 @@ public partial class StronaImportu : UserControl, IStrona
     private void BtnMiesiac_Click(object sender, RoutedEventArgs e)
     {
         var od = (DtOd.SelectedDate ?? DateTime.Today).Date;
-        var doD = (DtDo.SelectedDate ?? DateTime.Today).Date;
-        OtworzMiesiac(od, doD, _ostatniImportMiesiac ?? doD, odRazuKarty: false);
+        var @do = (DtDo.SelectedDate ?? DateTime.Today).Date;
+        OtworzMiesiac(od, @do, _ostatniImportMiesiac ?? @do, odRazuKarty: false);
     }
 
-    private async void OtworzMiesiac(DateTime od, DateTime doD, DateTime miesiac, bool odRazuKarty)
+    private async void OtworzMiesiac(DateTime od, DateTime @do, DateTime miesiac, bool odRazuKarty)
     {
         // The month window also needs a valid license and checks it again each time it is opened.
         if (!await MoznaPracowacAsync()) return;
-        var okno = new OknoMiesiaca(od, doD, miesiac, TxtTylkoId.Text.Trim())
+        var okno = new OknoMiesiaca(od, @do, miesiac, TxtTylkoId.Text.Trim())
         {
             OdRazuPodgladKart = odRazuKarty,
             Owner = Okno,
@@ -392,7 +392,7 @@ public partial class StronaImportu : UserControl, IStrona
         if (_wynik is not { } wynik) return;
         // Errors and skipped days are grouped by status and stage, with the largest groups listed
         // first.
-        var podB = wynik.Pozycje
+        var problemyWgEtapow = wynik.Pozycje
             .Where(x => x.Status is StatusPozycji.Blad or StatusPozycji.Pominieta)
             .GroupBy(x => (x.Status, x.Etap))
             .OrderByDescending(g => g.Count())
@@ -403,7 +403,7 @@ public partial class StronaImportu : UserControl, IStrona
             $", pominietych {wynik.Ile(StatusPozycji.Pominieta)}, bledow {wynik.Ile(StatusPozycji.Blad)}, " +
             $"z uwagami {wynik.Pozycje.Count(x => x.Uwagi.Count > 0)}" +
             (wynik.PozaOkresem > 0 ? $", poza okresem {wynik.PozaOkresem}" : "") +
-            "\n" + string.Join("; ", podB) +
+            "\n" + string.Join("; ", problemyWgEtapow) +
             (wynik.Raport.Length > 0 ? "\nRaport Excel: " + wynik.Raport : "") +
             "\nLogi techniczne: " + Path.GetFileName(wynik.LogPliku) + ", " + Path.GetFileName(wynik.LogSfery);
         KartaPodsumowania.Visibility = Visibility.Visible;

@@ -249,7 +249,7 @@ public partial class StronaParametrow : UserControl, IStrona
         }
 
         // The hour is stored as two-digit hh:mm whatever the typed form, for example "06:00".
-        return czas.ToString(@"hh\:mm");
+        return czas.ToString(ParametryImportu.FormatGodziny);
     }
 
     private List<KolumnaPliku> KolumnyZSiatki()
@@ -602,17 +602,16 @@ public partial class StronaParametrow : UserControl, IStrona
     /// <summary>Buduje tabelke wyboru kolumn: numer kolumny pliku dla kazdej danej, opcjonalnie nazwa z naglowka.</summary>
     private void BudujWyborKolumn()
     {
-        var siatka = SiatkaWyboru;
 
         // Row 0 holds the headers. Each Pozycja adds a row and uses its index as
         // RowDefinitions.Count - 1.
-        void DodajWiersz() => siatka.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
+        void DodajWiersz() => SiatkaWyboru.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
 
         void Umiesc(UIElement element, int wiersz, int kolumna)
         {
             Grid.SetRow(element, wiersz);
             Grid.SetColumn(element, kolumna);
-            siatka.Children.Add(element);
+            SiatkaWyboru.Children.Add(element);
         }
 
         TextBlock Naglowek(string tekst) => new()
@@ -626,7 +625,7 @@ public partial class StronaParametrow : UserControl, IStrona
         void Pozycja(string wlasciwosc, string etykieta, bool wymagana, TextBox? nazwa)
         {
             DodajWiersz();
-            var wiersz = siatka.RowDefinitions.Count - 1;
+            var wiersz = SiatkaWyboru.RowDefinitions.Count - 1;
             var numer = new TextBox
             {
                 Width = 56,
@@ -857,7 +856,7 @@ public partial class StronaParametrow : UserControl, IStrona
 
         // No second question is asked, since the user already accepted the proposal. As in
         // UstawPlik, the column grid is replaced only if the proposal has columns.
-        UstawZ(propozycja.Ustawienia, false);
+        UstawZestaw(propozycja.Ustawienia, false);
         Pomocnik.Log(PoziomLogu.Informacja, $"Kreator ustawien pliku: {plik} - rekordow {propozycja.Rekordow}, " +
                                       $"odrzuconych {propozycja.Odrzuconych}, watpliwosci {propozycja.Watpliwosci.Count}");
     }
@@ -885,9 +884,9 @@ public partial class StronaParametrow : UserControl, IStrona
             // The detected encoding is only reported. The line is read with the configured
             // encoding, as resolved for this file.
             kodowanie = WykrywaczKodowania.Wykryj(plik);
-            var znaki = Encoding.GetEncoding(WykrywaczKodowania.Rozpoznaj(CmbKodowanie.Text, plik).Nazwa);
+            var kodowanieOdczytu = Encoding.GetEncoding(WykrywaczKodowania.Rozpoznaj(CmbKodowanie.Text, plik).Nazwa);
             // The first non-blank line is the sample record.
-            rekord = File.ReadLines(plik, znaki).FirstOrDefault(l => l.Trim().Length > 0);
+            rekord = File.ReadLines(plik, kodowanieOdczytu).FirstOrDefault(l => l.Trim().Length > 0);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or ArgumentException)
         {
@@ -918,14 +917,14 @@ public partial class StronaParametrow : UserControl, IStrona
         // is sure, the names differ, and the detection text does not say the encoding is
         // irrelevant. The check matches that text, so it depends on the exact wording of
         // kodowanie.Opis.
-        if (!string.Equals(ustawione, "auto", StringComparison.OrdinalIgnoreCase) && kodowanie.Pewne &&
+        if (!string.Equals(ustawione, WykrywaczKodowania.Automatycznie, StringComparison.OrdinalIgnoreCase) && kodowanie.Pewne &&
             !string.Equals(ustawione, kodowanie.Nazwa, StringComparison.OrdinalIgnoreCase) &&
             !kodowanie.Opis.Contains("bez polskich liter") && !kodowanie.Opis.Contains("kodowanie nie ma znaczenia"))
         {
             if (Komunikat.Tak(Okno, $"W ustawieniach jest kodowanie \"{ustawione}\", a program rozpoznal w pliku: {kodowanie.Opis}.\n\n" +
                                     "Ustawic \"auto\" (program sam rozpoznaje kodowanie)?"))
             {
-                CmbKodowanie.Text = "auto";
+                CmbKodowanie.Text = WykrywaczKodowania.Automatycznie;
             }
         }
 
@@ -1062,10 +1061,10 @@ public partial class StronaParametrow : UserControl, IStrona
             return;
         }
 
-        UstawZ(ustawienia, true);
+        UstawZestaw(ustawienia, true);
     }
 
-    private void UstawZ(UstawieniaPliku u, bool pytaj)
+    private void UstawZestaw(UstawieniaPliku u, bool pytaj)
     {
         if (pytaj && !Komunikat.Tak(Okno, "Zastapic ustawienia pliku zestawem \"" + u.Nazwa + "\"?\n" +
                                           "Zapis do pliku nastapi dopiero po kliknieciu Zapisz."))
