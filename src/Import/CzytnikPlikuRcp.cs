@@ -29,14 +29,14 @@ public static partial class CzytnikPlikuRcp
         }
         // The exact field-count and record-length check applies only to text files, never to a
         // spreadsheet.
-        var definicjaDniowki = u.KontrolujSzerokosc && trescPliku.Arkusz is null;
+        var kontrolaSzerokosci = u.KontrolujSzerokosc && trescPliku.Arkusz is null;
         var formatPliku = trescPliku.Arkusz is { } arkusz ? $"Format: Excel, arkusz {arkusz}\n" :
             $"Kodowanie: {(u.KodowanieAutomatyczne ? "rozpoznane automatycznie - " : "")}{trescPliku.Kodowanie.Opis}\n" +
             $"Separator: {OpisSeparatora(trescPliku.Separator)}{(trescPliku.SeparatorRozpoznany ? " (rozpoznany automatycznie)" : "")}, ";
         log.Info(formatPliku +
                  $"pominiete wiersze: {Math.Max(u.PominWiersze, u.WierszNaglowka)}, " +
                  $"naglowek: {(trescPliku.Naglowek is not null ? "wiersz " + u.WierszNaglowka : "brak")}" +
-                 (definicjaDniowki ? $", kolumn: {u.KolumnyPliku.Count}, oczekiwana dlugosc rekordu: {u.DlugoscRekordu}" : ""));
+                 (kontrolaSzerokosci ? $", kolumn: {u.KolumnyPliku.Count}, oczekiwana dlugosc rekordu: {u.DlugoscRekordu}" : ""));
         if (trescPliku.Arkusz is null && u.KodowanieAutomatyczne && !trescPliku.Kodowanie.Pewne)
             log.Ostrzezenie("Kodowanie rozpoznane niepewnie - jesli polskie litery w nazwiskach wygladaja zle, wskaz kodowanie recznie w ustawieniach pliku.");
 
@@ -78,7 +78,7 @@ public static partial class CzytnikPlikuRcp
             var pola = wiersz.Pola;
             string surowy = wiersz.Surowy;
             wynik.Linii++;
-            if (definicjaDniowki)
+            if (kontrolaSzerokosci)
             {
                 if (pola.Length != u.KolumnyPliku.Count || surowy.Length != u.DlugoscRekordu)
                 {

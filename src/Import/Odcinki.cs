@@ -48,14 +48,14 @@ public static class PodzialGodzin
     /// </summary>
     public static (long Od, long Do, byte Status) Pola(Odcinek o, DateTime dzien)
     {
-        var pczatek = (o.Od - dzien.Date).Ticks;
-        var pkoniec = (o.Do - dzien.Date).Ticks;
+        var poczatek = (o.Od - dzien.Date).Ticks;
+        var koniec = (o.Do - dzien.Date).Ticks;
         // Status 2 is tested first. Example: on day 1, a segment from 23:00 to 01:00 gives Od 23h,
         // Do 25h in ticks and status 1.
-        byte status = (byte)(pczatek >= TimeSpan.TicksPerDay ? 2
-            : pkoniec >= TimeSpan.TicksPerDay ? 1
+        byte status = (byte)(poczatek >= TimeSpan.TicksPerDay ? 2
+            : koniec >= TimeSpan.TicksPerDay ? 1
             : 0);
-        return (pczatek, pkoniec, status);
+        return (poczatek, koniec, status);
     }
 
     private static bool CzyNoc(DateTime chwila, TimeSpan nocOd, TimeSpan nocDo)

@@ -31,12 +31,12 @@ public static class OperacjeMiesiaca
     /// </summary>
     /// <param name="od">Pierwszy dzien zakresu.</param>
     /// <param name="do">Ostatni dzien zakresu (włacznie).</param>
-    /// <param name="tylkoIdRcp">Filtr pracowników (jak w Filtr.TylkoIdRcp).</param>
+    /// <param name="tylkoIdRcp">Filtr pracowników (jak w UstawieniaPrzebiegu.TylkoIdRcp).</param>
     /// <param name="wykonaj">Gdy false - tylko raport (nic nie zmienia).</param>
     /// <param name="p">Ustawienia importu.</param>
-    /// <param name="c">Poloczenie z baza Sfery.</param>
+    /// <param name="c">Polaczenie z baza Sfery.</param>
     /// <param name="postep">Tekst statusu.</param>
-    /// <param name="ct">Kasowanie.</param>
+    /// <param name="ct">Anulowanie.</param>
     public static WynikOperacji UsunZapisyImportu(DateTime od, DateTime @do, HashSet<string>? tylkoIdRcp,
         bool wykonaj, ParametryImportu p, PolaczenieMssql c, IProgress<string>? postep = null,
         CancellationToken ct = default)
@@ -110,18 +110,18 @@ public static class OperacjeMiesiaca
                         continue;
                     }
 
-                    using IZapisWECP? sesjaWe = ((IObiektyBiznesowe<IZapisWECP, ModelDanych.ZapisWECP, IZapisyWECPDane>)uchwyt!.ZapisyWECP())
+                    using IZapisWECP? zapisWEcp = uchwyt!.ZapisyWECP()
                         .Znajdz(x => x.Id == z.Id);
-                    if (sesjaWe == null)
+                    if (zapisWEcp == null)
                     {
                         pozycja.Status = "BLAD";
                         pozycja.Komunikat = "nie znaleziono zapisu w Sferze";
                     }
-                    else if (!sesjaWe.Usun())
+                    else if (!zapisWEcp.Usun())
                     {
                         pozycja.Status = "BLAD";
                         pozycja.Komunikat = "Usun() = false: " + string.Join("; ",
-                            OpisObiektow.Bledy(sesjaWe).Select(b => b.Komunikat));
+                            OpisObiektow.Bledy(zapisWEcp).Select(b => b.Komunikat));
                     }
                     else
                     {
@@ -155,12 +155,12 @@ public static class OperacjeMiesiaca
     /// przeliczana. Wyniki w logu.
     /// </summary>
     /// <param name="miesiac">Dowolny dzien miesiaca.</param>
-    /// <param name="tylkoIdRcp">Filtr pracowników (jak w Filtr.TylkoIdRcp).</param>
+    /// <param name="tylkoIdRcp">Filtr pracowników (jak w UstawieniaPrzebiegu.TylkoIdRcp).</param>
     /// <param name="zapisz">Gdy false - tylko raport (nic nie zmienia w Sferze).</param>
     /// <param name="p">Ustawienia importu.</param>
-    /// <param name="c">Poloczenie z baza Sfery.</param>
+    /// <param name="c">Polaczenie z baza Sfery.</param>
     /// <param name="postep">Tekst statusu.</param>
-    /// <param name="ct">Kasowanie.</param>
+    /// <param name="ct">Anulowanie.</param>
     public static WynikOperacji KartyMiesieczne(DateTime miesiac, HashSet<string>? tylkoIdRcp, bool zapisz,
         ParametryImportu p, PolaczenieMssql c, IProgress<string>? postep = null, CancellationToken ct = default)
     {
@@ -262,7 +262,7 @@ public static class OperacjeMiesiaca
         return wynik;
     }
 
-    public static (DateTime OD, DateTime DO) Granice(DateTime miesiac)
+    public static (DateTime Od, DateTime Do) Granice(DateTime miesiac)
     { DateTime od = new(miesiac.Year, miesiac.Month, 1); return (od, od.AddMonths(1).AddDays(-1)); }
 
     private static string Filtr(HashSet<string>? tylko)
@@ -294,7 +294,7 @@ WHERE z.Typ = 1 AND z.Okres_DataPoczatkowa >= @od AND z.Okres_DataPoczatkowa <= 
   AND LEFT(z.Opis, LEN(@znacznik)) = @znacznik", con);
         cmd.Parameters.AddWithValue("@od", od);
         cmd.Parameters.AddWithValue("@do", @do);
-        cmd.Parameters.AddWithValue("@znacznik", "[Import RCP]");
+        cmd.Parameters.AddWithValue("@znacznik", ProcesImportu.ZnacznikImportu);
         await using SqlDataReader r = await cmd.ExecuteReaderAsync(ct);
         while (await r.ReadAsync(ct))
             wynik.Add(new ZapisImportu(r.GetInt32(0), r.GetInt32(1), r.GetDateTime(2), r.GetInt32(3) == 1,

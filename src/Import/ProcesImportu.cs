@@ -45,7 +45,7 @@ public static class ProcesImportu
         {
             log.ZapiszParametry(p);
 
-            // --- etap 1: plik RCP (S1) -------------------------------------------------------
+            // --- plik RCP (S1) -------------------------------------------------------
             postep?.Report("Wczytywanie pliku RCP...");
             WynikCzytania czyt;
             using (var logPliku = Dziennik.RozpocznijSesje(KanalyGratyfikanta.ImportPliku, $"{tryb}: {u.Plik}"))
@@ -82,7 +82,7 @@ public static class ProcesImportu
             log.Info($"Plik: rekordow {czyt.Rekordy.Count}, odrzuconych linii {czyt.OdrzuconeLinie.Count}, "
                    + $"poza okresem {wynik.PozaOkresem}, do przetworzenia {wynik.Pozycje.Count(x => x.Aktywna)}");
 
-            // --- etap 2: pracownik (K1) ---------------------------------------------------------
+            // --- pracownik (K1) ---------------------------------------------------------
             postep?.Report("Dopasowanie pracownikow...");
             var kolumna = UstalKolumnePola(p, c, log);
             var pracownicy = ZapytaniaNexo.PobierzPracownikowZIdRcpAsync(c, kolumna,
@@ -127,7 +127,7 @@ public static class ProcesImportu
             foreach (var poz in wynik.Pozycje.Where(x => x.Aktywna && x.Rekord.KodAbsencji != 0))
                 poz.Pomin(EtapImportu.Odbicia, $"absencja w RCP (kod {poz.Rekord.KodAbsencji}) - absencje wprowadza sie w Gratyfikancie");
 
-            // --- etap 3: kontekst kadrowy z bazy (umowa / kalendarz / ewidencja) -----------------
+            // --- kontekst kadrowy z bazy (umowa / kalendarz / ewidencja) -----------------
             postep?.Report("Odczyt umow, kalendarzy i ewidencji z bazy...");
             var ids = wynik.Pozycje.Where(x => x.Aktywna && x.PracownikId != null)
                                    .Select(x => x.PracownikId!.Value).ToList();
@@ -167,7 +167,7 @@ public static class ProcesImportu
             }
             // dzial bez wlasnych ustawien bierze tolerancje i zrodlo godzin ogolne
             var dzialyBezUstawien = wynik.Pozycje.Where(x => x.Aktywna && x.Dzial.Length > 0
-                                                          && !p.TolerancjaDlaDzialu(x.Dzial).Item2)
+                                                          && !p.TolerancjaDlaDzialu(x.Dzial).WlasnaRegula)
                                                  .Select(x => x.Dzial).Distinct(StringComparer.CurrentCultureIgnoreCase)
                                                  .OrderBy(x => x).ToList();
             if (dzialyBezUstawien.Count > 0)
@@ -175,7 +175,7 @@ public static class ProcesImportu
                     + string.Join(", ", dzialyBezUstawien) + " - dopisz je w Ustawieniach importu, zakladka Dzialy "
                     + "(Pobierz / odswiez dzialy z Gratyfikanta).");
 
-            // --- etap 4: ewidencja czasu pracy ------------------------------------------------------
+            // --- ewidencja czasu pracy ------------------------------------------------------
             foreach (var poz in wynik.Pozycje.Where(x => x.Aktywna))
             {
                 poz.Etapem(EtapImportu.Ewidencja);
@@ -218,7 +218,7 @@ public static class ProcesImportu
                     poz.Uwaga("w tym dniu jest wyjatek w planie pracy");
             }
 
-            // --- etap 5: zapis przez Sfere ---------------------------------------------------------
+            // --- zapis przez Sfere ---------------------------------------------------------
             // zrodlo godzin wg dzialu: wejscie-wyjscie albo czas pracy
             foreach (var poz in wynik.Pozycje.Where(x => x.Aktywna))
             {
@@ -370,14 +370,14 @@ public static class ProcesImportu
 
         // --- zapis -------------------------------------------------------------------------------
         poz.Etapem(EtapImportu.Sfera);
-        ParametryImportu.SprobujOdczytacGodzine(p.GodzinyNocneOd, out var noc1);
-        ParametryImportu.SprobujOdczytacGodzine(p.GodzinyNocneDo, out var noc2);
+        ParametryImportu.SprobujOdczytacGodzine(p.GodzinyNocneOd, out var nocOd);
+        ParametryImportu.SprobujOdczytacGodzine(p.GodzinyNocneDo, out var nocDo);
         // The span is split at the night-hours bounds. Night parts get TypGodzin 1 and the others
         // get 0.
-        foreach (var o in PodzialGodzin.Podziel(tolerancja.Od, tolerancja.Do, noc1, noc2))
+        foreach (var o in PodzialGodzin.Podziel(tolerancja.Od, tolerancja.Do, nocOd, nocDo))
         {
             var pola = PodzialGodzin.Pola(o, poz.Dzien);
-            godziny.DzienSzczegoly.Add(new DzienSzczegoly { Poczatek = pola.Item1, Koniec = pola.Item2, TypOkresu = pola.Item3, TypGodzin = o.Nocny ? (byte)1 : (byte)0 });
+            godziny.DzienSzczegoly.Add(new DzienSzczegoly { Poczatek = pola.Od, Koniec = pola.Do, TypOkresu = pola.Status, TypGodzin = o.Nocny ? (byte)1 : (byte)0 });
         }
 
         poz.Wyliczenie = Wyliczenie(godziny);
@@ -412,10 +412,10 @@ public static class ProcesImportu
         if (poz.IstniejacyZapisGodzinId is { } stary)
         {
             // istniejacy dzien: najpierw usun stare godziny, potem zapisz nowe
-            using var id = UchwytRozszerzenia.ZapisyWECP(sfera).Znajdz(z => z.Id == stary);
-            if (id == null || !id.Usun())
-            { poz.Odrzuc(EtapImportu.Zapis, $"nie udalo sie usunac istniejacych godzin (ZapisWECP.Id {stary})" + (id == null ? "" : ": " + string.Join("; ", OpisObiektow.Bledy(id).Select(b => b.Komunikat)))); return; }
-            usuniety = id.Dane;
+            using var istniejacy = UchwytRozszerzenia.ZapisyWECP(sfera).Znajdz(z => z.Id == stary);
+            if (istniejacy == null || !istniejacy.Usun())
+            { poz.Odrzuc(EtapImportu.Zapis, $"nie udalo sie usunac istniejacych godzin (ZapisWECP.Id {stary})" + (istniejacy == null ? "" : ": " + string.Join("; ", OpisObiektow.Bledy(istniejacy).Select(b => b.Komunikat)))); return; }
+            usuniety = istniejacy.Dane;
             log.Info($"{poz.Opis()}: usunieto istniejace godziny ZapisWECP.Id {stary} (nadpisanie)");
         }
         if (!obj.Zapisz())
@@ -446,8 +446,8 @@ public static class ProcesImportu
     private static string OpisDnia(PozycjaImportu poz, WynikTolerancji t)
     {
         // Marks in the description that the exit fell on the next calendar day.
-        var podMostek = poz.DoRcp!.Value.Date > poz.Dzien ? " (nast. dzien)" : "";
-        return $"{ZnacznikImportu} RCP wej. {poz.OdRcp:HH:mm:ss}, wyj. {poz.DoRcp:HH:mm:ss}{podMostek}; "
+        var dopisekNastepnegoDnia = poz.DoRcp!.Value.Date > poz.Dzien ? " (nast. dzien)" : "";
+        return $"{ZnacznikImportu} RCP wej. {poz.OdRcp:HH:mm:ss}, wyj. {poz.DoRcp:HH:mm:ss}{dopisekNastepnegoDnia}; "
              + $"zapisano {t.Od:HH:mm}-{t.Do:HH:mm}; {t.Opis}";
     }
 
@@ -471,28 +471,28 @@ public static class ProcesImportu
         // With several details the plan spans the earliest start to the latest end, so gaps
         // between details count as planned time.
         var od = szczegoly.Min(s => Do(s, false));
-        var dod = szczegoly.Max(s => Do(s, true));
-        return (od, dod, $"{od:HH:mm}-{dod:HH:mm}" + (dod.Date > data ? " (+1)" : ""));
+        var @do = szczegoly.Max(s => Do(s, true));
+        return (od, @do, $"{od:HH:mm}-{@do:HH:mm}" + (@do.Date > data ? " (+1)" : ""));
     }
 
     /// <summary>
     /// Prints hours and minutes only, so 8 h 30 min shows as "8:30". The day part of the span is
     /// not printed. Null prints "-".
     /// </summary>
-    internal static string io(CzasTrwaniaWymagany? c) => c == null ? "-" : TimeSpan.FromTicks(c.Ticks).ToString("h\\:mm");
+    internal static string CzasTekst(CzasTrwaniaWymagany? c) => c == null ? "-" : TimeSpan.FromTicks(c.Ticks).ToString("h\\:mm");
     /// <summary>
     /// True only for a non-null, non-zero duration, so zero figures are left out of the summary.
     /// </summary>
-    internal static bool ip(CzasTrwaniaWymagany? c) => c != null && c.Ticks != 0;
+    internal static bool CzyNiezerowy(CzasTrwaniaWymagany? c) => c != null && c.Ticks != 0;
 
     private static string Wyliczenie(GodzinyPrzepracowane g)
     {
-        var sb = new StringBuilder("przepracowane " + io(g.PrzepracowaneSuma));
-        if (ip(g.PrzepracowaneNocne)) sb.Append($", nocne {io(g.PrzepracowaneNocne)}");
-        if (ip(g.NadliczbowePlatne)) sb.Append($", nadgodziny {io(g.NadliczbowePlatne)}");
-        if (ip(g.NadliczbowePlatneNocne)) sb.Append($", nadgodziny nocne {io(g.NadliczbowePlatneNocne)}");
-        if (ip(g.NadliczboweDoRozliczenia)) sb.Append($", nadgodziny do rozliczenia {io(g.NadliczboweDoRozliczenia)}");
-        if (ip(g.AbsencjiDoPotracenia)) sb.Append($", niedobor {io(g.AbsencjiDoPotracenia)}");
+        var sb = new StringBuilder("przepracowane " + CzasTekst(g.PrzepracowaneSuma));
+        if (CzyNiezerowy(g.PrzepracowaneNocne)) sb.Append($", nocne {CzasTekst(g.PrzepracowaneNocne)}");
+        if (CzyNiezerowy(g.NadliczbowePlatne)) sb.Append($", nadgodziny {CzasTekst(g.NadliczbowePlatne)}");
+        if (CzyNiezerowy(g.NadliczbowePlatneNocne)) sb.Append($", nadgodziny nocne {CzasTekst(g.NadliczbowePlatneNocne)}");
+        if (CzyNiezerowy(g.NadliczboweDoRozliczenia)) sb.Append($", nadgodziny do rozliczenia {CzasTekst(g.NadliczboweDoRozliczenia)}");
+        if (CzyNiezerowy(g.AbsencjiDoPotracenia)) sb.Append($", niedobor {CzasTekst(g.AbsencjiDoPotracenia)}");
         return sb.ToString();
     }
 

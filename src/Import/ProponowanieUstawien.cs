@@ -352,10 +352,10 @@ public static class ProponowanieUstawien
         var godz = Pokrycie(reprezentacyjne, FormatyGodzin);
         var dataLubTekst = reprezentacyjne.Where(w => !Zgodna(w, godz)).ToList();
         var dg = Pokrycie(dataLubTekst, FormatyDatyIGodziny);
-        int zDvKolumna = reprezentacyjne.Count - dataLubTekst.Count(w => !Zgodna(w, dg));
+        int zgodnychZKtorymkolwiek = reprezentacyjne.Count - dataLubTekst.Count(w => !Zgodna(w, dg));
         // The values matching either kind must reach 95%. Example: 60 times and 40 date-times
         // gives Godzina, because pure times are at least half.
-        if (godz.Length > 0 && dg.Length > 0 && zDvKolumna / (double)reprezentacyjne.Count >= Prog)
+        if (godz.Length > 0 && dg.Length > 0 && zgodnychZKtorymkolwiek / (double)reprezentacyjne.Count >= Prog)
         {
             k.Rodzaj = reprezentacyjne.Count - dataLubTekst.Count >= dataLubTekst.Count
                 ? Rodzaj.Godzina

@@ -2,7 +2,7 @@ using System.Text;
 
 namespace GratyfikantNexoRcp.Import;
 
-/// <summary>Raport importu w CSV (zakladka 3. "Raporty") - ten sam co XLSX, ale lekki i otwierany wszedzie.</summary>
+/// <summary>Raport importu w CSV (opcja --raport wiersza polecen) - ten sam co XLSX, ale lekki i otwierany wszedzie.</summary>
 public static class RaportCsv
 {
     public static void Zapisz(WynikPrzebiegu w, string plik)

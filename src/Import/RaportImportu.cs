@@ -13,9 +13,9 @@ internal static class RaportImportu
 {
     public static string Zapisz(WynikPrzebiegu w, UstawieniaPrzebiegu u, PolaczenieMssql c)
     {
-        var podkreslenie = w.Zapis ? "IMPORT" : "TEST";
+        var tryb = w.Zapis ? "IMPORT" : "TEST";
         var nazwa = string.Concat(Path.GetFileNameWithoutExtension(u.Plik).Select(z => Path.GetInvalidFileNameChars().Contains(z) || z == ' ' ? '_' : z));
-        var plik = Path.Combine(Sciezki.KatalogRaportow, $"{DateTime.Now:yyyy-MM-dd_HHmmss}_{podkreslenie}_{nazwa}.xlsx");
+        var plik = Path.Combine(Sciezki.KatalogRaportow, $"{DateTime.Now:yyyy-MM-dd_HHmmss}_{tryb}_{nazwa}.xlsx");
 
         var arkusze = new List<ArkuszXlsx> { Podsumowanie(w, u, c) };
 

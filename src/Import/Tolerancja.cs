@@ -29,7 +29,7 @@ public static class Tolerancja
         var wej = TimeSpan.FromMinutes(tolerancja.WejscieMin);
         var wyj = TimeSpan.FromMinutes(tolerancja.WyjscieMin);
 
-        DateTime od = wejscie, doDnia = wyjscie;
+        DateTime od = wejscie, @do = wyjscie;
         var opisy = new List<string>();
 
         if (planOd is { } poczatek)
@@ -62,7 +62,7 @@ public static class Tolerancja
             else if (wyjscie > koniec)
             {
                 var po = wyjscie - koniec;
-                doDnia = po <= wyj ? koniec : wyjscie - wyj;
+                @do = po <= wyj ? koniec : wyjscie - wyj;
                 opisy.Add(po <= wyj
                     ? $"wyjscie {Min(po)} min po zmianie - w tolerancji, do {koniec:HH:mm}"
                     : $"wyjscie {Min(po)} min po zmianie - obcieto {tolerancja.WyjscieMin} min");
@@ -70,7 +70,7 @@ public static class Tolerancja
             else if (wyjscie < koniec && koniec - wyjscie <= wyj)
             {
                 opisy.Add($"wczesniejsze wyjscie {Min(koniec - wyjscie)} min - w tolerancji, do {koniec:HH:mm}");
-                doDnia = koniec;
+                @do = koniec;
             }
         }
 
@@ -79,12 +79,12 @@ public static class Tolerancja
         if (zaokraglajDoMinut)
         {
             od = new DateTime(od.Year, od.Month, od.Day, od.Hour, od.Minute, 0, od.Kind);
-            doDnia = new DateTime(doDnia.Year, doDnia.Month, doDnia.Day, doDnia.Hour, doDnia.Minute, 0, doDnia.Kind);
+            @do = new DateTime(@do.Year, @do.Month, @do.Day, @do.Hour, @do.Minute, 0, @do.Kind);
         }
 
-        if (doDnia <= od) opisy.Add("UWAGA: po przycieciu koniec nie jest pozniejszy niz poczatek");
+        if (@do <= od) opisy.Add("UWAGA: po przycieciu koniec nie jest pozniejszy niz poczatek");
 
-        return new WynikTolerancji(od, doDnia, opisy.Count == 0 ? "zgodnie ze zmiana" : string.Join("; ", opisy));
+        return new WynikTolerancji(od, @do, opisy.Count == 0 ? "zgodnie ze zmiana" : string.Join("; ", opisy));
     }
 
     private static string Min(TimeSpan t) => ((int)Math.Round(t.TotalMinutes)).ToString();

@@ -25,7 +25,7 @@ public static class WykrywaczUkladu
         if (proba.Count == 0) return ';';
 
         char? najlepszy = null;
-        var wynik = 0;
+        var najlepszaWielkosc = 0;
         // Pierwszeństwo ma znak występujący w każdym wierszu tyle samo razy
         // (plik to tabela, nie wolny tekst); dalej decyduje większa liczba wystąpień.
         var trafienieRowne = false;
@@ -41,10 +41,10 @@ public static class WykrywaczUkladu
             if (wielkosc == 0) continue;
             // A character with a constant count replaces one without. Among equals, only a larger
             // count replaces, so 5 ';' in every row beats ',' with median 8.
-            if (najlepszy is null || (stala && !trafienieRowne) || (stala == trafienieRowne && wielkosc > wynik))
+            if (najlepszy is null || (stala && !trafienieRowne) || (stala == trafienieRowne && wielkosc > najlepszaWielkosc))
             {
                 najlepszy = kandydat;
-                wynik = wielkosc;
+                najlepszaWielkosc = wielkosc;
                 trafienieRowne = stala;
             }
         }

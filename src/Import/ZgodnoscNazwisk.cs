@@ -49,15 +49,15 @@ public static class ZgodnoscNazwisk
         // Małe litery, "ł" zamienione na "l", znaki diakrytyczne zdjęte przez rozkład NFD;
         // wszystko poza a-z rozdziela człony.
         var znormalizowany = tekst.ToLowerInvariant().Replace('ł', 'l').Normalize(NormalizationForm.FormD);
-        var sa = new StringBuilder();
+        var litery = new StringBuilder();
         foreach (var c in znormalizowany)
         {
             if (CharUnicodeInfo.GetUnicodeCategory(c) == UnicodeCategory.NonSpacingMark) continue;
             // Digits and punctuation split members, so "Nowak-Kowalska" gives two; repeated
             // members collapse in the set.
-            sa.Append(c is >= 'a' and <= 'z' ? c : ' ');
+            litery.Append(c is >= 'a' and <= 'z' ? c : ' ');
         }
-        return sa.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        return litery.ToString().Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Where(t => !Pomijane.Contains(t))
             .ToHashSet();
     }
