@@ -45,7 +45,7 @@ public static class BibliotekaUstawien
     private static PolaczenieMssql Biezace => PbsKontekst.Aplikacja.Polaczenie();
 
     /// <summary>Klucz ustawienia pliku w konfiguracji w bazie.</summary>
-    private static string Klucz(string nazwa) => "ustawienia_pliku/" + nazwa.Trim();
+    private static string Klucz(string nazwa) => KonfiguracjaWBazie.PrefiksUstawienPliku + nazwa.Trim();
 
     /// <summary>
     /// Ustawienia zapisane przez uzytkownika: z bazy (wszystkie pasujace do prefiksu klucza), a w razie braku polaczenia

@@ -38,7 +38,7 @@ public static class MagazynKonfiguracji
 
         try
         {
-            var tekstBazy = KonfiguracjaWBazie.Odczytaj(polaczenie, "parametry_importu");
+            var tekstBazy = KonfiguracjaWBazie.Odczytaj(polaczenie, KonfiguracjaWBazie.KluczParametrow);
             // No entry in the database yet. A damaged file is returned as it is and is not
             // written, so the database stays empty and the next start tries again.
             if (tekstBazy is null)
@@ -50,7 +50,7 @@ public static class MagazynKonfiguracji
                 var parametry = zPliku.Stan == StanWczytania.Wczytano
                     ? zPliku.Wartosc : (gdyBrakWBazie ?? zPliku.Wartosc);
                 parametry.Uporzadkuj();
-                KonfiguracjaWBazie.Zapisz(polaczenie, "parametry_importu",
+                KonfiguracjaWBazie.Zapisz(polaczenie, KonfiguracjaWBazie.KluczParametrow,
                     JsonSerializer.Serialize(parametry, PlikJson.Opcje));
                 ZapiszWDzienniku(ParametryWBazie,
                     zPliku.Stan == StanWczytania.Wczytano
@@ -72,7 +72,7 @@ public static class MagazynKonfiguracji
                 // differences show exactly what the upgrade added.
                 var przed = System.Text.Json.Nodes.JsonNode.Parse(tekstBazy);
                 int staraWersja = UzupelnijFormat(zBazy, tekstBazy);
-                KonfiguracjaWBazie.Zapisz(polaczenie, "parametry_importu",
+                KonfiguracjaWBazie.Zapisz(polaczenie, KonfiguracjaWBazie.KluczParametrow,
                     JsonSerializer.Serialize(zBazy, PlikJson.Opcje));
                 ZapiszWDzienniku(ParametryWBazie,
                     $"Aktualizacja formatu parametrow z wersji {staraWersja} do 6 - nowe parametry z wartosciami domyslnymi",
@@ -199,7 +199,7 @@ public static class MagazynKonfiguracji
         if (polaczenie.JestUzupelnione)
         {
             if (roznice.Count == 0) return 0;
-            KonfiguracjaWBazie.Zapisz(polaczenie, "parametry_importu",
+            KonfiguracjaWBazie.Zapisz(polaczenie, KonfiguracjaWBazie.KluczParametrow,
                 JsonSerializer.Serialize(nowe, PlikJson.Opcje));
             ZapiszKopieZBazy(nowe);
             ZapiszWDzienniku(ParametryWBazie, powod, roznice);
